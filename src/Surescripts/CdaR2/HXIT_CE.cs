@@ -1,0 +1,24 @@
+namespace Surescripts.CdaR2
+{
+    [System.SerializableAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.18020")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="urn:hl7-org:v3")]
+    public partial class HXIT_CE : CE
+    {
+        private IVL_TS validTimeField;
+
+        public IVL_TS validTime
+        {
+            get
+            {
+                return this.validTimeField;
+            }
+            set
+            {
+                this.validTimeField = value;
+            }
+        }
+    }
+}
