@@ -3,7 +3,7 @@ using System;
 using cyviRix.Framework.Security;
 using cyviRix.FrameworkBO.Util;
 using cyviRix.FrameworkBO.Util.DisclosureReason;
-using cyviRix.Prm.BusinessObject.ListCustomNotePrint;
+using static cyviRix.Prm.BusinessObject.ListCustomNotePrint;
 using cyviRix.Framework.CustomAttributes;
 using System.Collections.Specialized;
 

@@ -1,0 +1,9 @@
+using System;
+
+namespace AppService.Core.Models.AppointmentQueue
+{
+    public class VisitAppointmentChangedDto
+    {
+        public Guid AppointmentId { get; set; }
+    }
+}

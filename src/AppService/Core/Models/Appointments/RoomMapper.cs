@@ -1,0 +1,13 @@
+namespace AppService.Core.Models.Appointments
+{
+    public static class RoomMapper
+    {
+        /// <summary>
+        /// The room type number of a queue row, as the queue DTO carries it.
+        /// </summary>
+        public static int MapFromRoomType(int roomType)
+        {
+            return roomType;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace AppService.Core.Models.Appointments
+{
+    public enum ScheduleTypes
+    {
+    }
+}

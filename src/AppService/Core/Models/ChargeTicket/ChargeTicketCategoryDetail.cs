@@ -1,0 +1,10 @@
+namespace AppService.Core.Models.ChargeTicket
+{
+    public class ChargeTicketCategoryDetail
+    {
+        public enum ChargeTicketType
+        {
+            Performed
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace AppService.Core.Models.ChargeTicket.ChargeTicketConfigService
+{
+    public class ChargeTicketConfig
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace AppService.Core.Models.ChargeTicket
+{
+    public class ChargeTicketDeleteProcedureResult
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace AppService.Core.Models.FND.ActiveProblem
+{
+    public class ActiveProblemItemDto
+    {
+    }
+}

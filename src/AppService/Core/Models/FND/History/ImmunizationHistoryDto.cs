@@ -1,0 +1,9 @@
+using System;
+
+namespace AppService.Core.Models.FND.History
+{
+    public class ImmunizationHistoryDto
+    {
+        public Guid? ImmunizationHistoryId { get; set; }
+    }
+}

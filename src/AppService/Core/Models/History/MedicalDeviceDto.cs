@@ -1,0 +1,6 @@
+namespace AppService.Core.Models.History
+{
+    public class MedicalDeviceDto
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace AppService.Core.Models.HomeDashboard
+{
+    public class HomeDashboardUserConfigurationDto
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace AppService.Core.Models.Medication
+{
+    public enum SigWriterType
+    {
+        Medication
+    }
+}

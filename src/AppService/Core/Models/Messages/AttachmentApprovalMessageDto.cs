@@ -1,0 +1,6 @@
+namespace AppService.Core.Models.Messages
+{
+    public class AttachmentApprovalMessageDto
+    {
+    }
+}

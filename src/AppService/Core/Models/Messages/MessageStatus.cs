@@ -1,0 +1,7 @@
+namespace AppService.Core.Models.Messages
+{
+    public enum MessageStatus
+    {
+        Complete
+    }
+}

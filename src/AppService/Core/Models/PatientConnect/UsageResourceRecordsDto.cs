@@ -1,0 +1,6 @@
+namespace AppService.Core.Models.PatientConnect
+{
+    public class UsageResourceRecordsDto
+    {
+    }
+}

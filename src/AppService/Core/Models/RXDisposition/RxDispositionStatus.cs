@@ -1,0 +1,7 @@
+namespace AppService.Core.Models.RXDisposition
+{
+    public enum RxDispositionStatus
+    {
+        Deny
+    }
+}

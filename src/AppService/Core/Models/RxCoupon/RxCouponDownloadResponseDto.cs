@@ -1,0 +1,11 @@
+using System;
+
+namespace AppService.Core.Models.RxCoupon
+{
+    public class RxCouponDownloadResponseDto
+    {
+        public bool IsAvailable { get; set; }
+        public Guid RelVisitMedicationUid { get; set; }
+        public Guid VisitEduFormUid { get; set; }
+    }
+}

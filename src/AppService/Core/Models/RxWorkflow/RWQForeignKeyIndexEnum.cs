@@ -1,0 +1,9 @@
+namespace AppService.Core.Models.RxWorkflow
+{
+    public enum RWQForeignKeyIndexEnum
+    {
+        Unsent,
+        Refill,
+        Change
+    }
+}

@@ -1,0 +1,7 @@
+namespace AppService.Core.Models.Surescripts.Medication
+{
+    public interface CyviRixtionAlternative
+    {
+        MedicationAlternativeTypeEnum MedicationAlternativeType { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AppService.Core.Models.Surescripts.Medication
+{
+    public enum MedicationAlternativeTypeEnum
+    {
+        Selected,
+        Substitute,
+        GenericSubstitute
+    }
+}

@@ -1,0 +1,9 @@
+namespace AppService.Core.Models.Surescripts.RFS
+{
+    public class ResponseDto
+    {
+        public MedicationDto[] Medications { get; set; }
+        public bool IsSubstitutePreferred { get; set; }
+        public bool? HasFormulary { get; set; }
+    }
+}

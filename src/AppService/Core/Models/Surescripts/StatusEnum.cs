@@ -1,0 +1,9 @@
+namespace AppService.Core.Models.Surescripts
+{
+    public enum StatusEnum
+    {
+        SameRequest,
+        MissingData,
+        ChangedRequest
+    }
+}

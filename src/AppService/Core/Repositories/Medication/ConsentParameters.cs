@@ -1,0 +1,6 @@
+namespace AppService.Core.Repositories.Medication
+{
+    public class ConsentParameters
+    {
+    }
+}

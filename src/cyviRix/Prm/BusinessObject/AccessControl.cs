@@ -1,0 +1,24 @@
+using System;
+using System.Data;
+using Neo.Core;
+using Neo.Framework;
+
+namespace cyviRix.Prm.BusinessObject
+{
+    public partial class AccessControl : EntityObject
+    {
+        public AccessControl(DataRow row, ObjectContext context) : base(row, context) { }
+        public Guid AccessControlUid { get => Get<Guid>(); set => Set(value); }
+        public Guid SecurityUid { get => Get<Guid>(); set => Set(value); }
+        public Guid ParentObjectUid { get => Get<Guid>(); set => Set(value); }
+        public Guid ObjectUid { get => Get<Guid>(); set => Set(value); }
+        public string ObjectName { get => Get<string>(); set => Set(value); }
+        public int Permission { get => Get<int>(); set => Set(value); }
+        public SecurityMask SecurityMask => new SecurityMask(Permission);
+    }
+
+    public class AccessControlFactory : ObjectFactory<AccessControl>
+    {
+        public AccessControlFactory(ObjectContext context) : base(context) { }
+    }
+}

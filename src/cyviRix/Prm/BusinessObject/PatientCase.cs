@@ -1,0 +1,21 @@
+using System;
+using System.Data;
+using Neo.Core;
+using Neo.Framework;
+
+namespace cyviRix.Prm.BusinessObject
+{
+    public partial class PatientCase : EntityObject
+    {
+        public PatientCase(DataRow row, ObjectContext context) : base(row, context) { }
+
+        public Guid PatientCaseUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
+        public Guid CaseTypePhaseUid { get => Get<Guid>(); set => Set(value); }
+    }
+
+    public class PatientCaseFactory : ObjectFactory<PatientCase>
+    {
+        public PatientCaseFactory(ObjectContext context) : base(context) { }
+    }
+}
