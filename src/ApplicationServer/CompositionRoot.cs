@@ -1,9 +1,11 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using AppService.Frameworks.Core.Extensions;
 using AppService.Frameworks.Core.Mappers;
 using ApplicationServer.Interfaces.Jobs;
 using AutoMapper;
+using cyviRix.Framework.Context;
 using cyviRix.Framework.Interfaces;
 using cyviRix.FrameworkBO.Interfaces;
 using cyviRix.FrameworkBO.Util.DependencyResolver;
@@ -32,11 +34,16 @@ namespace ApplicationServer
             _container.RegisterInstance<ICompositionRoot>(this);
             _container.RegisterInstance<ICompositionRootFactory>(this);
             _container.Register<IJobFactory, DependencyInjectionJobFactory>();
-            _container.RegisterInstance<IMapper>(new MapperConfiguration(cfg => cfg.AddMaps(frameworkBO)).CreateMapper());
+            IMapper mapper = new MapperConfiguration(cfg => cfg.AddMaps(frameworkBO)).CreateMapper();
+            MapperExtensions.Mapper = mapper;
+            _container.RegisterInstance(mapper);
+            _container.Register<IClientRuntimeContext>(() => ClientRuntimeContext.CurrentRuntimeContext, Lifestyle.Transient);
             _container.Register(typeof(IAutoTypeMapper<,>), typeof(AutoTypeMapper<,>));
 
-            // A class is registered for each FrameworkBO interface that it alone implements.
-            Type[] classes = frameworkBO.GetExportedTypes().Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition).ToArray();
+            // A service class is registered for each FrameworkBO interface that it alone implements. Classes that are
+            // made with values (entities, per-user objects) are not services.
+            Type[] classes = frameworkBO.GetExportedTypes()
+                .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && IsService(t)).ToArray();
             foreach (Type service in frameworkBO.GetExportedTypes().Where(t => t.IsInterface && !t.IsGenericTypeDefinition))
             {
                 Type[] implementations = classes.Where(service.IsAssignableFrom).ToArray();
@@ -48,6 +55,14 @@ namespace ApplicationServer
         }
 
         public IDBContext DBContext { get; }
+
+        private static bool IsService(Type type)
+        {
+            ConstructorInfo constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).FirstOrDefault();
+            return constructor != null
+                && constructor.GetParameters().All(p => !p.ParameterType.IsValueType && p.ParameterType != typeof(string)
+                    && p.ParameterType.Namespace != "System.Data");
+        }
 
         /// <summary>Builds the root that the program, its endpoints and the tests resolve services from.</summary>
         public static CompositionRoot Build(IDBContext dbContext)

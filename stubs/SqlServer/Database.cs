@@ -30,6 +30,9 @@ namespace Stubs.SqlServer
         /// <summary>Lock held while tables are read or written; procedures run under it.</summary>
         public object SyncRoot { get; } = new object();
 
+        /// <summary>The database's change tracking (off until a procedure enables it).</summary>
+        internal ChangeTracking ChangeTracking { get; } = new ChangeTracking();
+
         /// <summary>Returns the process-wide database of that server and name, making it when first asked for.</summary>
         public static Database Open(string server, string name)
         {
@@ -137,7 +140,8 @@ namespace Stubs.SqlServer
         /// <summary>
         /// Runs the stored procedure or named command registered for nameOrSql (see
         /// <see cref="StoredProcedureAttribute"/>). Parameter names are matched without '@' and
-        /// case-insensitively; DBNull values arrive as null.
+        /// case-insensitively; DBNull values arrive as null. A command registered by its start
+        /// (Prefix) also gets the whole text as the parameter "CommandText".
         /// </summary>
         public object Execute(string nameOrSql, IReadOnlyDictionary<string, object> parameters)
         {
@@ -150,6 +154,10 @@ namespace Stubs.SqlServer
                 {
                     arguments[parameter.Key.TrimStart('@')] = parameter.Value is DBNull ? null : parameter.Value;
                 }
+            }
+            if (entry.IsPrefix)
+            {
+                arguments["CommandText"] = nameOrSql;
             }
             object result;
             lock (SyncRoot)
@@ -225,6 +233,7 @@ namespace Stubs.SqlServer
             table.RowChanged += (sender, e) => versions[table] = ++clock;
             table.RowDeleted += (sender, e) => versions[table] = ++clock;
             table.TableCleared += (sender, e) => versions[table] = ++clock;
+            ChangeTracking.Attach(table);
         }
     }
 }

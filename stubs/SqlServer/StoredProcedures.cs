@@ -29,12 +29,19 @@ namespace Stubs.SqlServer
 
         /// <summary>Name given to a DataTable result: the entity/table its rows are.</summary>
         public string ResultTable { get; set; }
+
+        /// <summary>
+        /// The name is the start of a SQL text whose rest the code generates: every command text
+        /// that begins with it (whitespace collapsed) runs this procedure.
+        /// </summary>
+        public bool Prefix { get; set; }
     }
 
     internal static class ProcedureRegistry
     {
         private static readonly Lazy<Dictionary<string, Entry>> Names = new Lazy<Dictionary<string, Entry>>(() => Build(false));
         private static readonly Lazy<Dictionary<string, Entry>> Commands = new Lazy<Dictionary<string, Entry>>(() => Build(true));
+        private static readonly Lazy<List<KeyValuePair<string, Entry>>> Prefixes = new Lazy<List<KeyValuePair<string, Entry>>>(BuildPrefixes);
 
         /// <summary>Finds the registration for a procedure name, an "exec[ute] Name ..." text or a registered SQL text.</summary>
         public static Entry Find(string nameOrSql)
@@ -44,7 +51,22 @@ namespace Stubs.SqlServer
             {
                 return entry;
             }
-            return null;
+            return Prefixes.Value.Where(p => text.StartsWith(p.Key, StringComparison.Ordinal)).Select(p => p.Value).FirstOrDefault();
+        }
+
+        private static List<KeyValuePair<string, Entry>> BuildPrefixes()
+        {
+            var result = new List<KeyValuePair<string, Entry>>();
+            foreach (Type type in typeof(ProcedureRegistry).Assembly.GetTypes()
+                .Where(t => !t.IsAbstract && typeof(IStoredProcedure).IsAssignableFrom(t)))
+            {
+                foreach (StoredProcedureAttribute attribute in type.GetCustomAttributes(typeof(StoredProcedureAttribute), false).Where(a => ((StoredProcedureAttribute)a).Prefix))
+                {
+                    var procedure = (IStoredProcedure)Activator.CreateInstance(type, true);
+                    result.Add(new KeyValuePair<string, Entry>(Collapse(attribute.Name), new Entry(procedure, attribute.ResultTable, true)));
+                }
+            }
+            return result;
         }
 
         private static Dictionary<string, Entry> Build(bool commands)
@@ -55,6 +77,10 @@ namespace Stubs.SqlServer
             {
                 foreach (StoredProcedureAttribute attribute in type.GetCustomAttributes(typeof(StoredProcedureAttribute), false))
                 {
+                    if (attribute.Prefix)
+                    {
+                        continue;
+                    }
                     string text = Collapse(attribute.Name);
                     if (IsCommandText(text) != commands)
                     {
@@ -92,15 +118,18 @@ namespace Stubs.SqlServer
 
         internal sealed class Entry
         {
-            public Entry(IStoredProcedure procedure, string resultTable)
+            public Entry(IStoredProcedure procedure, string resultTable, bool isPrefix = false)
             {
                 Procedure = procedure;
                 ResultTable = resultTable;
+                IsPrefix = isPrefix;
             }
 
             public IStoredProcedure Procedure { get; }
 
             public string ResultTable { get; }
+
+            public bool IsPrefix { get; }
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Xml;
 using cyviRix.Framework;
 using cyviRix.Framework.Context;
 using cyviRix.Framework.Security;
-using cyviRix.Framework.Web;
 using cyviRix.Framework.Xml;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Framework.Interfaces;

@@ -211,11 +211,11 @@ namespace cyviRix.FrameworkBO
                     //could not find the find table, this is probably because the relation is not set up but don't fret,
                     //this wont' really happen unless someone manually creates a form like this
                     if (findTable == null)
-                        return;
+                        continue;
 
                     //Only need to export find tables that are user defined
                     if (findTable.UserDefined != 1)
-                        return;
+                        continue;
 
                     ExportBusinessObject(findTable, doc, true);
 
@@ -226,7 +226,7 @@ namespace cyviRix.FrameworkBO
                         em = Neo.Core.ObjectContext.EntityMapFactory.GetMap(findTable.BusinessObject);
 
                     if (em.IsView || em.IsUDFView)
-                        return;
+                        continue;
 
                     fs = new FetchSpecification(em);
                     //Now we need to create the objects that match the find table's returned objects

@@ -215,9 +215,9 @@ namespace cyviRix.FrameworkBO
 		{
 			XmlElement xmlFindTable = (XmlElement) document.SelectSingleNode("/securityaccesscontrol/findtable/ft[@Id='" + id.ToLower() + "']");
 
-			string name = xmlFindTable.GetAttribute("Name");
 			// An unknown id throws DeveloperException from GetFindTablePermission.
 			SecurityMask mask = GetFindTablePermission(id);
+			string name = xmlFindTable.GetAttribute("Name");
 			if (newPermission && !mask.New) {
 				if (!suppressMessage) {
 					MessageBox.Show(owner, "You do not have permission to create a " + name + ".", "Security Error");

@@ -29,6 +29,9 @@ namespace Neo.Core
         /// <summary>The date, or DateTime.MinValue when null.</summary>
         public System.DateTime DateTime => value ?? System.DateTime.MinValue;
 
+        /// <summary>The year of the date (of DateTime.MinValue when null).</summary>
+        public int Year => DateTime.Year;
+
         public static bool IsNullOrEmpty(NeoDate date)
         {
             return !date.HasValue;
@@ -47,6 +50,12 @@ namespace Neo.Core
         public static implicit operator System.DateTime(NeoDate date)
         {
             return date.DateTime;
+        }
+
+        /// <summary>The date, or null when null.</summary>
+        public static implicit operator System.DateTime?(NeoDate date)
+        {
+            return date.value;
         }
 
         public static bool operator ==(NeoDate left, NeoDate right)

@@ -98,9 +98,27 @@ namespace Neo.Core
             return ToList(MapOf(fetchSpecification), Fetch(fetchSpecification, null, false));
         }
 
+        /// <summary>
+        /// As GetObjects(fetchSpecification); with GetObjectsRules.MergeWithPDB only the rows the
+        /// database finds join this context (merged with the objects it holds), as a fetch from
+        /// SQL Server loads just its result.
+        /// </summary>
         public IEntityObjectList GetObjects(FetchSpecification fetchSpecification, bool refresh, GetObjectsRules rules, int timeout = -1)
         {
-            return GetObjects(fetchSpecification);
+            if (rules != GetObjectsRules.MergeWithPDB || DbDataStore == null)
+            {
+                return GetObjects(fetchSpecification);
+            }
+            EntityMap map = MapOf(fetchSpecification);
+            DataTable found = map.CreateTable();
+            using (var reader = new ObjectContext(DbDataStore))
+            {
+                foreach (EntityObject entity in reader.Fetch(fetchSpecification, null, false))
+                {
+                    found.ImportRow(entity.Row);
+                }
+            }
+            return ToList(map, Merge(LocalTable(map), found).Select(row => Wrap(map, row)));
         }
 
         /// <summary>The first result table of the stored procedure, as entities.</summary>

@@ -297,7 +297,7 @@ namespace FrameworkBO.Util.DataFormatters
             }
 
             // appointment.ReferringDate (DateTime)
-            if (!appointment.IsDBNullValue("AppointmentReferringDate"))
+            if (!appointment.IsDBNullValue("ReferringDate"))
                 FormatDateNode(FieldNames.AppointmentReferringDate.ToString(), (DateTime)appointment.ReferringDate);
 
             // appointment.ServiceSiteUid
@@ -312,8 +312,8 @@ namespace FrameworkBO.Util.DataFormatters
                 if (appointment.ServiceSite.Address != null)
                     FormatAddress("AppointmentSite", appointment.ServiceSite.Address);
 
-                // Collects "Type: Number" for each written phone, in order Phone1 to Phone4, for a
-                // single combined element.
+                // Collects "Type: Number" for each written phone, in order Phone1 to Phone4 and
+                // separated by spaces, for a single combined element.
                 StringBuilder aps = new StringBuilder();
                 // A phone is written only when it exists and has a non-empty number. Each phone
                 // gets an element named after its type.
@@ -328,26 +328,26 @@ namespace FrameworkBO.Util.DataFormatters
                 if (appointment.ServiceSite.Phone2 != null && appointment.ServiceSite.Phone2.PhoneNumber != null && appointment.ServiceSite.Phone2.PhoneNumber.Length > 0)
                 {
                     FormatElement("AppointmentSite" + MakeValidXMLName(appointment.ServiceSite.Phone2.PhoneType) + "Phone", appointment.ServiceSite.Phone2.PhoneNumber);
-                    aps.Append(appointment.ServiceSite.Phone2.PhoneType + ": " + appointment.ServiceSite.Phone2.PhoneNumber);
+                    aps.Append(" " + appointment.ServiceSite.Phone2.PhoneType + ": " + appointment.ServiceSite.Phone2.PhoneNumber);
                 }
                 if (appointment.ServiceSite.Phone3 != null && appointment.ServiceSite.Phone3.PhoneNumber != null && appointment.ServiceSite.Phone3.PhoneNumber.Length > 0)
                 {
                     FormatElement("AppointmentSite" + MakeValidXMLName(appointment.ServiceSite.Phone3.PhoneType) + "Phone", appointment.ServiceSite.Phone3.PhoneNumber);
-                    aps.Append(appointment.ServiceSite.Phone3.PhoneType + ": " + appointment.ServiceSite.Phone3.PhoneNumber);
+                    aps.Append(" " + appointment.ServiceSite.Phone3.PhoneType + ": " + appointment.ServiceSite.Phone3.PhoneNumber);
                 }
                 if (appointment.ServiceSite.Phone4 != null && appointment.ServiceSite.Phone4.PhoneNumber != null && appointment.ServiceSite.Phone4.PhoneNumber.Length > 0)
                 {
                     FormatElement("AppointmentSite" + MakeValidXMLName(appointment.ServiceSite.Phone4.PhoneType) + "Phone", appointment.ServiceSite.Phone4.PhoneNumber);
-                    aps.Append(appointment.ServiceSite.Phone4.PhoneType + ": " + appointment.ServiceSite.Phone4.PhoneNumber);
+                    aps.Append(" " + appointment.ServiceSite.Phone4.PhoneType + ": " + appointment.ServiceSite.Phone4.PhoneNumber);
                 }
                 // The combined element is written only when at least one phone qualified. Trim
-                // removes outer whitespace only.
+                // removes the leading space when Phone1 was not written.
                 if (aps.Length > 0)
                     FormatElement("AppointmentSiteAllPhone", aps.ToString().Trim());
             }
 
             // appointment.StartDateTime (DateTime)
-            if (!appointment.IsDBNullValue("AppointmentStartDate"))
+            if (!appointment.IsDBNullValue("StartDateTime"))
                 FormatDateNode(FieldNames.AppointmentStartDate.ToString(), appointment.StartDateTime);
 
             if (!appointment.IsDBNullValue("ExternalID"))

@@ -70,6 +70,8 @@ namespace FrameworkBO.Util.DataFormatters
         /// <param name="inFieldParameters">The in field parameters.</param>
         public override void Load(ObjectContext context, string fieldsRequestedDocument, Guid inUid, string data, string inFieldParameters)
         {
+            this.objectContext = this.objectContext ?? context;
+            requestedFields = fieldsRequestedDocument;
             fieldParameters = inFieldParameters;
             if (LoadData(context, inUid, fieldsRequestedDocument, inFieldParameters))
             {

@@ -315,11 +315,8 @@ namespace FrameworkBO.Util.DataFormatters
                 {
                     XmlNode node = listForLooping.Item(0);
 
-                    // A row whose first child is not data is skipped after its Row element was
-                    // opened, so that element is not closed here.
-                    if (node.Name != "data")
-                        continue;
-
+                    // A row whose first child is not data gets no value columns.
+                    if (node.Name == "data")
                     foreach (XmlNode over in node.ChildNodes)
                     {
                         valueAttribute = over.Attributes["Value"];
@@ -362,11 +359,10 @@ namespace FrameworkBO.Util.DataFormatters
                             }
                         }
                     }
-
-                    // This closes the Row opened above. Only rows with at least one child reach
-                    // it.
-                    writer.WriteEndElement();
                 }
+
+                // This closes the Row opened above, whatever its children.
+                writer.WriteEndElement();
             }
 
             // These close Table and then CaseModuleDetail, in the reverse of the order they were

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 
-using Neo.ApplicationFramework.Common;
-using Neo.ApplicationFramework.Interfaces;
 
 using Neo.Framework;
 using Neo.Core;

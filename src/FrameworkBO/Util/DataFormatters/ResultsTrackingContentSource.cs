@@ -203,7 +203,7 @@ namespace FrameworkBO.Util.DataFormatters
                         // Return the maximum number of allowable results.
                         // Return the most recent ones - the list is sorted in descending order
                         // by results date.
-                        for (int i = observationOrderList.Count - maxAllowed; i < observationOrderList.Count; i++)
+                        for (int i = 0; i < maxAllowed; i++)
                         {
                             uids.Add(observationOrderList[i].ObservationOrderUid);
                         }

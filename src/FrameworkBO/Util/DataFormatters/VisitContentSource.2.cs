@@ -10,9 +10,6 @@ using System.Text.RegularExpressions;
 using System.Data;
 using System.Data.SqlClient;
 
-using FrameworkBO.Services.NDW;
-using FrameworkBO.Util.DataBinner;
-using FrameworkBO.Util.MeaningfulUse;
 
 namespace FrameworkBO.Util.DataFormatters
 {
@@ -124,8 +121,10 @@ namespace FrameworkBO.Util.DataFormatters
                                 sbRxText.Append(FormatMedication(relVisitMedication.MedicationSIG, relVisitMedication, relVisitMedication.IsDelete, null));
                                 sbRxTextAddendum.Append(FormatMedication(relVisitMedication.MedicationSIG, relVisitMedication, relVisitMedication.IsDelete, null, withAddendum: true));
                                 sbNoAssocRxText.Append(FormatMedication(relVisitMedication.MedicationSIG, relVisitMedication, relVisitMedication.IsDelete, false, null));
-                                rxShortList.Add(FormatMedication(relVisitMedication.MedicationSIG, relVisitMedication, relVisitMedication.IsDelete, false, null, true));
-                                rxShortWithAssociationList.Add(FormatMedication(relVisitMedication.MedicationSIG, relVisitMedication, relVisitMedication.IsDelete, true, null, true));
+                                rxShortList.Add(FormatMedication(relVisitMedication.MedicationSIG, relVisitMedication, relVisitMedication.IsDelete, false, null, true, MedicationStatus.Inactive, false));
+                                rxShortWithAssociationList.Add(FormatMedication(relVisitMedication.MedicationSIG, relVisitMedication, relVisitMedication.IsDelete, true, null, true, MedicationStatus.Inactive, false));
+                                if (relVisitMedication.IsAddendum)
+                                    sbRxAddSummary.Append((sbRxAddSummary.Length > 0 ? "; " : "") + rxShortList[rxShortList.Count - 1]);
                             }
                             else
                             {
@@ -416,15 +415,15 @@ namespace FrameworkBO.Util.DataFormatters
                                 // medStatus == MedicationStatus.Active_NewerOnList - the medication is active in a newer visit than the current visit's note
                                 // medStatus == MedicationStatus.Stopped_NewerOnList - the medication is stopped in a newer visit than the current visit's note
 
-                                string text = FormatMedication(medSIG, relVisitMedication, (medStatus == MedicationStatus.Stopped), false, relPatientMed.Notes, false, medStatus, false);
+                                string text = FormatMedication(medSIG, relVisitMedication, (medStatus == MedicationStatus.Stopped_NewerOnList), false, relPatientMed.Notes, false, medStatus, false);
 
                                 // The other three variants are built only when the long form
                                 // produces text, which keeps all four lists the same length.
                                 if (text.Length > 0)
                                 {
-                                    string textShort = FormatMedication(medSIG, relVisitMedication, (medStatus == MedicationStatus.Stopped), false, relPatientMed.Notes, true, medStatus, false);
-                                    string textWithAssociations = FormatMedication(medSIG, relVisitMedication, (medStatus == MedicationStatus.Stopped), true, relPatientMed.Notes, false, medStatus, false);
-                                    string textShortWithAssociations = FormatMedication(medSIG, relVisitMedication, (medStatus == MedicationStatus.Stopped), true, relPatientMed.Notes, true, medStatus, false);
+                                    string textShort = FormatMedication(medSIG, relVisitMedication, (medStatus == MedicationStatus.Stopped_NewerOnList), false, relPatientMed.Notes, true, medStatus, false);
+                                    string textWithAssociations = FormatMedication(medSIG, relVisitMedication, (medStatus == MedicationStatus.Stopped_NewerOnList), true, relPatientMed.Notes, false, medStatus, false);
+                                    string textShortWithAssociations = FormatMedication(medSIG, relVisitMedication, (medStatus == MedicationStatus.Stopped_NewerOnList), true, relPatientMed.Notes, true, medStatus, false);
 
 
 

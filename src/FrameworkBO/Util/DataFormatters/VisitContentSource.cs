@@ -5,15 +5,10 @@ using System.Text;
 
 using System.Web;
 
-using AppService.Caching;
 using Neo.Core;
-using Neo.Diagnostics;
 using Neo.Framework;
 using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.FrameworkBO;
 using cyviRix.Prm.BusinessObject.NonEntityObjects;
-using cyviRix.Prm.BusinessObject.DiagnosticCodes.FeeForService;
-using ReimbursementCoding;
 
 namespace FrameworkBO.Util.DataFormatters
 {

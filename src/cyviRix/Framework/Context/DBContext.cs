@@ -7,8 +7,10 @@ using Neo.Database;
 namespace cyviRix.Framework.Context
 {
     /// <summary>
-    /// A PRM database named by its server and database name.
+    /// A PRM database named by its server and database name. It is serializable, as replication
+    /// sends the master's database with each call to the master.
     /// </summary>
+    [System.Serializable]
     public class DBContext : IDBContext, IContext
     {
         public DBContext(string server, string database)

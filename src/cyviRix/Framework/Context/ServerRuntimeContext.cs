@@ -47,6 +47,16 @@ namespace cyviRix.Framework.Context
         public string ServiceName { get; }
 
         /// <summary>
+        /// The Mobile API (gateway) settings of this server, set at start from its configuration.
+        /// </summary>
+        public MobileApiSettings MobileAPISettings { get; set; }
+
+        /// <summary>
+        /// The practice databases whose jobs this server runs; empty until the program sets them.
+        /// </summary>
+        public IEnumerable<IDBContext> JobEngineClients { get; set; } = new List<IDBContext>();
+
+        /// <summary>
         /// True when the database licence is validated.
         /// </summary>
         public bool ValidateLicense { get; }

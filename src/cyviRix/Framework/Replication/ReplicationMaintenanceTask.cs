@@ -158,9 +158,10 @@ namespace cyviRix.Framework.Replication
                             catch (Exception e)
                             {
                                 retryInvalidIdentityTokenException = ReplicationExceptionUtil.IsDisposeAndCloseConection(e);
-                                _state = ReplicationServiceTaskState.terminate;
+                                // The task ends only when no retry follows; a retry that succeeds goes on.
                                 if (!ReplicationExceptionUtil.HandleRetry(e, retryCount))
                                 {
+                                    _state = ReplicationServiceTaskState.terminate;
                                     throw;
                                 }
                             }

@@ -14,15 +14,12 @@ using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Net;
 using cyviRix.Framework.NeoWrapper;
 using cyviRix.Framework.Util;
-using cyviRix.Framework.Util.Xml;
 using cyviRix.Framework.Xml;
 using cyviRix.FrameworkBO.Replication;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
-using Neo.Core.Collections;
 using Neo.Core.Qualifiers;
 using Neo.Database;
-using Neo.Database.Connection;
 using System.Data;
 
 namespace cyviRix.Framework.Replication

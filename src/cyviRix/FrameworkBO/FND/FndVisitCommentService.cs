@@ -3,36 +3,18 @@
 using AppService.Core.Models.FND;
 using AppService.Core.Models.FND.VisitComment;
 using AppService.Frameworks.Validation;
-using cyviRix.Framework.AuthorizationManager;
-using cyviRix.Framework.BusinessObject.Converter;
-using cyviRix.Framework.BusinessService.Identifier;
 using cyviRix.Framework.Context;
-using cyviRix.Framework.Errors;
-using cyviRix.Framework.Forms.Utilities;
-using cyviRix.Framework.Services.Validation;
 using cyviRix.FrameworkBO.Interfaces.FND;
 using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.BusinessObject.Collections;
-using cyviRix.Prm.BusinessObject.Criterias;
 using cyviRix.Prm.BusinessObject.NonEntityObjects;
-using cyviRix.Prm.BusinessObject.Resources;
-using cyviRix.Prm.BusinessObject.Security;
-using cyviRix.Prm.BusinessObject.Security.AuthorizationModules;
-using cyviRix.Prm.BusinessObject.Security.Base;
-using cyviRix.Prm.Forms.IService;
-using cyviRix.Prm.Forms.IService.Resources;
-using cyviRix.Prm.Forms.IService.Shared;
 using log4net;
 using Neo.Core;
-using Neo.Core.Model;
-using Neo.Core.Persistence;
 using Neo.Core.Qualifiers;
 using Neo.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Constants = cyviRix.Prm.BusinessObject.Constants;
 
 #endregion
 
@@ -307,7 +289,9 @@ namespace cyviRix.FrameworkBO.FND
                 if (!String.IsNullOrEmpty(visitDiagnosis.DxPlanHTML))
                 {
                     ListDxTileConfiguration dxConfig = GetDxConfig(visitDiagnosis.Code10);
-                    if (dxConfig.DxTileConfigurationUid == SystemGuid.FndDefaultDxTileUid)
+                    // A diagnosis that no configuration takes (no range match and no NOS fallback)
+                    // is shown as under the default configuration.
+                    if (dxConfig == null || dxConfig.DxTileConfigurationUid == SystemGuid.FndDefaultDxTileUid)
                     {
                         // The empty paragraph goes only between blocks, so the result never starts
                         // with a separator. When the base text is empty, the first heading comes

@@ -4,7 +4,6 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Linq;
 using AutoMapper;
-using AppService.Core.Attachment;
 using AppService.Core.Models.Attachment;
 using AppService.Core.Models.Messages;
 using AppService.Core.Models.Messages.Commands;
@@ -15,7 +14,6 @@ using cyviRix.Framework.Util;
 using Neo;
 using Neo.Core;
 using Neo.Core.Qualifiers;
-using cyviRix.FDB;
 using log4net;
 using cyviRix.FrameworkBO.Util;
 using cyviRix.FrameworkBO.Util.DocumentLinking;
@@ -95,7 +93,7 @@ namespace cyviRix.FrameworkBO.Messages
 
 
                 var relAttachmentGroup = new RelAttachmentGroupFactory(objectContext).FindUnique("RelAttachmentGroupUid={0}",
-                    messageAA.RelAttachmentGroupUid);
+                    messageAA?.RelAttachmentGroupUid);
 
                 if (relAttachmentGroup != null)
                 {
@@ -111,7 +109,7 @@ namespace cyviRix.FrameworkBO.Messages
                 AttachmentFactory attachmentFactory = new AttachmentFactory(objectContext);
                 //Change Attachment Type
                 IEntityObjectList<Attachment> attachments;
-                if (messageAA.RelAttachmentGroup != null)
+                if (messageAA?.RelAttachmentGroup != null)
                 {
                     attachments =
                         attachmentFactory.Find("AttachmentGroupUid = {0}",
@@ -120,7 +118,7 @@ namespace cyviRix.FrameworkBO.Messages
                 else
                 {
                     //Load Voice Attachment from Object
-                    if (messageAA.VoiceAttachmentUid != Guid.Empty)
+                    if (messageAA != null && messageAA.VoiceAttachmentUid != Guid.Empty)
                     {
                         Attachment refAttachment = new AttachmentFactory(objectContext).FindUnique(
                             "AttachmentUid = {0}",
@@ -215,7 +213,7 @@ namespace cyviRix.FrameworkBO.Messages
                 {
                     if (commandDto.Approved || commandDto.Rejected)
                     {
-                        if (!messageAA.Rejected || !messageAA.Approved)
+                        if (!messageAA.Rejected && !messageAA.Approved)
                         {
                             if (commandDto.Approved)
                             {
@@ -464,6 +462,8 @@ namespace cyviRix.FrameworkBO.Messages
             fs.Qualifier = qualifier.Qualifer;
             IEntityObjectList<MessageUser> messageUsers = fs.GetObjects();
 
+            if (commandDto.AssignedUsers == null)
+                return null;
             List<Guid> assignedUsers = new List<Guid>();
             foreach (var temp in commandDto.AssignedUsers)
             {
@@ -479,8 +479,6 @@ namespace cyviRix.FrameworkBO.Messages
             }
             var viewFindUserAndUserGroup = new ViewFindUserAndUserGroupFactory(objectContext);
             MessageUserFactory factoryMU = new MessageUserFactory(objectContext);
-            if (commandDto.AssignedUsers == null)
-                return null;
 
             foreach (var assignedUser in commandDto.AssignedUsers.ToList())
             {

@@ -1,26 +1,14 @@
-using AppService.Core;
 using AppService.Frameworks.Validation;
-using ClearGageSSO;
 using cyviRix.Framework;
-using cyviRix.Framework.AppSettings;
 using cyviRix.Framework.Context;
 using cyviRix.Framework.CustomAttributes;
-using cyviRix.Framework.Environment;
-using cyviRix.Framework.Serialization;
-using cyviRix.Framework.Types;
-using cyviRix.Framework.Util.Logging;
+using static cyviRix.Framework.Util.Logging;
 using cyviRix.Framework.Xml;
-using cyviRix.Framework.Xml.XmlDataLib;
 using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.BusinessObject.AlertCatalog;
-using cyviRix.Prm.BusinessObject.Billing;
-using cyviRix.Prm.BusinessObject.Eprescribe;
-using Leadtools.WinForms;
 using Neo.Core;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
-using System.DirectoryServices.AccountManagement;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -30,7 +18,6 @@ using System.Xml;
 using FrameworkBO.WebServices;
 using cyviRix.FrameworkBO.Services.Notifications.Interfaces;
 using cyviRix.FrameworkBO.Services.Notifications.Models;
-using Dralerex.ServiceContracts.Notifications.EmailService.Models.EmailAttachments;
 
 namespace cyviRix.FrameworkBO.Util
 {
@@ -239,8 +226,8 @@ namespace cyviRix.FrameworkBO.Util
             string retVal = null;
 
             // The phones are tried in order Phone1 to Phone4, and the first one that is a complete
-            // Text Cell number in 10 digit form wins. When none of them qualifies, the result is
-            // null, and the SMS senders turn that into a failure result.
+            // Text Cell number in 10 digit form (or 11 digits starting with 1) wins. When none of
+            // them qualifies, the result is null, and the SMS senders turn that into a failure result.
             retVal = FormatTwilioPhoneNumber(patient.Person.Phone1);
 
             if (string.IsNullOrEmpty(retVal))
@@ -287,7 +274,8 @@ namespace cyviRix.FrameworkBO.Util
 
         /// <summary>
         /// Note that Twilio requires a properly formatted phone number.
-        /// A 10 digit number gets a leading country code of 1 and a leading plus.
+        /// A 10 digit number gets a leading country code of 1 and a leading plus; an 11 digit
+        /// number that already starts with the country code 1 gets only the plus.
         /// Any other number of digits gives null.
         /// </summary>
         public string FormatTwilioPhoneNumber(string phoneNumber)
@@ -304,7 +292,7 @@ namespace cyviRix.FrameworkBO.Util
                 if (!string.IsNullOrEmpty(sTemp))
                 {
                     // add leading country code if not already there
-                    if (sTemp.Length == 10)
+                    if (sTemp.Length == 10 || (sTemp.Length == 11 && sTemp.StartsWith("1")))
                     {
                         // A 10 digit number that starts with 1 keeps its 10 digits with no country
                         // code added: "1234567890" becomes "+1234567890", not "+11234567890".

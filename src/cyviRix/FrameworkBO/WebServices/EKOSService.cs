@@ -1,5 +1,4 @@
 using cyviRix.FrameworkBO.WebServices.RestClients.EKOS;
-using cyviRix.FrameworkBO.WebServices.RestClients.EKOS.Objects.Constants;
 using cyviRix.FrameworkBO.WebServices.RestClients.EKOS.Objects.DTOs;
 using cyviRix.FrameworkBO.WebServices.RestClients.EKOS.Objects.IntermediateObjects;
 using cyviRix.FrameworkBO.WebServices.RestClients.EKOS.Objects.Misc;
@@ -22,8 +21,6 @@ using System.Text;
 using Neo.Framework;
 using cyviRix.FrameworkBO.Modules.Superbill.Common.BusinessObjects;
 using static cyviRix.FrameworkBO.WebServices.RestClients.EKOS.Objects.IntermediateObjects.CorepointRequest;
-using cyviRix.FrameworkBO.Modules.Common;
-using cyviRix.FrameworkBO.Modules.Superbill.Common.Logic;
 using Provider = cyviRix.Prm.BusinessObject.Provider;
 
 namespace cyviRix.FrameworkBO.WebServices
@@ -329,7 +326,7 @@ namespace cyviRix.FrameworkBO.WebServices
 				Address1 = person.Address1?.Address1,
 				Address2 = person.Address1?.Address2,
 				City = person.Address1?.City,
-				DOB = (person.Birthdate.ToString() != "1/1/0001 12:00:00 AM" ? person.Birthdate : (NeoDate)null),
+				DOB = (person.Birthdate.ToString() != DateTime.MinValue.ToString() ? person.Birthdate : (NeoDate)null),
 				FirstName = person.FirstName,
 				Gender = person.Gender?.ANSICode,
 				LastName = person.LastName,
@@ -403,7 +400,7 @@ namespace cyviRix.FrameworkBO.WebServices
 				guarantor.Address = CleanUpAddressString(address);
 				guarantor.Telephone = accountResponsibleParty.Person.Phone1?.PhoneNumber;
 				guarantor.PhoneTypeName = accountResponsibleParty.Person.Phone1?.PhoneType;
-				guarantor.DOB = (accountResponsibleParty.Person.Birthdate.ToString() != "1/1/0001 12:00:00 AM" ? accountResponsibleParty.Person.Birthdate : (NeoDate)null);
+				guarantor.DOB = (accountResponsibleParty.Person.Birthdate.ToString() != DateTime.MinValue.ToString() ? accountResponsibleParty.Person.Birthdate : (NeoDate)null);
 				guarantor.Gender = accountResponsibleParty.Person.Gender?.ANSICode;
 				guarantor.SSN = accountResponsibleParty.Person.SocialSecurityNumber;
 				guarantor.Email = accountResponsibleParty.Person.Email1;
@@ -789,7 +786,7 @@ namespace cyviRix.FrameworkBO.WebServices
 				guarantor.Address = CleanUpAddressString(address);
 				guarantor.Telephone = accountResponsibleParty.Person.Phone1?.PhoneNumber;
 				guarantor.PhoneTypeName = accountResponsibleParty.Person.Phone1?.PhoneType;
-				guarantor.DOB = (accountResponsibleParty.Person.Birthdate.ToString() != "1/1/0001 12:00:00 AM" ? accountResponsibleParty.Person.Birthdate : (NeoDate)null);
+				guarantor.DOB = (accountResponsibleParty.Person.Birthdate.ToString() != DateTime.MinValue.ToString() ? accountResponsibleParty.Person.Birthdate : (NeoDate)null);
 				guarantor.Gender = accountResponsibleParty.Person.Gender?.ANSICode;
 				guarantor.SSN = accountResponsibleParty.Person.SocialSecurityNumber;
 				guarantor.Email = accountResponsibleParty.Person.Email1;
@@ -863,8 +860,8 @@ namespace cyviRix.FrameworkBO.WebServices
 
 			// A default-valued hospitalization date counts as unset and is sent as null, using the
 			// same string check as birthdates.
-			superbill1.AdmissionDate = (superbill.HospitalizationStartDate.ToString() != "1/1/0001 12:00:00 AM" ? superbill.HospitalizationStartDate : (NeoDate)null);
-			superbill1.DischargeDate = (superbill.HospitalizationEndDate.ToString() != "1/1/0001 12:00:00 AM" ? superbill.HospitalizationEndDate : (NeoDate)null);
+			superbill1.AdmissionDate = (superbill.HospitalizationStartDate.ToString() != DateTime.MinValue.ToString() ? superbill.HospitalizationStartDate : (NeoDate)null);
+			superbill1.DischargeDate = (superbill.HospitalizationEndDate.ToString() != DateTime.MinValue.ToString() ? superbill.HospitalizationEndDate : (NeoDate)null);
 			superbill1.RemoteUpdatedOn = transmissionoutbound.LastModifiedDate;
 			superbill1.RemoteUserID = transmissionoutbound.LastModifiedByUid.ToString();
 			superbill1.authCodeCarrier1 = superbill.PriorAuthorizationCode;

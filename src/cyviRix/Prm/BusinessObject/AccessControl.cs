@@ -12,6 +12,11 @@ namespace cyviRix.Prm.BusinessObject
         public Guid SecurityUid { get => Get<Guid>(); set => Set(value); }
         public Guid ParentObjectUid { get => Get<Guid>(); set => Set(value); }
         public Guid ObjectUid { get => Get<Guid>(); set => Set(value); }
+        /// <summary>
+        /// The user or user group the entry is granted to; the server load of a user's access
+        /// control returns the entries of the user and of the user's groups.
+        /// </summary>
+        public Guid UserOrGroupUid { get => Get<Guid>(); set => Set(value); }
         public string ObjectName { get => Get<string>(); set => Set(value); }
         public int Permission { get => Get<int>(); set => Set(value); }
         public SecurityMask SecurityMask => new SecurityMask(Permission);

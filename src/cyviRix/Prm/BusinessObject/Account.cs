@@ -12,6 +12,8 @@ namespace cyviRix.Prm.BusinessObject
         public Guid AccountResponsiblePartyUid { get => Get<Guid>(); set => Set(value); }
         public Guid ResponsiblePartyRelationshipUid { get => Get<Guid>(); set => Set(value); }
         public Guid PatienteRxEligibilityUid { get => Get<Guid>(); set => Set(value); }
+        public Guid CollectionStatusUid { get => Get<Guid>(); set => Set(value); }
+        public bool CollectionAlerted { get => Get<bool>(); set => Set(value); }
         public ListRelationship ResponsiblePartyRelationship => GetRelated<ListRelationship>("ResponsiblePartyRelationshipUid");
         public PatienteRxEligibility PatienteRxEligibility => GetRelated<PatienteRxEligibility>("PatienteRxEligibilityUid");
     }

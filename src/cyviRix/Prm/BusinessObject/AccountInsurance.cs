@@ -13,6 +13,9 @@ namespace cyviRix.Prm.BusinessObject
         public AccountInsurance(DataRow row, ObjectContext context) : base(row, context) { }
 
         public Guid AccountInsuranceUid { get => Get<Guid>(); set => Set(value); }
+        public Guid AccountUid { get => Get<Guid>(); set => Set(value); }
+        /// <summary>1 for the primary insurance, 2 for the secondary…</summary>
+        public int Priority { get => Get<int>(); set => Set(value); }
         public Guid PersonInsurancePlanUid { get => Get<Guid>(); set => Set(value); }
 
         public PersonInsurancePlan PersonInsurancePlan => GetRelated<PersonInsurancePlan>("PersonInsurancePlanUid");

@@ -18,6 +18,7 @@ namespace cyviRix.Prm.BusinessObject
         public Guid PhoneUid { get => Get<Guid>(); set => Set(value); }
         public Guid ReferredbyProviderUid { get => Get<Guid>(); set => Set(value); }
         public Guid RoomUid { get => Get<Guid>(); set => Set(value); }
+        public Guid CalendarUid { get => Get<Guid>(); set => Set(value); }
         public DateTime StartDateTime { get => Get<DateTime>(); set => Set(value); }
         public DateTime EndDateTime { get => Get<DateTime>(); set => Set(value); }
         public DateTime? EndDateTimeNull { get => Get<DateTime?>("EndDateTime"); set => Set(value, "EndDateTime"); }

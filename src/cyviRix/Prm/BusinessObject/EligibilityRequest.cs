@@ -10,6 +10,14 @@ namespace cyviRix.Prm.BusinessObject
         public EligibilityRequest(DataRow row, ObjectContext context) : base(row, context) { }
         public Guid EligibilityRequestUid { get => Get<Guid>(); set => Set(value); }
         public Guid EligibilityStatusUid { get => Get<Guid>(); set => Set(value); }
+        /// <summary>The appointment the request was made for; the queue shows its latest request.</summary>
+        public Guid AppointmentUid { get => Get<Guid>(); set => Set(value); }
+        public DateTime RequestDate { get => Get<DateTime>(); set => Set(value); }
+        /// <summary>The plan member ID the request asked about.</summary>
+        public string MemberID { get => Get<string>(); set => Set(value); }
+        /// <summary>The subscriber ID and other-payer insurance type code of the response.</summary>
+        public string SubscriberID { get => Get<string>(); set => Set(value); }
+        public string OtherPayerTypeCode { get => Get<string>(); set => Set(value); }
         public decimal CopayPrimary { get => Get<decimal>(); set => Set(value); }
         public decimal? CopayPrimaryNull { get => Get<decimal?>("CopayPrimary"); set => Set(value, "CopayPrimary"); }
         public decimal CopaySpecialist { get => Get<decimal>(); set => Set(value); }

@@ -9,6 +9,7 @@ namespace cyviRix.Prm.BusinessObject
     {
         public ImmunizationHistory(DataRow row, ObjectContext context) : base(row, context) { }
         public Guid ImmunizationHistoryUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
         public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
         public Guid VisitProcedureUid { get => Get<Guid>(); set => Set(value); }
         public NeoDate AdministeredDateTime { get => Get<NeoDate>(); set => Set(value); }

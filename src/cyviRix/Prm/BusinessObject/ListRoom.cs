@@ -10,6 +10,7 @@ namespace cyviRix.Prm.BusinessObject
     {
         public ListRoom(DataRow row, ObjectContext context) : base(row, context) { }
         public Guid RoomUid { get => Get<Guid>(); set => Set(value); }
+        public int RoomType { get => Get<int>(); set => Set(value); }
     }
 
     public class ListRoomFactory : ObjectFactory<ListRoom>

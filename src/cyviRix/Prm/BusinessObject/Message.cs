@@ -5,7 +5,7 @@ using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
-    public partial class Message : EntityObject
+    public partial class Message : EntityObject, Interfaces.IMessage
     {
         public Message(DataRow row, ObjectContext context) : base(row, context) { }
 

@@ -13,6 +13,7 @@ namespace cyviRix.Prm.BusinessObject
         public ObservationOrder(DataRow row, ObjectContext context) : base(row, context) { }
 
         public Guid ObservationOrderUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
         public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
         public Guid VisitProcedureUid { get => Get<Guid>(); set => Set(value); }
         public Guid LaboratoryUid { get => Get<Guid>(); set => Set(value); }

@@ -17,11 +17,14 @@ namespace cyviRix.Prm.BusinessObject
 
         public Guid PersonUid { get => Get<Guid>(); set => Set(value); }
         public Guid ProviderUid { get => Get<Guid>(); set => Set(value); }
+        public Guid ReferredByProviderUid { get => Get<Guid>(); set => Set(value); }
         public Guid ServiceSiteUid { get => Get<Guid>(); set => Set(value); }
         public string MedicalRecordNumber { get => Get<string>(); set => Set(value); }
         public string ExternalID { get => Get<string>(); set => Set(value); }
         public string UserDefinedXml { get => Get<string>(); set => Set(value); }
         public bool Inactive { get => Get<bool>(); set => Set(value); }
+        /// <summary>The date the patient said they take no medications; null when they did not.</summary>
+        public DateTime? NoMedicationsDate { get => Get<DateTime?>(); set => Set(value); }
     }
 
     /// <summary>

@@ -13,6 +13,7 @@ namespace cyviRix.Prm.BusinessObject
         public PatientHMRule(DataRow row, ObjectContext context) : base(row, context) { }
 
         public Guid PatientHMRuleUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
         public Guid HMRuleUid { get => Get<Guid>(); set => Set(value); }
         public NeoDate DueDate { get => Get<NeoDate>(); set => Set(value); }
 

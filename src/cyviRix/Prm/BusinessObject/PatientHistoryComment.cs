@@ -13,6 +13,7 @@ namespace cyviRix.Prm.BusinessObject
         public PatientHistoryComment(DataRow row, ObjectContext context) : base(row, context) { }
 
         public Guid PatientHistoryCommentUid { get => Get<Guid>(); set => Set(value); }
+        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
         public string Comment { get => Get<string>(); set => Set(value); }
         public NeoDate ActiveDate { get => Get<NeoDate>(); set => Set(value); }
         public NeoDate InactiveDate { get => Get<NeoDate>(); set => Set(value); }

@@ -14,6 +14,8 @@ namespace cyviRix.Prm.BusinessObject
 
         public Guid PersonInsurancePlanUid { get => Get<Guid>(); set => Set(value); }
         public Guid InsurancePlanUid { get => Get<Guid>(); set => Set(value); }
+        public string PlanName { get => Get<string>(); set => Set(value); }
+        public string PolicyNumber { get => Get<string>(); set => Set(value); }
     }
 
     public class PersonInsurancePlanFactory : ObjectFactory<PersonInsurancePlan>

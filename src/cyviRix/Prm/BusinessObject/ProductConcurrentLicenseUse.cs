@@ -17,6 +17,11 @@ namespace cyviRix.Prm.BusinessObject
         public string MachineName { get => Get<string>(); set => Set(value); }
         public string ProductCode { get => Get<string>(); set => Set(value); }
         public Guid ApplicationInstanceUid { get => Get<Guid>(); set => Set(value); }
+
+        /// <summary>
+        /// When the seat was last refreshed; seats not refreshed for a while no longer count as in use.
+        /// </summary>
+        public DateTime? LastUsedDate { get => Get<DateTime?>(); set => Set(value); }
     }
 
     public class ProductConcurrentLicenseUseFactory : ObjectFactory<ProductConcurrentLicenseUse>

@@ -65,8 +65,11 @@ namespace cyviRix.Prm.BusinessObject
         public string SpoResponse { get => Get<string>(); set => Set(value); }
         public Guid LastModifiedByUid { get => Get<Guid>(); set => Set(value); }
         public DateTime LastModifiedDate { get => Get<DateTime>(); set => Set(value); }
+        /// <summary>The diagnosis of the visit the medication is for.</summary>
+        public Guid VisitDiagnosisUid { get => Get<Guid>(); set => Set(value); }
 
         public ListPharmacy Pharmacy => GetRelated<ListPharmacy>("PharmacyUid");
+        public VisitDiagnosis VisitDiagnosis => GetRelated<VisitDiagnosis>("VisitDiagnosisUid");
 
         public FormularyData FormularyXML => formularyXML ?? (formularyXML = new FormularyData(this, "FormularyXML"));
         public ERxRequestData eRxRequest => eRxRequestData ?? (eRxRequestData = new ERxRequestData(this, "eRxRequest"));

@@ -17,6 +17,9 @@ namespace cyviRix.Prm.BusinessObject
         public Guid GuidValue { get => Get<Guid>(); set => Set(value); }
         public int IntegerValue { get => Get<int>(); set => Set(value); }
         public bool BoolValue { get => Get<bool>(); set => Set(value); }
+        public DateTime? DateTimeValue { get => Get<DateTime?>(); set => Set(value); }
+        /// <summary>An XML document held by the setting (replication rules, download settings, file lists).</summary>
+        public string XmlValue { get => Get<string>(); set => Set(value); }
     }
 
     public class ReplicationSettingsFactory : ObjectFactory<ReplicationSettings>

@@ -14,6 +14,11 @@ namespace cyviRix.Prm.BusinessObject
 
         public Guid TransmissionConfigurationUid { get => Get<Guid>(); set => Set(value); }
         public bool TestMode { get => Get<bool>(); set => Set(value); }
+
+        /// <summary>
+        /// The address the transmissions of this configuration are posted to.
+        /// </summary>
+        public string Url { get => Get<string>(); set => Set(value); }
     }
 
     public class TransmissionConfigurationFactory : ObjectFactory<TransmissionConfiguration>

@@ -6,9 +6,9 @@ using Neo.Framework;
 namespace cyviRix.Prm.BusinessObject
 {
     /// <summary>
-    /// A cache server machine with its replication settings.
+    /// A cache server machine with its replication settings (the view over ListCacheMachine).
     /// </summary>
-    [Entity(PrimaryKey = "CacheMachineUid")]
+    [Entity(TableName = "ListCacheMachine", PrimaryKey = "CacheMachineUid")]
     public partial class ViewListCacheMachine : EntityObject
     {
         public ViewListCacheMachine(DataRow row, ObjectContext context) : base(row, context) { }

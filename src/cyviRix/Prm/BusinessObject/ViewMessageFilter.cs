@@ -27,6 +27,11 @@ namespace cyviRix.Prm.BusinessObject
         public Guid LastReadByUid { get => Get<Guid>(); set => Set(value); }
 
         public IEntityObjectList<MessageUser> MessageUserMessage => GetRelatedList<MessageUser>("MessageUid");
+
+        /// <summary>
+        /// The users who may see the message.
+        /// </summary>
+        public IEntityObjectList<ViewMessageFilterACL> ViewMessageFilterACL => GetRelatedList<ViewMessageFilterACL>("MessageUid");
     }
 
     public class ViewMessageFilterFactory : ObjectFactory<ViewMessageFilter>

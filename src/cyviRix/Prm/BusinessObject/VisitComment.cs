@@ -44,6 +44,8 @@ namespace cyviRix.Prm.BusinessObject
         public string VitalCommentHTML { get => Get<string>(); set => Set(value); }
         public string VisitCommentHTML { get => Get<string>(); set => Set(value); }
         public string GeneralCommentHTML { get => Get<string>(); set => Set(value); }
+        /// <summary>A note that only its author (LastModifiedByUid) sees printed.</summary>
+        public string ConfidentialNoteHTML { get => Get<string>(); set => Set(value); }
     }
 
     public class VisitCommentFactory : ObjectFactory<VisitComment>

@@ -2,6 +2,7 @@ namespace AppService.Core.Models.Messages
 {
     public enum MessageStatus
     {
+        Open,
         Complete
     }
 }

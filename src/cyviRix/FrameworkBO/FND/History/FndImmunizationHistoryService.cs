@@ -13,7 +13,6 @@ using cyviRix.FrameworkBO.Interfaces.FND.History;
 using AppService.Core.Models.FND.History;
 using AppService.Frameworks.Core.Mappers;
 using AppService.Frameworks.Validation;
-using AppService.Core.Models.FND.Medication;
 
 using cyviRix.Framework.Context;
 using cyviRix.Prm.BusinessObject;
@@ -124,8 +123,8 @@ namespace cyviRix.FrameworkBO.FND.History
                     // The flag is true when a returned history has no visit procedure, or its
                     // procedure's FDB_MEDID is not 0. A null Procedure also counts, because null
                     // != 0 is true. For example, FDB_MEDID 0 gives false, while 1234 or no
-                    // procedure gives true.
-                    response.ShouldRunDrugScreening = resultDetail.ImmzHist.Exists(history =>
+                    // procedure gives true. Once an entry of the batch sets it, it stays set.
+                    response.ShouldRunDrugScreening = response.ShouldRunDrugScreening || resultDetail.ImmzHist.Exists(history =>
                     {
                         if (history.VisitProcedure == null)
                         {

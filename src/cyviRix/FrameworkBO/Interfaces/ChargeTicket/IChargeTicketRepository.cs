@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Neo.Core;
 using System;
 using AppService.Core.Models.ChargeTicket;
-using AppService.Core.Models.Visit;
 using cyviRix.Framework.Context;
 using cyviRix.FrameworkBO.ChargeTicket;
 using AppService.Core.Models.FND.History;

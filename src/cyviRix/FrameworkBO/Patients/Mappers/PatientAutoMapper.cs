@@ -1,7 +1,5 @@
 using AppService.Core.Models.Common;
 using AppService.Core.Models.FacilityPortal;
-using AppService.Core.Models.Providers;
-using AppService.Frameworks.Core.Dates;
 using AppService.Frameworks.Core.Extensions;
 using AutoMapper;
 using cyviRix.Prm.BusinessObject;

@@ -1,5 +1,3 @@
-using AppService.Core.BusinessObjects.Extensions;
-
 namespace cyviRix.FrameworkBO.Services.NCPDP
 {
 	public partial class PrescribeClientService : IPrescribeClientService
@@ -91,9 +89,9 @@ namespace cyviRix.FrameworkBO.Services.NCPDP
 				}
 
 				// Only the first item's SendCompletionToUserGuid decides whether a completion
-				// message is created, and it is also the recipient. An empty item list throws here
-				// after the loop above has run over nothing.
-				if (tmpMsg.MessageDataXML.RxRefillItems[0].SendCompletionToUserGuid != System.Guid.Empty)
+				// message is created, and it is also the recipient. A message with no items gets
+				// no completion message.
+				if (tmpMsg.MessageDataXML.RxRefillItems.Count > 0 && tmpMsg.MessageDataXML.RxRefillItems[0].SendCompletionToUserGuid != System.Guid.Empty)
 				{
 					CreateSendCompletionMessage(tmpMsg, currentUserGuid);
 					tmpMsg.MessageDataXML.SetChanged(true);

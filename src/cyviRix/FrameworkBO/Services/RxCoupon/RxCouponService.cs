@@ -177,9 +177,6 @@ namespace cyviRix.FrameworkBO.Services.RxCoupon
 			xDoc.ChildNodes[0].AppendChild(preferenceElement);
 
 			string json = JsonConvert.SerializeXmlNode(xDoc);
-			// Every backslash is stripped from the serialized JSON, including escapes inside
-			// values.
-			json = json.Replace("\\", "");
 			if (json != "")
 			{
 				string encoded = Base64Tools.Base64Encode(json);

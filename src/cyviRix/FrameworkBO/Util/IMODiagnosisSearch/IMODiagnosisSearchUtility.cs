@@ -101,7 +101,9 @@ namespace cyviRix.FrameworkBO.Util.IMODiagnosisSearch
                 filterExpression = "(ICD10CM_CODE = '" + code10?.ToUpper() + "')";
             }
 
-            string url = string.Format("{0}/api/v1//imo-problem/terms?searchquery={1}&filterexpression={2}", mobileUrl, code10, filterExpression);
+            // The filter is escaped, so its '&' reaches the server inside the expression instead of
+            // starting a new query parameter.
+            string url = string.Format("{0}/api/v1//imo-problem/terms?searchquery={1}&filterexpression={2}", mobileUrl, code10, Uri.EscapeDataString(filterExpression));
 
             HttpResponseMessage response = client.GetAsync(url).Result;
             if (response.IsSuccessStatusCode)

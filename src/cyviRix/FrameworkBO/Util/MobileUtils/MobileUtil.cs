@@ -368,9 +368,9 @@ namespace cyviRix.FrameworkBO.Util.MobileUtils
                 var clientId = configuration.SingleClientId;
                 var oldId = clientId.ClientId;
                 clientId.ClientId = configuration.GatewayId;
-                // The entry has to be removed under its old key and added back under the new
-                // lowercased key, because the dictionary is keyed by client ID.
-                configuration.ClientIds.Remove(oldId);
+                // The entry has to be removed under its old lowercased key and added back under the
+                // new lowercased key, because the dictionary is keyed by lowercased client ID.
+                configuration.ClientIds.Remove(oldId.ToLowerInvariant());
                 configuration.ClientIds.Add(clientId.ClientId.ToLowerInvariant(), clientId);
                 var message = $"Using override for client ID for Mobile WebAPI REST Server: {configuration.GatewayId}";
                 if (mobileLogger != null)

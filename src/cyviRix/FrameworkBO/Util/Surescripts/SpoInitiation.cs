@@ -3,9 +3,7 @@ using System;
 using System.Xml;
 using System.Xml.Linq;
 using System.Linq;
-using AppService.Core.BusinessObjects.Extensions;
 using cyviRix.FrameworkBO.Util.MobileUtils;
-using cyviRix.FrameworkBO.Util.TabletConfiguration;
 using cyviRix.FrameworkBO.WebServices.RestClients.SureScripts;
 using cyviRix.Framework.Context;
 using cyviRix.Framework.Service;
@@ -22,7 +20,7 @@ namespace cyviRix.FrameworkBO.Util.Surescripts
         private static readonly XNamespace Structures = "http://www.ncpdp.org/schema/structures";
         private static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
         private static readonly XNamespace SchemaLocation = "http://www.surescripts.com/messaging spo.xsd";
-        private static string _mutuallyDefinedId;
+        [ThreadStatic] private static string _mutuallyDefinedId;
 
         public static void PostSpoRequest(ObjectContext context, RelVisitMedication relVisitMedication, Guid eRxOutboundUid, PRMServerContext server = null)
         {
@@ -47,8 +45,9 @@ namespace cyviRix.FrameworkBO.Util.Surescripts
                 relVisitMedication.SetStatus(RelVisitMedication.Statuss.Rejected, "SPE Request Failed: Pharmacy Not Set");
                 return;
             }
-            // The client id is fetched from the server at most once per process and cached in a
-            // static field; without a server the message falls back to the local client id.
+            // The client id is fetched from the given server for each request, because one process
+            // may post for several practices; without a server the message uses the local client id.
+            _mutuallyDefinedId = null;
             if (server != null)
                 SetClientIdFromPrm(server);
             
@@ -280,8 +279,7 @@ namespace cyviRix.FrameworkBO.Util.Surescripts
         {
             if (!string.IsNullOrEmpty(_mutuallyDefinedId))
                 return;
-            // Only a non-empty result is cached; a null or empty return causes another remote call
-            // on the next request.
+            // A null result leaves the local client id to be used for this request.
             _mutuallyDefinedId = SyncTaskManagerClient.StartSyncTaskWithMethod<string>(
                 server,
                 typeof(MobileUtil).FullName,
@@ -307,8 +305,8 @@ namespace cyviRix.FrameworkBO.Util.Surescripts
                 // Seconds and milliseconds are in UTC with a trailing Z, for example
                 // 2024-01-05T14:03:09.120Z.
                 SentTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"); // ISO 8601 timestamp 
-                // The cached server client id wins; the local lookup runs only when no server
-                // value has been fetched.
+                // The server's client id for this request wins; the local lookup runs only when no
+                // server value was fetched.
                 MutuallyDefined = _mutuallyDefinedId ?? new MobileUtil().GetClientId(relVisitMedication?.Context);
 
                 Pharmacy = new PharmacyValue(relVisitMedication?.Pharmacy);

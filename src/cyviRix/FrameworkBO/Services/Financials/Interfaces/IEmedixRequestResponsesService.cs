@@ -1,6 +1,5 @@
 using cyviRix.Framework.Context;
 using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.BusinessObject.NonEntityObjects.Security;
 using cyviRix.FrameworkBO.TransactionPortal;
 using cyviRix.FrameworkBO.Util;
 using Neo.Core;

@@ -1,4 +1,4 @@
-namespace AppService.Core.Models.Appointments
+namespace AppService.Core.ExtensionMethods
 {
     public static class RoomMapper
     {

@@ -1,0 +1,12 @@
+using System.ServiceModel;
+
+namespace ApplicationServer.Interfaces
+{
+    /// <summary>
+    /// The cache manager service of a client workstation; replication only releases its channels.
+    /// </summary>
+    [ServiceContract]
+    public interface IClientCacheManager
+    {
+    }
+}

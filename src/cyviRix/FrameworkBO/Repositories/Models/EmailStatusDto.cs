@@ -1,0 +1,9 @@
+namespace cyviRix.FrameworkBO.Repositories.Models
+{
+    /// <summary>
+    /// The stored status of an email address.
+    /// </summary>
+    public class EmailStatusDto
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace cyviRix.FrameworkBO.Repositories.Models
+{
+    /// <summary>
+    /// A stored record of a sent email.
+    /// </summary>
+    public class EmailTrackingDto
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace cyviRix.FrameworkBO.Services.Email.Models
+{
+    /// <summary>
+    /// The suppressions per unsubscribe group.
+    /// </summary>
+    public class SuppressionResponse_RecipientEmailWithGroupDetailsList
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace cyviRix.FrameworkBO.Services.Financials.Models
+{
+    /// <summary>
+    /// A compliance request for the clearinghouse; callers only pass it through.
+    /// </summary>
+    public class RequestComplianceRequest
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace cyviRix.FrameworkBO.Services.Notifications.Models
+{
+    /// <summary>
+    /// A notification to send to a patient.
+    /// </summary>
+    public class SendPatientNotificationRequest
+    {
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using cyviRix.FrameworkBO.WebServices.RestClients.EKOS.Objects.Misc;
+
+namespace cyviRix.FrameworkBO.WebServices.RestClients.EKOS.Objects.DTOs
+{
+    /// <summary>
+    /// The claiming provider of a posting.
+    /// </summary>
+    public class Provider : CommonBase
+    {
+        public string RemoteProviderID { get; set; }
+
+        public string LastName { get; set; }
+
+        public string FirstName { get; set; }
+
+        public string MiddleName { get; set; }
+
+        public string NPI { get; set; }
+
+        public string TaxID { get; set; }
+
+        public string MedicaidID { get; set; }
+
+        public string MedicareID { get; set; }
+
+        public string BCBSID { get; set; }
+
+        public string ID1Name { get; set; }
+
+        public string ID1Value { get; set; }
+
+        public DateTime? RemoteUpdatedOn { get; set; }
+
+        public string RemoteUserID { get; set; }
+    }
+}
