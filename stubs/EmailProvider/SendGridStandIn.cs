@@ -57,7 +57,7 @@ namespace Stubs.EmailProvider
             var mail = new Mail
             {
                 From = (string)json.Element("from")?.Element("email"),
-                Subject = (string)json.Element("subject"),
+                Subject = (string)json.Element("personalizations")?.Elements().FirstOrDefault()?.Element("subject") ?? (string)json.Element("subject"),
                 To = json.Element("personalizations")?.Elements().SelectMany(p => p.Element("to")?.Elements() ?? Enumerable.Empty<XElement>())
                     .Select(t => (string)t.Element("email")).Where(a => !string.IsNullOrEmpty(a)).ToList() ?? new List<string>(),
                 Html = json.Element("content")?.Elements().Where(c => (string)c.Element("type") == "text/html").Select(c => (string)c.Element("value")).FirstOrDefault(),

@@ -339,7 +339,7 @@ namespace FrameworkBO.Tests
             }
         }
 
-        [Fact(Skip = "being fixed")]
+        [Fact]
         public void CustomCaseSectionTabulatesTheCaseFormRowsAndItsControls()
         {
             using (CompositionRoot root = TestRoot.Create())
@@ -719,7 +719,7 @@ namespace FrameworkBO.Tests
                 IContentSource source = Lookup(context, name, out ListDataFormatter row);
                 source.UseContextObjects = false;
                 source.Load(context, "<Fields>" + fields + "</Fields>", uid, null, parms, null);
-                XElement section = XDocument.Parse(source.Save()).Root;
+                XElement section = XDocument.Parse(source.Save(), LoadOptions.PreserveWhitespace).Root;
                 Assert.Equal(row.RootObjectType, section.Name.LocalName);
                 return section;
             }

@@ -32,7 +32,7 @@ namespace FrameworkBO.Tests
 
         private IDralerexTelehealthClientService Service => root.GetInstance<IDralerexTelehealthClientService>();
 
-        [Fact(Skip = "being fixed")]
+        [Fact]
         public void SendsTheInitialEmailAndTextOfAVideoVisit()
         {
             using (ObjectContext oc = root.DBContext.GetObjectContext("telehealth", true))
@@ -208,7 +208,7 @@ namespace FrameworkBO.Tests
         private readonly Guid me = Guid.NewGuid();
         private readonly Guid colleague = Guid.NewGuid();
 
-        [Fact(Skip = "being fixed")]
+        [Fact]
         public void CountsEachFiltersMessagesPerUrgencyAndLoadsAFiltersView()
         {
             Guid mine, assigned, createdOpen, openOfMine;
@@ -240,7 +240,7 @@ namespace FrameworkBO.Tests
             }
         }
 
-        [Fact(Skip = "being fixed")]
+        [Fact]
         public void ReportsAFilterTheUserMayNotUseInsteadOfCountingIt()
         {
             Guid createdOpen;
@@ -759,6 +759,7 @@ namespace FrameworkBO.Tests
             urgency.Name = name;
             urgency.ExternalID = name.ToUpperInvariant();
             urgency.HTMLColor = "#808080";
+            urgency.Inactive = false;
             urgency.DisplayOrder = displayOrder;
             return urgency;
         }
