@@ -299,7 +299,7 @@ namespace FrameworkBO.Tests
             }
         }
 
-        [Fact(Skip = "needs VisitContentSource")]
+        [Fact]
         public void AssessmentFormSectionHoldsTheFormValuesOfTheVisit()
         {
             using (CompositionRoot root = TestRoot.Create())
