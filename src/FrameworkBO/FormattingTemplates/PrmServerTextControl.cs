@@ -10,7 +10,7 @@ namespace FrameworkBO.FormattingTemplates
     /// </summary>
     public class PrmServerTextControlFactory : ITextControlFactory
     {
-        public Interfaces.ITextControl Create()
+        public ITextControl Create()
         {
             return new PrmServerTextControl();
         }
@@ -20,7 +20,7 @@ namespace FrameworkBO.FormattingTemplates
     /// Adapts the windowless TX Text Control ServerTextControl to the shared text control interface
     /// used for building formatted documents.
     /// </summary>
-    public class PrmServerTextControl : ServerTextControl, Interfaces.ITextControl
+    public class PrmServerTextControl : ServerTextControl, ITextControl
     {
         object tag;
 
@@ -38,7 +38,7 @@ namespace FrameworkBO.FormattingTemplates
         /// <summary>
         /// Returns a fresh empty control; no text, tag or page settings are carried over.
         /// </summary>
-        public Interfaces.ITextControl Clone()
+        public ITextControl Clone()
         {
             return new PrmServerTextControl();
         }
@@ -117,7 +117,7 @@ namespace FrameworkBO.FormattingTemplates
         /// The explicit interface members below forward straight to the ServerTextControl base
         /// members of the same name, adding no behaviour of their own.
         /// </summary>
-        TXTextControl.InputPosition Interfaces.ITextControl.InputPosition
+        TXTextControl.InputPosition ITextControl.InputPosition
         {
             get
             {
@@ -129,7 +129,7 @@ namespace FrameworkBO.FormattingTemplates
             }
         }
 
-        TXTextControl.MeasuringUnit Interfaces.ITextControl.PageUnit
+        TXTextControl.MeasuringUnit ITextControl.PageUnit
         {
             get
             {
@@ -141,7 +141,7 @@ namespace FrameworkBO.FormattingTemplates
             }
         }
 
-        TXTextControl.PageSize Interfaces.ITextControl.PageSize
+        TXTextControl.PageSize ITextControl.PageSize
         {
             get
             {
@@ -153,7 +153,7 @@ namespace FrameworkBO.FormattingTemplates
             }
         }
 
-        TXTextControl.PageMargins Interfaces.ITextControl.PageMargins
+        TXTextControl.PageMargins ITextControl.PageMargins
         {
             get
             {
@@ -165,7 +165,7 @@ namespace FrameworkBO.FormattingTemplates
             }
         }
 
-        string Interfaces.ITextControl.Text
+        string ITextControl.Text
         {
             get
             {
@@ -177,7 +177,7 @@ namespace FrameworkBO.FormattingTemplates
             }
         }
 
-        System.Drawing.Font Interfaces.ITextControl.Font
+        System.Drawing.Font ITextControl.Font
         {
             get
             {
@@ -189,27 +189,27 @@ namespace FrameworkBO.FormattingTemplates
             }
         }
 
-        TXTextControl.HeaderFooterCollection Interfaces.ITextControl.HeadersAndFooters
+        TXTextControl.HeaderFooterCollection ITextControl.HeadersAndFooters
         {
             get { return base.HeadersAndFooters; }
         }
 
-        int Interfaces.ITextControl.Pages
+        int ITextControl.Pages
         {
             get { return base.Pages; }
         }
 
-        TXTextControl.SectionCollection Interfaces.ITextControl.Sections
+        TXTextControl.SectionCollection ITextControl.Sections
         {
             get { return base.Sections; }
         }
 
-        void Interfaces.ITextControl.Clear()
+        void ITextControl.Clear()
         {
             base.Clear();
         }
 
-        TXTextControl.PageCollection Interfaces.ITextControl.GetPages()
+        TXTextControl.PageCollection ITextControl.GetPages()
         {
             return base.GetPages();
         }
@@ -218,47 +218,47 @@ namespace FrameworkBO.FormattingTemplates
         /// Passes on the base result; the control is expected to be created before documents are
         /// loaded, appended or saved.
         /// </summary>
-        bool Interfaces.ITextControl.Create()
+        bool ITextControl.Create()
         {
             return base.Create();
         }
 
-        void Interfaces.ITextControl.Select(int start, int length)
+        void ITextControl.Select(int start, int length)
         {
             base.Select(start, length);
         }
 
-        void Interfaces.ITextControl.Append(string stringData, TXTextControl.StringStreamType stringStreamType, TXTextControl.AppendSettings appendSettings)
+        void ITextControl.Append(string stringData, TXTextControl.StringStreamType stringStreamType, TXTextControl.AppendSettings appendSettings)
         {
             base.Append(stringData, stringStreamType, appendSettings);
         }
 
-        void Interfaces.ITextControl.Append(byte[] byteData, TXTextControl.BinaryStreamType binaryStreamType, TXTextControl.AppendSettings appendSettings)
+        void ITextControl.Append(byte[] byteData, TXTextControl.BinaryStreamType binaryStreamType, TXTextControl.AppendSettings appendSettings)
         {
             base.Append(byteData, binaryStreamType, appendSettings);
         }
 
-        void Interfaces.ITextControl.Save(out string stringData, TXTextControl.StringStreamType stringStreamType)
+        void ITextControl.Save(out string stringData, TXTextControl.StringStreamType stringStreamType)
         {
             base.Save(out stringData, stringStreamType);
         }
 
-        void Interfaces.ITextControl.Save(out byte[] binaryData, TXTextControl.BinaryStreamType binaryStreamType)
+        void ITextControl.Save(out byte[] binaryData, TXTextControl.BinaryStreamType binaryStreamType)
         {
             base.Save(out binaryData, binaryStreamType);
         }
 
-        void Interfaces.ITextControl.Save(out byte[] binaryData, TXTextControl.BinaryStreamType binaryStreamType, TXTextControl.SaveSettings saveSettings)
+        void ITextControl.Save(out byte[] binaryData, TXTextControl.BinaryStreamType binaryStreamType, TXTextControl.SaveSettings saveSettings)
         {
             base.Save(out binaryData, binaryStreamType, saveSettings);
         }
 
-        void Interfaces.ITextControl.Load(byte[] binaryData, TXTextControl.BinaryStreamType binaryStreamType)
+        void ITextControl.Load(byte[] binaryData, TXTextControl.BinaryStreamType binaryStreamType)
         {
             base.Load(binaryData, binaryStreamType);
         }
 
-        void Interfaces.ITextControl.Load(string stringData, TXTextControl.StringStreamType stringStreamType)
+        void ITextControl.Load(string stringData, TXTextControl.StringStreamType stringStreamType)
         {
             base.Load(stringData, stringStreamType);
         }

@@ -1,36 +1,13 @@
 using FrameworkBO.Util.DataFormatters.ContentSourceFormatters;
-using FrameworkBO.Util.DataFormatters.FieldFormatters;
-using Dralerex.ServiceContracts.Erx;
 using cyviRix.ApplicationServer.Images;
-using cyviRix.ApplicationServer.Interfaces;
-using cyviRix.ApplicationServer.Interfaces.FaxInterface;
-using cyviRix.ApplicationServer.Interfaces.ParameterInterface;
-using cyviRix.ApplicationServer.Interfaces.ReferToInterface;
-using cyviRix.ApplicationServer.Interfaces.UserInterface;
 using cyviRix.Framework;
-using cyviRix.Framework.BusinessRules.BusinessDataRule;
-using cyviRix.Framework.BusinessRules.Interfaces;
-using cyviRix.Framework.CommonHelper;
 using cyviRix.Framework.Xml;
-using cyviRix.FrameworkBO.FormattingTemplates;
 using cyviRix.FrameworkBO.Util.ChartAccess;
 using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.BusinessObject.NonEntityObjects.Diagnosis;
-using cyviRix.Prm.BusinessObject.NonEntityObjects.FormattingTemplates;
 using cyviRix.Prm.BusinessObject.NonEntityObjects.GenericBusinessObject;
-using cyviRix.Prm.BusinessObject.NonEntityObjects.IndexData;
-using cyviRix.Prm.BusinessObject.NonEntityObjects.Prescriptions;
-using cyviRix.Prm.BusinessObject.NonEntityObjects.Referral;
-using cyviRix.Prm.BusinessObject.NonEntityObjects.SOAP;
-using cyviRix.Prm.BusinessObject.NonEntityObjects.SystemCommon;
-using cyviRix.Prm.BusinessObject.POCO.Entities;
-using cyviRix.Prm.CommonHelper;
-using cyviRix.Prm.Framework.HistoryTracker;
-using cyviRix.Prm.Utilities.TXTextControlUtil;
 using Leadtools.Codecs;
 using log4net;
 using Neo.Core;
-using Neo.Core.ActivityTimer;
 using Neo.Core.Qualifiers;
 using Newtonsoft.Json;
 using System;
@@ -42,8 +19,6 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using XVolveL7.Shared.R2;
-using Error = cyviRix.Framework.BusinessRules.Error;
 using Enum = System.Enum;
 
 namespace FrameworkBO.FormattingTemplates
@@ -205,9 +180,9 @@ namespace FrameworkBO.FormattingTemplates
                     headOrFoot.Selection = new TXTextControl.Selection();
                     headOrFoot.Selection.Text = pageNumberStyle.Substring(0, pageNumberStyle.IndexOf("xxx"));
 
-                    // A field created with NumberRoman is used only at the top position.
-                    // ResetPageNumbers later adds a page-count field wherever "yyy" appears.
-                    TXTextControl.PageNumberField pageField = new TXTextControl.PageNumberField(1, TXTextControl.NumberFormat.NumberRoman);
+                    // The page number is shown in digits, like the page count that
+                    // ResetPageNumbers later adds wherever "yyy" appears.
+                    TXTextControl.PageNumberField pageField = new TXTextControl.PageNumberField(1, TXTextControl.NumberFormat.Unicoded);
 
                     headOrFoot.PageNumberFields.Add(pageField);
 
@@ -246,7 +221,7 @@ namespace FrameworkBO.FormattingTemplates
                 if (field.Name.StartsWith("[|[") || field.Name.StartsWith("[{[")
                     || field.Name.StartsWith("Checkbox")) continue;
                 string contentFormatterName = info.ContentProvider;
-                if (contentFormatterName.Equals("")) continue;
+                if (string.IsNullOrEmpty(contentFormatterName)) continue;
 
                 string fieldName = info.Name;
                 if (field.Name.Contains("Layout=\"Mapped\""))
@@ -533,7 +508,7 @@ namespace FrameworkBO.FormattingTemplates
                     }
                     else
                     {
-                        xml = CallContentSource(definition.ContentSourceAssemblyQualifiedName, "<Fields>" + sb.ToString() + "</Fields>", uid, parms: sbParms.ToString(), subObjects: subObjects);
+                        xml = CallContentSource(definition.ContentSourceAssemblyQualifiedName, "<Fields>" + sb.ToString() + "</Fields>", uid, data: null, passthruParms: sbParms.ToString(), subObjects: subObjects);
                     }
 
                     if (xml != null && xml.Length > 0)
@@ -626,32 +601,6 @@ namespace FrameworkBO.FormattingTemplates
         }
 
         #region parse and load content
-        /// <summary>
-        /// One formatting span. Start and Length are offsets into the field text, and each flag is
-        /// set by the tag name of its element.
-        /// </summary>
-        class MarkUp
-        {
-            public int Start;
-            public int Length;
-
-            public bool Bold;
-            public bool Italic;
-            public bool Strikeout;
-            public TXTextControl.Underline Underline;
-            public void SetCommand(string value)
-            {
-                if (string.Compare(value, "boldon", true) == 0)
-                    Bold = true; ;
-                if (string.Compare(value, "italicson", true) == 0)
-                    Italic = true;
-                if (string.Compare(value, "underlineon", true) == 0)
-                    Underline = TXTextControl.Underline.Single;
-                if (string.Compare(value, "strikethruon", true) == 0)
-                    Strikeout = true;
-            }
-        };
-
         void GetTextAndMarkup(XElement root, List<MarkUp> markups, StringBuilder sbData)
         {
             if (root == null)
@@ -735,7 +684,7 @@ namespace FrameworkBO.FormattingTemplates
                 textControl.Selection = new TXTextControl.Selection(field.Start + markup.Start, markup.Length);
                 if (markup.Bold) textControl.Selection.Bold = true;
                 if (markup.Italic) textControl.Selection.Italic = true;
-                if (markup.Underline != TXTextControl.Underline.None) textControl.Selection.Underline = markup.Underline;
+                if (markup.Underline != TXTextControl.FontUnderlineStyle.None) textControl.Selection.Underline = markup.Underline;
                 if (markup.Strikeout) textControl.Selection.Strikeout = true;
             }
 

@@ -9,39 +9,20 @@ using System.Reflection;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using FrameworkBO.UtilObjects;
 using FrameworkBO.Util;
 using FrameworkBO.Util.DataFormatters;
-using Dralerex.Services.Prm.UpdateClient;
-using Dralerex.ServiceContracts.CommonServices.PrmUpdateService;
-using Framework.Core;
-using Framework.Service;
-using cyviRix.OSHA.Serialization;
-using cyviRix.Pdf;
-using cyviRix.PM.BusinessObject.NonEntityObjects;
 using cyviRix.Prm.BusinessObject.DataFormatter;
-using cyviRix.Prm.BusinessObject.NonEntityObjects.Dictionaries.ClinicalDictionary;
-using cyviRix.Prm.BusinessObject.ProblemConcern;
-using cyviRix.Prm.BusinessObject.UtilityObjects.Searchutil;
-using cyviRix.Prm.BusinessObject.ValidationRule.DataElement;
 using cyviRix.Framework;
-using cyviRix.Framework.Serialization;
-using cyviRix.Framework.Print;
 using cyviRix.Framework.Util;
 using cyviRix.Framework.Xml;
 using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.BusinessObject.AutomationCenter;
-using cyviRix.Prm.BusinessObject.Policy.Claim;
-using cyviRix.Prm.BusinessObject.Policy.Interface;
 using Leadtools;
 using log4net;
-using Neo.ApplicationFramework.Win;
 using Neo.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using TXTextControl;
 using Page = TXTextControl.Page;
-using Dralerex.ServiceContracts.ApplicationServices.EmbeddedClientModules.UtilityService;
 
 
 namespace FrameworkBO.FormattingTemplates
@@ -621,10 +602,10 @@ namespace FrameworkBO.FormattingTemplates
 
         private TXTextControl.HeaderFooter AddFooter(HeaderFooterCollection currentHeaderFooterCollection, string pageNumberLocation, string pageNumberStyle)
         {
-            // The footer content is placed in the FirstPageHeader slot. A logo load failure is
+            // The footer content is placed in the Footer slot. A logo load failure is
             // only logged, and the rest of the footer is still built.
-            currentHeaderFooterCollection.Add(HeaderFooterType.FirstPageHeader);
-            TXTextControl.HeaderFooter footer = currentHeaderFooterCollection.GetItem(HeaderFooterType.FirstPageHeader);
+            currentHeaderFooterCollection.Add(HeaderFooterType.Footer);
+            TXTextControl.HeaderFooter footer = currentHeaderFooterCollection.GetItem(HeaderFooterType.Footer);
             footer.Selection = new Selection();
             if (!excludeLogo)
             {
@@ -669,7 +650,7 @@ namespace FrameworkBO.FormattingTemplates
                 // writes "Page " followed by the number. Without "xxx", IndexOf returns -1 and
                 // Substring throws.
                 footer.Selection.Text = pageNumberStyle.Substring(0, pageNumberStyle.IndexOf("xxx"));
-                footer.PageNumberFields.Add(new PageNumberField(1, NumberFormat.CapitalLetters));
+                footer.PageNumberFields.Add(new PageNumberField(1, NumberFormat.Unicoded));
                 footer.Selection = new Selection(footer.Selection.Text.Length, 1);
                 footer.Selection.Text = pageNumberStyle.Substring(pageNumberStyle.IndexOf("xxx") + 3) + "\n";
             }

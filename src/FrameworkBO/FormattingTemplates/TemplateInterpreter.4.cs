@@ -14,7 +14,7 @@ using cyviRix.Prm.BusinessObject;
 using Microsoft.Ink;
 using Neo.Core;
 using TXTextControl;
-using static FrameworkBO.FormattingTemplates.TXTextControlServices.TXTextControlUtil;
+using static FrameworkBO.FormattingTemplates.TXTextControlUtil;
 
 namespace FrameworkBO.FormattingTemplates;
 

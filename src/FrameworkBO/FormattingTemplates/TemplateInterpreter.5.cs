@@ -12,16 +12,9 @@ namespace FrameworkBO.FormattingTemplates
 	using System.Windows.Forms;
 	using global::ApplicationServer.Interfaces;
 	using cyviRix.Framework;
-	using cyviRix.Framework.Core.Data;
-	using cyviRix.Framework.Core.StringEx;
-	using cyviRix.Framework.Core.List;
-	using cyviRix.Framework.Core.Utility;
-	using cyviRix.Framework.Data;
-	using cyviRix.Framework.Sql;
 	using cyviRix.Framework.Xml;
-	using cyviRix.HIX.Synchronization.Contract.ExchangeRepository;
 	using TXTextControl;
-	using TXTextControlUtil;
+	using static TXTextControlUtil;
 
 	public partial class TemplateInterpreter
 	{

@@ -22,12 +22,6 @@ namespace FrameworkBO.FormattingTemplates
         private static readonly List<string> interactiveFieldList = new List<string>()
             {"[{[Signature]}]", "[{[EnterDateSigned]}]", "[{[DateSigned]}]"};
 
-        private enum BorderTextType
-        {
-            Preceed,
-            Succeed
-        }
-
         private enum FontStyles { Bold, Underline, Strike, Italic }
 
         /// <summary>

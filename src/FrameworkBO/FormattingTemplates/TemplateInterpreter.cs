@@ -11,7 +11,6 @@ using cyviRix.Framework.NeoWrapper;
 using cyviRix.FrameworkBO.Interfaces;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.NonEntityObjects.GenericBusinessObject;
-using cyviRix.Prm.Presentation.Framework;
 using Leadtools.Codecs;
 using Neo.Core;
 using TXTextControl;
@@ -155,13 +154,13 @@ namespace FrameworkBO.FormattingTemplates
         }
 
         #region public methods
-        public void Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, TXTextControl.ITextControl textControl, bool fromOPS = false)
+        public void Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, ITextControl textControl, bool fromOPS = false)
         {
             calledFromOPS = fromOPS;
             this.Interpret(template, uid, textControl, Guid.Empty);
         }
 
-        public void Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, TXTextControl.ITextControl textControl, cyviRix.FrameworkBO.Util.RPNOptions rpnOptions, ObjectContext inObjectContext, bool fromOPS = false)
+        public void Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, ITextControl textControl, cyviRix.FrameworkBO.Util.RPNOptions rpnOptions, ObjectContext inObjectContext, bool fromOPS = false)
         {
             userRPNOptions = rpnOptions;
             calledFromOPS = fromOPS;
@@ -174,7 +173,7 @@ namespace FrameworkBO.FormattingTemplates
             this.Interpret(template, uid, textControl, Guid.Empty);
         }
 
-        public int Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, TXTextControl.ITextControl textControl, bool inIgnoreReferTo, ObjectContext inObjectContext,
+        public int Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, ITextControl textControl, bool inIgnoreReferTo, ObjectContext inObjectContext,
                 IEnumerable<GenericBusinessObject> subObjects = null, TXTextControl.HeaderFooterCollection hfs = null)
         {
             // Returns maxReferTo, which stays -1 unless processing changes it.
@@ -193,7 +192,7 @@ namespace FrameworkBO.FormattingTemplates
             TXTextControl.Section section = ProcessTemplate(template, uid, textControl);
         }
 
-        private Section InterpretForSingleSection(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, TXTextControl.ITextControl textControl, bool inIgnoreReferTo, ObjectContext inObjectContext,
+        private Section InterpretForSingleSection(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, ITextControl textControl, bool inIgnoreReferTo, ObjectContext inObjectContext,
                 IEnumerable<GenericBusinessObject> subObjects = null)
         {
             // Both conditions must hold, so a caller passing false keeps reference links active
@@ -205,13 +204,13 @@ namespace FrameworkBO.FormattingTemplates
             return section;
         }
 
-        public void Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, TXTextControl.ITextControl textControl, Guid receipientProviderUid, string inEmbeddedParms)
+        public void Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, ITextControl textControl, Guid receipientProviderUid, string inEmbeddedParms)
         {
             embeddedParms = inEmbeddedParms;
             Interpret(template, uid, textControl, receipientProviderUid);
         }
 
-        public void Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, TXTextControl.ITextControl textControl, Guid receipientProviderUid)
+        public void Interpret(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, ITextControl textControl, Guid receipientProviderUid)
         {
             // The trace is labeled with the template name, or with the text null when no template
             // is given.
@@ -239,7 +238,7 @@ namespace FrameworkBO.FormattingTemplates
             }
         }
 
-        public void InterpretHeader(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, TXTextControl.ITextControl textControl, string inpageNumberLocation, string inpageNumberStyle, bool inExcludeLogo)
+        public void InterpretHeader(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, ITextControl textControl, string inpageNumberLocation, string inpageNumberStyle, bool inExcludeLogo)
         {
             if (localContext == null)
             {
@@ -254,7 +253,7 @@ namespace FrameworkBO.FormattingTemplates
             
         }
 
-        public void InterpretHeader(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, string rootObjectType, Guid uid, TXTextControl.ITextControl textControl, string inpageNumberLocation, string inpageNumberStyle, bool inExcludeLogo)
+        public void InterpretHeader(cyviRix.Prm.BusinessObject.ListFormattingTemplate template, string rootObjectType, Guid uid, ITextControl textControl, string inpageNumberLocation, string inpageNumberStyle, bool inExcludeLogo)
         {
             if (localContext == null)
             {
@@ -268,11 +267,11 @@ namespace FrameworkBO.FormattingTemplates
             TXTextControl.Section section = ProcessTemplate(template, uid, textControl);
         }
 
-        public void Interpret(Neo.Core.ObjectContext context, cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, TXTextControl.ITextControl textControl, Guid receipientProviderUid)
+        public void Interpret(Neo.Core.ObjectContext context, cyviRix.Prm.BusinessObject.ListFormattingTemplate template, Guid uid, ITextControl textControl, Guid receipientProviderUid)
         {
             if (context == null)
             {
-                new ArgumentNullException("The context was NULL");
+                throw new ArgumentNullException("The context was NULL");
             }
             localContext = context;
             Interpret(template, uid, textControl, receipientProviderUid);
@@ -420,10 +419,11 @@ namespace FrameworkBO.FormattingTemplates
                     }
 
                     ListFormattingTemplate template;
-                    for (int statementIndex = 0; statementIndex < lastStatement; statementIndex++)
+                    // All statements go into one control, each one after the first as a section of its own, saved as one PDF.
+                    using (T interpretControl = GetInterpretControl<T>(context, uid, templateUid, out template))
                     {
-                        // A fresh control is built and disposed for each statement in the batch.
-                        using (T interpretControl = GetInterpretControl<T>(context, uid, templateUid, out template))
+                        for (int statementIndex = 1; statementIndex < lastStatement; statementIndex++)
+                            Interpret(template, uid, interpretControl, false, context, null);
                         {
                             SaveSettings settings = new SaveSettings
                             {

@@ -26,10 +26,12 @@ namespace FrameworkBO.FormattingTemplates.TXTextControlServices
 
             var originalStart = textControl.Selection?.Start ?? 0;
             var originalLength = textControl.Selection?.Length ?? 0;
-            textControl.Select(0, 0);
 
             foreach (var symbol in Symbols_To_Fix)
             {
+                // Each symbol is searched from the start, so glyphs before the last match of the
+                // previous symbol are found too.
+                textControl.Select(0, 0);
                 while (textControl.Find(symbol, textControl.Selection.Start, TXTextControl.FindOptions.MatchCase) != -1)
                 {
                     textControl.Selection.FontName = _symbolFont;

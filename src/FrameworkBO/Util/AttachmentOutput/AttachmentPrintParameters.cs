@@ -19,12 +19,12 @@ namespace FrameworkBO.Util.AttachmentOutput
             var printedByField = printedByName;
             var headerField = CreateHeaderParameter(attachment, patient);
 
-            // "PrintedBy" is filled only when the HEADER flag is set, and "Header" only when the
-            // FOOTER flag is set. Otherwise each key maps to an empty string rather than being
+            // "PrintedBy" (the footer's text) is filled only when the FOOTER flag is set, and "Header"
+            // only when the HEADER flag is set. Otherwise each key maps to an empty string rather than being
             // left out.
             var printParameters = new NameValueCollection
-                                      { { "PrintedBy", IsHeaderRequired(attachment) ? printedByField : string.Empty },
-                                        { "Header", IsFooterRequired(attachment) ? headerField : string.Empty } };
+                                      { { "PrintedBy", IsFooterRequired(attachment) ? printedByField : string.Empty },
+                                        { "Header", IsHeaderRequired(attachment) ? headerField : string.Empty } };
             if (patient != null)
             {
                 printParameters.Add("PatientUid", patient.PersonUid.ToString());

@@ -8,6 +8,7 @@ using System.Threading;
 using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Util;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace cyviRix.Framework.Service
 {
@@ -79,6 +80,15 @@ namespace cyviRix.Framework.Service
             }
         }
 
+        private static JArray ReadValues(HttpListenerRequest request)
+        {
+            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+            {
+                string posted = reader.ReadToEnd();
+                return string.IsNullOrWhiteSpace(posted) ? new JArray() : JArray.Parse(posted);
+            }
+        }
+
         private void Run(HttpListenerContext context)
         {
             int status = 200;
@@ -97,9 +107,14 @@ namespace cyviRix.Framework.Service
                 }
                 else
                 {
+                    // The other parameters take the values the client posted (a JSON array), in order.
+                    JArray values = ReadValues(context.Request);
+                    int next = 0;
                     object[] arguments = method.GetParameters()
                         .Select(p => p.ParameterType.IsInstanceOfType(_dbContext) ? _dbContext
-                            : throw new NotSupportedException("A sync task can only be given the server's database; " + p.Name + " is a " + p.ParameterType.Name + "."))
+                            : next < values.Count ? values[next++].ToObject(p.ParameterType)
+                            : p.HasDefaultValue ? p.DefaultValue
+                            : throw new NotSupportedException("A sync task can only be given the server's database and the values posted; " + p.Name + " is a " + p.ParameterType.Name + "."))
                         .ToArray();
                     object result = method.Invoke(null, arguments);
                     body = JsonConvert.SerializeObject(result);

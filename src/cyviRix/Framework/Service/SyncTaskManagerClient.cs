@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
+using System.Text;
 using cyviRix.Framework.Context;
 using Newtonsoft.Json;
 
@@ -30,6 +32,32 @@ namespace cyviRix.Framework.Service
                         + server.Server + ":" + server.Port + ": " + content);
                 }
                 return JsonConvert.DeserializeObject<T>(content);
+            }
+        }
+
+        /// <summary>
+        /// Has the server load a content source (named by its assembly-qualified name) with its own
+        /// database and returns the XML it saves; the arguments are those of
+        /// ContentSourceSyncTask.Run after the name: the fields wanted, the object's uid, the data,
+        /// the passthru parameters, the patient's restrictions and, optionally, the RPN options.
+        /// </summary>
+        public static object StartSyncTask(PRMServerContext server, string contentSourceAQN, params object[] arguments)
+        {
+            var values = new List<object> { contentSourceAQN };
+            values.AddRange(arguments ?? new object[0]);
+            string url = SyncTaskManager.Url(server.Server, server.Port)
+                + "?type=" + Uri.EscapeDataString(typeof(ContentSourceSyncTask).FullName)
+                + "&method=" + Uri.EscapeDataString(nameof(ContentSourceSyncTask.Run));
+            using (var httpClient = new HttpClient())
+            {
+                HttpResponseMessage response = httpClient.PostAsync(url, new StringContent(JsonConvert.SerializeObject(values), Encoding.UTF8, "application/json")).Result;
+                string content = response.Content.ReadAsStringAsync().Result;
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new InvalidOperationException("The content source " + contentSourceAQN + " failed on "
+                        + server.Server + ":" + server.Port + ": " + content);
+                }
+                return JsonConvert.DeserializeObject<string>(content);
             }
         }
     }

@@ -40,6 +40,19 @@ namespace cyviRix.Prm.BusinessObject
         public DisclosureTypes DisclosureType { get => Get<DisclosureTypes>(); set => Set(value); }
         public RecipientTypes RecipientType { get => Get<RecipientTypes>(); set => Set(value); }
         public Statuss Status { get => Get<Statuss>(); set => Set(value); }
+        public Guid DisclosedByUid { get => Get<Guid>(); set => Set(value); }
+        public string DisclosedBy { get => Get<string>(); set => Set(value); }
+        public DateTime DisclosureDate { get => Get<DateTime>(); set => Set(value); }
+        public DateTime RequestedDate { get => Get<DateTime>(); set => Set(value); }
+        public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
+        public Guid VisitUid { get => Get<Guid>(); set => Set(value); }
+        public string DisclosedTo { get => Get<string>(); set => Set(value); }
+        public string DisclosedToDescription { get => Get<string>(); set => Set(value); }
+        public string DisclosureDescription { get => Get<string>(); set => Set(value); }
+        public string DisclosureReason { get => Get<string>(); set => Set(value); }
+        public Guid DisclosureReasonUid { get => Get<Guid>(); set => Set(value); }
+        public Guid DisclosureRecipientUid { get => Get<Guid>(); set => Set(value); }
+        public string DocumentName { get => Get<string>(); set => Set(value); }
     }
 
     /// <summary>
