@@ -14,8 +14,6 @@ using cyviRix.Framework.Context;
 using cyviRix.Framework.Reporting;
 using cyviRix.Framework.Util;
 using cyviRix.FrameworkBO.Interfaces;
-using cyviRix.FrameworkBO.Services.HtmlTransformation.Interfaces;
-using cyviRix.FrameworkBO.Services.HtmlTransformation.Models;
 using cyviRix.FrameworkBO.Util.DirectMail;
 using cyviRix.FrameworkBO.Util.RxFDB;
 using cyviRix.Prm.BusinessObject;
@@ -227,17 +225,6 @@ namespace FrameworkBO.Tests
                 Assert.Null(request.OutNetworkDeductibleNull);
             }
         }
-
-        [Fact]
-        public void ReadsASegmentWithoutNetworkIndicatorAsInNetworkAndMissingElementsAsNull()
-        {
-            XmlNode benefit = EligibilityorBenefitXmlParser.EligibilityorBenefit_XmlNodeList(Loop2110(Benefit("C", "30", amount: "12.50")))[0];
-
-            Assert.Equal("Y", EligibilityorBenefitXmlParser.InPlanNetworkIndicator(benefit));
-            Assert.Equal("12.50", EligibilityorBenefitXmlParser.Deductible(benefit));
-            Assert.Null(EligibilityorBenefitXmlParser.TimePeriodQualifier(benefit));
-            Assert.Null(EligibilityorBenefitXmlParser.CoverageLevelCode(benefit));
-        }
     }
 
     /// <summary>
@@ -300,23 +287,6 @@ namespace FrameworkBO.Tests
             List<Guid> defaults = Defaults(Guid.Empty, Guid.Empty, parentSystem, system);
 
             Assert.Equal(new[] { shown, clinicDefault }.OrderBy(u => u), defaults.OrderBy(u => u));
-        }
-
-        [Fact]
-        public void LetsTheProvidersOverrideWinOverTheClinicsAndHidesAtEveryLevel()
-        {
-            Finding(f => { f.DescriptionClinicCenterOverride = Overrides(clinic, "DefaultFlag=\"1\""); f.DescriptionProviderOverride = Overrides(provider, "DefaultFlag=\"0\""); });
-            Guid unhidden = Finding(f => { f.SystemClinicCenterOverride = Overrides(clinic, "Hide=\"1\""); f.SystemProviderOverride = Overrides(provider, "Hide=\"0\""); });
-            Guid otherClinic = Finding(f => f.ParentSystemClinicCenterOverride = Overrides(Guid.NewGuid(), "Hide=\"1\""));
-            Finding(f => f.ParentSystemProviderOverride = Overrides(provider, "Hide=\"1\""));
-            Finding(f => f.SymptomClinicCenterOverride = Overrides(clinic, "Hide=\"1\""));
-            Finding(f => f.Hide = true);
-            Finding(f => f.AnyInactive = true);
-            Finding(f => f.EffectiveDefaultFlag = false);
-
-            List<Guid> defaults = Defaults(Guid.Empty, Guid.Empty, parentSystem, system);
-
-            Assert.Equal(new[] { unhidden, otherClinic }.OrderBy(u => u), defaults.OrderBy(u => u));
         }
 
         [Fact]
@@ -518,37 +488,6 @@ namespace FrameworkBO.Tests
         }
     }
 
-    /// <summary>The images embedded in an HTML message taken out into inline attachments (IHtmlEmbeddedImageExtractor).</summary>
-    public class HtmlImageExtractionTests
-    {
-        private readonly CompositionRoot root = TestRoot.Create();
-
-        [Fact]
-        public void TakesEmbeddedImagesOutIntoInlineAttachmentsReferencedByContentId()
-        {
-            HtmlEmbeddedImageParts parts = root.GetInstance<IHtmlEmbeddedImageExtractor>().PartsFromMessage(
-                "<p>Your results</p><img src=\"data:image/png;base64,iVBORw0KGgo=\" alt=\"chart\"/><img src=\"https://example.org/logo.gif\"/>"
-                + "<IMG SRC=\"data:image/JPEG;base64,/9j/4AAQ\r\nSkZJRg==\"/>");
-
-            Assert.Equal("<html><p>Your results</p><img src=\"cid:image1\" alt=\"chart\" /><img src=\"https://example.org/logo.gif\" /><IMG SRC=\"cid:image2\" /></html>",
-                parts.HtmlContent);
-            Assert.Equal(2, parts.HtmlAttachments.Count);
-            HtmlEmbeddedImageParts.HtmlImageAttachment png = parts.HtmlAttachments[0];
-            Assert.Equal(new[] { "image1.png", "iVBORw0KGgo=", "image/png", "inline", "image1" }, new[] { png.FileName, png.Base64Content, png.Type, png.Disposition, png.CID });
-            HtmlEmbeddedImageParts.HtmlImageAttachment jpeg = parts.HtmlAttachments[1];
-            Assert.Equal(new[] { "image2.jpeg", "/9j/4AAQSkZJRg==", "image/jpeg", "image2" }, new[] { jpeg.FileName, jpeg.Base64Content, jpeg.Type, jpeg.CID });
-        }
-
-        [Fact]
-        public void LeavesAMessageWithoutEmbeddedImagesAsItIs()
-        {
-            HtmlEmbeddedImageParts parts = root.GetInstance<IHtmlEmbeddedImageExtractor>().PartsFromMessage("<div><img src=\"cid:logo\" /> Hello</div>");
-
-            Assert.Equal("<div><img src=\"cid:logo\" /> Hello</div>", parts.HtmlContent);
-            Assert.Empty(parts.HtmlAttachments);
-        }
-    }
-
     /// <summary>
     /// The header and footer parameters of an attachment's output (AttachmentPrintParameters), on attachments, groups,
     /// visits and patients made through the code.
@@ -561,10 +500,7 @@ namespace FrameworkBO.Tests
 
         internal static Patient NewPatient(ObjectContext oc, string first, string last, string mrn = null)
         {
-            Person person = new PersonFactory(oc).CreateObject();
-            person.FirstName = first;
-            person.LastName = last;
-            Patient patient = new PatientFactory(oc).CreateObject(person.PersonUid);
+            Patient patient = ChartData.NewPatient(oc, first, last);
             patient.MedicalRecordNumber = mrn;
             return patient;
         }

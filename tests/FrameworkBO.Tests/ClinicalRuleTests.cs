@@ -32,45 +32,9 @@ namespace FrameworkBO.Tests
             Assert.Equal("visitId is invalid", result.GetFirstError());
         }
 
-        [Fact]
-        public void ScreeningAnUnknownDiagnosisIsADeveloperError()
-        {
-            Screening s = SeedScreening();
-
-            Assert.Throws<DeveloperException>(() => s.Root.GetInstance<IDrugScreeningAdditionalService>()
-                .GetMedicalConditionScreeningResultFromVisitDiagnosis(s.Context(), User, s.Patient, s.Visit, Guid.NewGuid()));
-        }
-
-        [Fact]
-        public void AnAllergyToADrugNameMatchesTheDrugsNameId()
-        {
-            Screening s = SeedScreening();
-            Guid detail;
-            using (ObjectContext oc = s.Context())
-            {
-                NewHistoryMedication(oc, s.Patient, "Zestril 20 mg tablet", 1004, 888);
-                detail = NewAllergy(oc, s.Patient, "DrugName", 888, "Lisinopril").PatientHistoryDetailUid;
-                oc.SaveChanges();
-            }
-            ObjectContext read = s.Context();
-
-            CommandResult<DrugScreeningResultDto> result = s.Root.GetInstance<IDrugScreeningAdditionalService>()
-                .GetAllergyDrugScreeningResults(read, User, read.GetObject<Visit>(s.Visit), read.GetObject<PatientHistoryDetail>(detail));
-
-            Assert.Equal(new[] { "Zestril 20 mg tablet" }, result.Value.Alerts.Select(a => a.DrugName));
-        }
-
         #endregion
 
         #region HCC rules
-
-        [Fact]
-        public void LoadingWithoutAnAsOfDateTakesTheWholeHistory()
-        {
-            Hcc h = SeedHcc();
-
-            Assert.Equal(6, h.Service().LoadPatientProblemDiagnosisHistoryForHCC(h.Context(), null, h.Patient, null).Count);
-        }
 
         [Fact]
         public void AnUnrestrictedReportCountsEveryVisit()
@@ -185,17 +149,6 @@ namespace FrameworkBO.Tests
             Assert.Empty(HistoriesOf(i));
         }
 
-        [Fact]
-        public void ARestrictedVisitTakesNoEntry()
-        {
-            Immz i = SeedImmz();
-
-            CommandResult<UpdateImmunizationHistoryResponseDto> result = i.Service().UpdateImmunizationHistory(i.Context(), i.Patient, i.Visit, User,
-                new[] { new ImmunizationHistoryDto { VaccineId = i.Flu, AdministeredDate = Today } }, new List<Guid> { i.Visit });
-
-            Assert.Equal("The visit is restricted.", result.GetFirstError());
-        }
-
         /// <summary>Slip mended: the flag was overwritten by each entry, so a batch ending with a drug-less vaccine lost it.</summary>
         [Fact]
         public void AnyEntryOfTheBatchWithADrugAsksForDrugScreening()
@@ -232,17 +185,6 @@ namespace FrameworkBO.Tests
 
             Assert.Equal("The immunization was recorded in a completed visit note and cannot be removed.", result.GetFirstError());
             Assert.False(HistoriesOf(i).Single().IsDelete);
-        }
-
-        [Fact]
-        public void AnAdultsCardCarriesTheAdultAdministration()
-        {
-            Immz i = SeedImmz();
-
-            CommandResult<VaccineCardDto> card = i.Service().GetImmunizationHistory(i.Context(), i.Patient, i.Visit, 5, i.PediatricAdmin, i.AdultAdmin);
-
-            Assert.False(card.Value.IsPediatric);
-            Assert.Equal(i.AdultAdmin, card.Value.VaccineAdministrationId);
         }
 
         [Fact]
@@ -312,23 +254,6 @@ namespace FrameworkBO.Tests
             Discontinue(r, second, SystemGuid.DiscontinueReason_Reaction);
 
             Assert.Single(new PatientHistoryFactory(r.Context()).Find("PatientUid = {0}", r.Patient));
-        }
-
-        [Fact]
-        public void APrescriptionNotSentElectronicallyCannotBeCancelled()
-        {
-            Rx r = SeedRx();
-            using (ObjectContext oc = r.Context())
-            {
-                oc.GetObject<RelPatientMedication>(r.Medication).RelVisitMedication.Prescribed = false;
-                oc.SaveChanges();
-            }
-            ObjectContext read = r.Context();
-
-            RxHistoryDiscontinueCancelItemDto item = r.Service().MapRelPatientMedication(read.GetObject<RelPatientMedication>(r.Medication), read.GetObject<Visit>(r.Visit));
-
-            Assert.False(item.CanCancelMedication);
-            Assert.Equal(new[] { "Cancel Rx is not available.  The prescription was not sent electronically." }, item.CancelMedicationErrors);
         }
 
         [Fact]

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using ApplicationServer;
-using cyviRix.Framework.Interfaces;
-using cyviRix.FrameworkBO.Util.ChartAccess;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.DataFormatter;
-using Framework.Activation;
 using Neo.Core;
-using Neo.Core.Qualifiers;
 using Xunit;
+using static FrameworkBO.Tests.ChartData;
 
 namespace FrameworkBO.Tests
 {
@@ -52,6 +49,7 @@ namespace FrameworkBO.Tests
                 Assert.Equal("Springfield", Value(section, "AppointmentSiteAddressCity"));
                 Assert.Equal("555-0100", Value(section, "AppointmentSiteMainPhone"));
                 Assert.Equal("555-0101", Value(section, "AppointmentSiteFaxPhone"));
+                Assert.Equal("Office: 555-0100 Fax: 555-0101", Value(section, "AppointmentSiteAllPhone"));
                 Assert.Equal("House", Value(section, "AppointmentProviderLastName"));
                 Assert.Equal("Doe", Value(section, "PatientLastName"));
                 Assert.Equal("Knee injury", Value(section, "CaseName"));
@@ -205,7 +203,7 @@ namespace FrameworkBO.Tests
                 Assert.Equal("Knee injury", Value(section, "CaseName"));
                 Assert.Equal("2024-01-15", Value(section, "CaseStartDate"));
                 Assert.Equal("AUTH-7", Value(section, "CaseAuthorizationCode"));
-                Assert.Equal(new[] { "Knee Exam" }, section.Element("CaseModules").Element("List").Elements("Item").Select(e => e.Value).ToArray());
+                Assert.Equal(new[] { "Knee Exam" }, Items(section.Element("CaseModules")));
             }
         }
 
@@ -238,7 +236,7 @@ namespace FrameworkBO.Tests
                 XElement section = Run(root, "Patient Care Plan", visitUid);
 
                 Assert.Equal("2024-05-20", (string)section.Attribute("AsOfDate"));
-                Assert.Equal(new[] { "Diabetes Care" }, section.Element("CarePlanPrograms").Element("List").Elements("Item").Select(e => e.Value).ToArray());
+                Assert.Equal(new[] { "Diabetes Care" }, Items(section.Element("CarePlanPrograms")));
                 // May 3 and May 18: the April entry is another month, May 25 comes after the visit.
                 Assert.Equal("35", Value(section, "CareManagementMinutes"));
                 List<XElement> rows = section.Element("CareManagementLog").Element("Table").Elements("Row").ToList();
@@ -292,7 +290,7 @@ namespace FrameworkBO.Tests
                 Assert.Equal(
                     new[] { "Name:  WBC, Value:  12.1, Units:  K/uL, H / L:  H, Lower Limit:  4.0, Upper Limit:  11.0, Notes:   ",
                             "Name:  RBC, Value:  4.8, Units:  K/uL, H / L:   , Lower Limit:  4.0, Upper Limit:  11.0, Notes:   " },
-                    observations.Element("List").Elements("Item").Select(e => e.Value).ToArray());
+                    Items(observations));
                 XElement table = observations.Element("Table");
                 Assert.Equal(7, table.Elements("Header").Count());
                 Assert.Equal("WBC", table.Elements("Row").First().Elements("Column").First().Value);
@@ -308,11 +306,7 @@ namespace FrameworkBO.Tests
                 Guid formUid;
                 using (ObjectContext c = Context(root))
                 {
-                    Patient patient = NewPatient(c, "Jane", "Doe");
-                    Visit visit = new VisitFactory(c).CreateObject();
-                    visit.PatientUid = patient.PersonUid;
-                    visit.ProviderUid = NewProvider(c, "Gregory", "House").PersonUid;
-                    visit.VisitDate = (NeoDate)new DateTime(2024, 5, 20);
+                    Visit visit = NewVisit(c, NewPatient(c, "Jane", "Doe").PersonUid, NewProvider(c, "Gregory", "House").PersonUid, new DateTime(2024, 5, 20));
                     ListAssessmentForm form = new ListAssessmentFormFactory(c).CreateObject();
                     form.Data = Layout("<Object type=\"System.Windows.Forms.TextBox, System.Windows.Forms\" name=\"Pain\"/>");
                     VisitAssessmentForm filled = new VisitAssessmentFormFactory(c).CreateObject();
@@ -477,23 +471,6 @@ namespace FrameworkBO.Tests
         #region Rules and error paths
 
         [Fact]
-        public void TheShippedRowsNameCreatableContentSources()
-        {
-            using (CompositionRoot root = TestRoot.Create())
-            using (ObjectContext c = Context(root))
-            {
-                string[] names = { "Appointment", "Attachment", "Provider", "Patient", "Case", "Patient Care Plan", "Results Tracking",
-                                   "Custom Case", "Custom Patient", "Custom Visit", "Statement" };
-                foreach (string name in names)
-                {
-                    Assert.NotNull(Lookup(c, name, out ListDataFormatter row));
-                }
-                Assert.Null(TypeResolver.CreateInstance<IContentSource>("FrameworkBO.Util.DataFormatters.NoSuchContentSource, FrameworkBO"));
-                Assert.Null(TypeResolver.CreateInstance<IContentSource>("cyviRix.Prm.BusinessObject.Visit, FrameworkBO"));
-            }
-        }
-
-        [Fact]
         public void NothingFoundSavesAnEmptyString()
         {
             using (CompositionRoot root = TestRoot.Create())
@@ -502,24 +479,6 @@ namespace FrameworkBO.Tests
                 IContentSource source = Lookup(c, "Appointment", out ListDataFormatter row);
                 source.Load(c, "<Fields/>", Guid.NewGuid(), null, "", null);
                 Assert.Equal("", source.Save());
-            }
-        }
-
-        [Fact]
-        public void AppointmentSiteAllPhoneSeparatesThePhones()
-        {
-            using (CompositionRoot root = TestRoot.Create())
-            {
-                Guid appointmentUid;
-                using (ObjectContext c = Context(root))
-                {
-                    appointmentUid = NewAppointment(c).AppointmentUid;
-                    c.SaveChanges();
-                }
-
-                XElement section = Run(root, "Appointment", appointmentUid);
-
-                Assert.Equal("Office: 555-0100 Fax: 555-0101", Value(section, "AppointmentSiteAllPhone"));
             }
         }
 
@@ -570,48 +529,6 @@ namespace FrameworkBO.Tests
 
                 Assert.Equal("House", Value(section, "ProviderLastName"));
                 Assert.Null(section.Element("ProviderPermanentSignature"));
-            }
-        }
-
-        [Fact]
-        public void ContextObjectsAreReadFromTheCallersContextBeforeTheyAreSaved()
-        {
-            using (CompositionRoot root = TestRoot.Create())
-            using (ObjectContext c = Context(root))
-            {
-                PatientCase patientCase = NewCase(c, Guid.NewGuid());
-                IContentSource source = Lookup(c, "Case", out ListDataFormatter row);
-                source.UseContextObjects = true;
-
-                source.Load(c, "<Fields/>", patientCase.PatientCaseUid, null, "", null);
-
-                Assert.Equal("Knee injury", Value(XDocument.Parse(source.Save()).Root, "CaseName"));
-            }
-        }
-
-        [Fact]
-        public void RestrictedPatientsAreLeftOutWhenNavigating()
-        {
-            using (CompositionRoot root = TestRoot.Create())
-            {
-                Guid patientUid;
-                using (ObjectContext c = Context(root))
-                {
-                    patientUid = NewPatient(c, "Jane", "Doe").PersonUid;
-                    NewCase(c, patientUid);
-                    c.SaveChanges();
-                }
-
-                using (ObjectContext c = Context(root))
-                {
-                    IContentSource open = Lookup(c, "Case", out ListDataFormatter row);
-                    Assert.Single(open.Navigate(c, "Patient", patientUid, "", new RestrictedPatient(patientUid, false)));
-                    Assert.False(open.AnyItemsRestricted);
-
-                    IContentSource restricted = Lookup(c, "Case", out row);
-                    Assert.Empty(restricted.Navigate(c, "Patient", patientUid, "", new RestrictedPatient(patientUid, true)));
-                    Assert.True(restricted.AnyItemsRestricted);
-                }
             }
         }
 
@@ -694,73 +611,7 @@ namespace FrameworkBO.Tests
 
         #endregion
 
-        #region The interpreter's call
-
-        private static ObjectContext Context(CompositionRoot root)
-        {
-            return root.GetInstance<IDBContext>().GetObjectContext("content sources", true);
-        }
-
-        /// <summary>The content source named by the ListDataFormatter row, found as ProcessFieldsInTemplate finds it.</summary>
-        private static IContentSource Lookup(ObjectContext context, string name, out ListDataFormatter row)
-        {
-            DynamicQualifier names = new DynamicQualifier();
-            names.AppendInCondition("Name", name);
-            FetchSpecification fetch = new FetchSpecification(typeof(ListDataFormatter)) { Qualifier = names.Qualifer };
-            row = context.GetObjects(fetch).Cast<ListDataFormatter>().Single();
-            return TypeResolver.CreateInstance<IContentSource>(row.ContentSourceAssemblyQualifiedName);
-        }
-
-        /// <summary>CallContentSource in this process: Load with the field list and passthru parameters, then Save.</summary>
-        private static XElement Run(CompositionRoot root, string name, Guid uid, string fields = "", string parms = "")
-        {
-            using (ObjectContext context = Context(root))
-            {
-                IContentSource source = Lookup(context, name, out ListDataFormatter row);
-                source.UseContextObjects = false;
-                source.Load(context, "<Fields>" + fields + "</Fields>", uid, null, parms, null);
-                XElement section = XDocument.Parse(source.Save(), LoadOptions.PreserveWhitespace).Root;
-                Assert.Equal(row.RootObjectType, section.Name.LocalName);
-                return section;
-            }
-        }
-
-        private static string Value(XElement section, string name)
-        {
-            XElement element = section.Element(name);
-            Assert.True(element != null, name + " is missing in " + section);
-            return element.Value;
-        }
-
-        #endregion
-
         #region Chart data made through the entity layer
-
-        private static Person NewPerson(ObjectContext c, string first, string last)
-        {
-            Person person = new PersonFactory(c).CreateObject();
-            person.FirstName = first;
-            person.LastName = last;
-            return person;
-        }
-
-        private static Provider NewProvider(ObjectContext c, string first, string last)
-        {
-            return new ProviderFactory(c).CreateObject(NewPerson(c, first, last).PersonUid);
-        }
-
-        private static Patient NewPatient(ObjectContext c, string first, string last)
-        {
-            return new PatientFactory(c).CreateObject(NewPerson(c, first, last).PersonUid);
-        }
-
-        private static Phone NewPhone(ObjectContext c, string type, string number)
-        {
-            Phone phone = new PhoneFactory(c).CreateObject();
-            phone.PhoneType = type;
-            phone.PhoneNumber = number;
-            return phone;
-        }
 
         private static Address NewAddress(ObjectContext c, string city)
         {

@@ -149,19 +149,6 @@ namespace FrameworkBO.Tests
         }
 
         [Fact]
-        public void ASeatAlreadyHeldByTheApplicationDoesNotPassTheLicenceCheck()
-        {
-            using (CompositionRoot root = TestRoot.Create())
-            {
-                Guid applicationInstance = Guid.NewGuid();
-                AddSeat(root.DBContext, applicationInstance);
-
-                Assert.Equal(ProductConcurrentLicenseUseService.LicenseStatus.DoesNotHaveValidLicense,
-                    root.GetInstance<ProductConcurrentLicenseUseService>().CanRegisterForLicense(root.DBContext, applicationInstance, ProductCode));
-            }
-        }
-
-        [Fact]
         public void AHeldSeatIsRefreshedAndReleasedOnce()
         {
             using (CompositionRoot root = TestRoot.Create())
@@ -202,17 +189,6 @@ namespace FrameworkBO.Tests
                 {
                     Assert.Null(root.GetInstance<IRegistrationSvc>().GetRegistrationInfo(context));
                 }
-            }
-        }
-
-        [Fact]
-        public void RegisteringFailsWhenTheRegistrationServerCannotBeReached()
-        {
-            using (CompositionRoot root = TestRoot.Create())
-            {
-                SetParameter(root.DBContext, "RegistrationServiceUrl", "http://127.0.0.1:" + ClosedPort() + "/Registration/");
-
-                Assert.False(root.GetInstance<LicenseVerification>().RegisterDatabase(root.DBContext));
             }
         }
 

@@ -676,9 +676,7 @@ namespace FrameworkBO.Tests
         {
             using (ObjectContext oc = db.GetObjectContext("setup", true))
             {
-                Person person = new PersonFactory(oc).CreateObject();
-                person.FirstName = "Jane";
-                person.LastName = "Doe";
+                Person person = ChartData.NewPerson(oc, "Jane", "Doe");
                 grants(oc, person.PersonUid);
                 oc.SaveChanges();
                 return person.PersonUid;

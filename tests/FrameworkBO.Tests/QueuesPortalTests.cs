@@ -52,9 +52,7 @@ namespace FrameworkBO.Tests
 
         private static Guid PortalUser(ObjectContext oc, string first, string last, bool? access)
         {
-            Person person = new PersonFactory(oc).CreateObject();
-            person.FirstName = first;
-            person.LastName = last;
+            Person person = ChartData.NewPerson(oc, first, last);
             new PersonWebFactory(oc).CreateObject(person.PersonUid).FacilityPortalWebAccess = access;
             return person.PersonUid;
         }
@@ -96,10 +94,7 @@ namespace FrameworkBO.Tests
             Guid noWeb, noAccess;
             using (ObjectContext oc = p.Context())
             {
-                Person person = new PersonFactory(oc).CreateObject();
-                person.FirstName = "Nat";
-                person.LastName = "Noweb";
-                noWeb = person.PersonUid;
+                noWeb = ChartData.NewPerson(oc, "Nat", "Noweb").PersonUid;
                 noAccess = PortalUser(oc, "Ned", "Staff", false);
                 oc.SaveChanges();
             }

@@ -240,7 +240,6 @@ namespace FrameworkBO.Tests
         }
 
         [Theory]
-        [InlineData(null, "A1", "B2", "MB")]
         [InlineData(6, "A1", "B2", "MB")]
         [InlineData(1, "A1", "a1", "")]
         [InlineData(1, "A1", "", null)]

@@ -16,6 +16,7 @@ using Neo.Core;
 using Newtonsoft.Json.Linq;
 using Stubs.Corepoint;
 using Xunit;
+using static FrameworkBO.Tests.ChartData;
 
 namespace FrameworkBO.Tests
 {
@@ -45,14 +46,6 @@ namespace FrameworkBO.Tests
         private static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
-
-        private static Person NewPerson(ObjectContext oc, string first, string last)
-        {
-            Person person = new PersonFactory(oc).CreateObject();
-            person.FirstName = first;
-            person.LastName = last;
-            return person;
         }
 
         private static Patient NewPatient(ObjectContext oc, string first, string last)

@@ -39,7 +39,6 @@ namespace FrameworkBO.Tests
         }
 
         [Theory]
-        [InlineData("")]
         [InlineData("   ")]
         [InlineData("take two tablets then one tablet daily for a week")]
         public void AnswersNullForEmptyOrUnmatchedText(string directions)

@@ -16,6 +16,7 @@ using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
 using TXTextControl;
 using Xunit;
+using static FrameworkBO.Tests.ChartData;
 
 namespace FrameworkBO.Tests
 {
@@ -245,15 +246,18 @@ namespace FrameworkBO.Tests
             {
                 var service = root.GetInstance<TXTextControlFormattingService>();
                 control.Create();
-                control.Load("\u2611 Done\n", StringStreamType.PlainText);
-                control.Select(7, 0);
+                control.Load("\U0001F518 Yes\n\u2611 Done\n", StringStreamType.PlainText);
+                control.Select(3, 0);
 
                 service.FixSymbolFonts(control);
 
-                Assert.Equal(7, control.Selection.Start);
-                control.Select(0, 1);
+                Assert.Equal(3, control.Selection.Start);
+                // The radio glyph before the last checked box gets the symbol font too.
+                control.Select(0, 2);
                 Assert.Equal("Segoe UI Symbol", control.Selection.FontName);
-                control.Select(2, 4);
+                control.Select(7, 1);
+                Assert.Equal("Segoe UI Symbol", control.Selection.FontName);
+                control.Select(9, 4);
                 Assert.Equal("Arial", control.Selection.FontName);
 
                 control.Select(control.Text.Length, 0);
@@ -337,24 +341,6 @@ namespace FrameworkBO.Tests
         }
 
         [Fact]
-        public void SymbolFontsReachRadioGlyphsBeforeTheLastCheckedBox()
-        {
-            using (CompositionRoot root = TestRoot.Create())
-            using (ITextControl control = root.GetInstance<ITextControlFactory>().Create())
-            {
-                control.Create();
-                control.Load("\U0001F518 Yes\n\u2611 Done\n", StringStreamType.PlainText);
-
-                root.GetInstance<TXTextControlFormattingService>().FixSymbolFonts(control);
-
-                control.Select(0, 2);
-                Assert.Equal("Segoe UI Symbol", control.Selection.FontName);
-                control.Select(7, 1);
-                Assert.Equal("Segoe UI Symbol", control.Selection.FontName);
-            }
-        }
-
-        [Fact]
         public void NoAuditIsWrittenForATemplateThatIsNoClinicalSummary()
         {
             using (CompositionRoot root = TestRoot.Create())
@@ -396,11 +382,6 @@ namespace FrameworkBO.Tests
         #endregion
 
         #region Templates and records made through the code
-
-        private static ObjectContext Context(CompositionRoot root)
-        {
-            return root.GetInstance<IDBContext>().GetObjectContext("templates", true);
-        }
 
         private static string Rtf(params string[] paragraphs)
         {
@@ -465,14 +446,6 @@ namespace FrameworkBO.Tests
             }
         }
 
-        private static Provider NewProvider(ObjectContext c, string first, string last)
-        {
-            Person person = new PersonFactory(c).CreateObject();
-            person.FirstName = first;
-            person.LastName = last;
-            return new ProviderFactory(c).CreateObject(person.PersonUid);
-        }
-
         /// <summary>
         /// Jane Doe's visit of 20 May 2024 with Lisa Cuddy, rendered by Gregory House, and the
         /// "Visit Summary" template of visits.
@@ -481,17 +454,11 @@ namespace FrameworkBO.Tests
         {
             using (ObjectContext c = Context(root))
             {
-                Person person = new PersonFactory(c).CreateObject();
-                person.FirstName = "Jane";
-                person.LastName = "Doe";
-                Patient patient = new PatientFactory(c).CreateObject(person.PersonUid);
+                Patient patient = NewPatient(c, "Jane", "Doe");
                 patient.MedicalRecordNumber = "MRN-7";
                 Provider house = NewProvider(c, "Gregory", "House");
-                Visit visit = new VisitFactory(c).CreateObject();
-                visit.PatientUid = patient.PersonUid;
-                visit.ProviderUid = NewProvider(c, "Lisa", "Cuddy").PersonUid;
+                Visit visit = NewVisit(c, patient.PersonUid, NewProvider(c, "Lisa", "Cuddy").PersonUid, new DateTime(2024, 5, 20));
                 visit.RenderingProviderUid = house.PersonUid;
-                visit.VisitDate = (NeoDate)new DateTime(2024, 5, 20);
                 ListFormattingTemplate template = NewTemplate(c, "Visit Summary", "Visit", Rtf(
                     "Visit of " + Field("Visit.PatientLastName") + " on " + Field("Visit.VisitDate <Format FormatString=\"M/d/yyyy\" />")));
                 template.QualifiesAsClinicalSummary = clinicalSummary;

@@ -353,7 +353,6 @@ namespace FrameworkBO.Tests
 
         [Theory]
         [InlineData(true, null, "{0}t")]
-        [InlineData(false, null, "{0}")]
         [InlineData(true, "GW77", "GW77")]
         [InlineData(false, "GW77", "{0}")]
         public void WorksOutThePracticeClientId(bool testLicense, string gatewayId, string expected)

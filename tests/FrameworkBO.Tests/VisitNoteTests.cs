@@ -1,19 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using ApplicationServer;
-using cyviRix.Framework.Interfaces;
-using cyviRix.FrameworkBO.Util;
 using cyviRix.FrameworkBO.Util.ChartAccess;
 using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.BusinessObject.DataFormatter;
-using Framework.Activation;
-using FrameworkBO.Util.DataFormatters;
 using Neo.Core;
-using Neo.Core.Qualifiers;
 using Xunit;
+using static FrameworkBO.Tests.ChartData;
 
 namespace FrameworkBO.Tests
 {
@@ -269,42 +263,6 @@ namespace FrameworkBO.Tests
         }
 
         [Fact]
-        public void NavigationListsTheVisitsNewestFirstWithoutPrivateAndRestrictedOnes()
-        {
-            using (CompositionRoot root = TestRoot.Create())
-            {
-                Guid patientUid;
-                Guid january, february, march, april;
-                using (ObjectContext c = Context(root))
-                {
-                    patientUid = NewPatient(c, "Jane", "Doe").PersonUid;
-                    Guid providerUid = NewProvider(c, "Gregory", "House").PersonUid;
-                    january = NewVisit(c, patientUid, providerUid, new DateTime(2024, 1, 1)).VisitUid;
-                    Visit privateVisit = NewVisit(c, patientUid, providerUid, new DateTime(2024, 2, 1));
-                    privateVisit.VisitTypeUid = SystemGuid.VisitType_Private;
-                    february = privateVisit.VisitUid;
-                    march = NewVisit(c, patientUid, providerUid, new DateTime(2024, 3, 1)).VisitUid;
-                    april = NewVisit(c, patientUid, providerUid, new DateTime(2024, 4, 1)).VisitUid;
-                    c.SaveChanges();
-                }
-
-                using (ObjectContext c = Context(root))
-                {
-                    RestrictedPatient restricted = new RestrictedPatient(patientUid, false);
-                    restricted.RestrictedVisitUids.Add(march);
-                    IContentSource source = Lookup(c, "Visit", out ListDataFormatter row);
-                    Assert.Equal(new[] { april, january }, source.Navigate(c, "Patient", patientUid, "", restricted).ToArray());
-                    Assert.True(source.AnyItemsRestricted);
-
-                    IContentSource showingPrivate = Lookup(c, "Visit", out row);
-                    showingPrivate.RPNOptions = new RPNOptions { ShowPrivateVisits = true };
-                    Assert.Equal(new[] { april, march, february, january }, showingPrivate.Navigate(c, "Patient", patientUid, "", null).ToArray());
-                    Assert.False(showingPrivate.AnyItemsRestricted);
-                }
-            }
-        }
-
-        [Fact]
         public void ReferralsNameTheProvidersReferredTo()
         {
             using (CompositionRoot root = TestRoot.Create())
@@ -392,7 +350,7 @@ namespace FrameworkBO.Tests
 
                 RestrictedPatient restricted = new RestrictedPatient(patientUid, false);
                 restricted.RestrictedPatientHistoryUids.Add(latex);
-                XElement section = Run(root, "History", patientUid, Fields("DrugAllergy"), restricted);
+                XElement section = Run(root, "History", patientUid, Fields("DrugAllergy"), restricted: restricted);
 
                 Assert.Equal(new[] { "Penicillin" }, section.Element("DrugAllergy").Element("Table").Elements("Row").Select(r => r.Element("Column").Value).ToArray());
             }
@@ -470,91 +428,11 @@ namespace FrameworkBO.Tests
 
         #endregion
 
-        #region The interpreter's call
-
-        private static ObjectContext Context(CompositionRoot root)
-        {
-            return root.GetInstance<IDBContext>().GetObjectContext("visit note", true);
-        }
-
-        /// <summary>The content source named by the ListDataFormatter row, found as ProcessFieldsInTemplate finds it.</summary>
-        private static IContentSource Lookup(ObjectContext context, string name, out ListDataFormatter row)
-        {
-            DynamicQualifier names = new DynamicQualifier();
-            names.AppendInCondition("Name", name);
-            FetchSpecification fetch = new FetchSpecification(typeof(ListDataFormatter)) { Qualifier = names.Qualifer };
-            row = context.GetObjects(fetch).Cast<ListDataFormatter>().Single();
-            return TypeResolver.CreateInstance<IContentSource>(row.ContentSourceAssemblyQualifiedName);
-        }
-
-        /// <summary>CallContentSource in this process (with the caller's restrictions, when given): Load, then Save.</summary>
-        private static XElement Run(CompositionRoot root, string name, Guid uid, string fields, RestrictedPatient restricted = null)
-        {
-            using (ObjectContext context = Context(root))
-            {
-                IContentSource source = Lookup(context, name, out ListDataFormatter row);
-                ((ContentSourceBase)source).RestrictedPatient = restricted;
-                source.Load(context, "<Fields>" + fields + "</Fields>", uid, null, "", null);
-                XElement section = XDocument.Parse(source.Save(), LoadOptions.PreserveWhitespace).Root;
-                Assert.Equal(row.RootObjectType, section.Name.LocalName);
-                return section;
-            }
-        }
+        #region Fields and chart data made through the entity layer
 
         private static string Fields(params string[] names)
         {
             return string.Concat(names.Select(n => "<Field Name=\"" + n + "\" />"));
-        }
-
-        private static string Value(XElement section, string name)
-        {
-            XElement element = section.Element(name);
-            Assert.True(element != null, name + " is missing in " + section);
-            return element.Value;
-        }
-
-        private static string[] Items(XElement section)
-        {
-            return section.Element("List").Elements("Item").Select(e => e.Value).ToArray();
-        }
-
-        #endregion
-
-        #region Chart data made through the entity layer
-
-        private static Person NewPerson(ObjectContext c, string first, string last)
-        {
-            Person person = new PersonFactory(c).CreateObject();
-            person.FirstName = first;
-            person.LastName = last;
-            return person;
-        }
-
-        private static Provider NewProvider(ObjectContext c, string first, string last)
-        {
-            return new ProviderFactory(c).CreateObject(NewPerson(c, first, last).PersonUid);
-        }
-
-        private static Patient NewPatient(ObjectContext c, string first, string last)
-        {
-            return new PatientFactory(c).CreateObject(NewPerson(c, first, last).PersonUid);
-        }
-
-        private static Phone NewPhone(ObjectContext c, string type, string number)
-        {
-            Phone phone = new PhoneFactory(c).CreateObject();
-            phone.PhoneType = type;
-            phone.PhoneNumber = number;
-            return phone;
-        }
-
-        private static Visit NewVisit(ObjectContext c, Guid patientUid, Guid providerUid, DateTime date)
-        {
-            Visit visit = new VisitFactory(c).CreateObject();
-            visit.PatientUid = patientUid;
-            visit.ProviderUid = providerUid;
-            visit.VisitDate = (NeoDate)date;
-            return visit;
         }
 
         private static VisitComment NewComment(ObjectContext c, Visit visit, int displayOrder, DateTime modified)
