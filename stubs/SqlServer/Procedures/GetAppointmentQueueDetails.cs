@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using static Stubs.SqlServer.Procedures.ProcedureRows;
 
 namespace Stubs.SqlServer.Procedures
 {
@@ -163,13 +164,6 @@ namespace Stubs.SqlServer.Procedures
             return result;
         }
 
-        private static IEnumerable<DataRow> Rows(Database db, string table)
-        {
-            return db.Data.Tables.Contains(table)
-                ? db.Data.Tables[table].Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).ToList()
-                : new List<DataRow>();
-        }
-
         private static Dictionary<Guid, DataRow> Index(Database db, string table, string key)
         {
             var index = new Dictionary<Guid, DataRow>();
@@ -183,24 +177,6 @@ namespace Stubs.SqlServer.Procedures
         private static DataRow Find(Dictionary<Guid, DataRow> index, Guid key)
         {
             return key != Guid.Empty && index.TryGetValue(key, out DataRow row) ? row : null;
-        }
-
-        /// <summary>The cell of that column, DBNull when the row or column is missing.</summary>
-        private static object Cell(DataRow row, string column)
-        {
-            return row != null && row.Table.Columns.Contains(column) ? row[column] : DBNull.Value;
-        }
-
-        private static Guid Uid(DataRow row, string column)
-        {
-            object value = SqlValue.ChangeType(Cell(row, column), typeof(Guid));
-            return value is Guid uid ? uid : Guid.Empty;
-        }
-
-        private static DateTime? Time(DataRow row, string column)
-        {
-            object value = SqlValue.ChangeType(Cell(row, column), typeof(DateTime));
-            return value is DateTime time ? time : (DateTime?)null;
         }
 
         /// <summary>"Last, First" of the person.</summary>

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using static Stubs.SqlServer.Procedures.ProcedureRows;
 
 namespace Stubs.SqlServer.Procedures
 {
@@ -47,21 +48,9 @@ namespace Stubs.SqlServer.Procedures
             return result;
         }
 
-        private static IEnumerable<DataRow> Rows(Database db, string table)
-        {
-            return db.Data.Tables.Contains(table)
-                ? db.Data.Tables[table].Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).ToList()
-                : new List<DataRow>();
-        }
-
         private static DataRow Find(Database db, string table, string key, Guid uid)
         {
             return uid == Guid.Empty ? null : Rows(db, table).FirstOrDefault(r => Uid(Cell(r, key)) == uid);
-        }
-
-        private static object Cell(DataRow row, string column)
-        {
-            return row != null && row.Table.Columns.Contains(column) ? row[column] : DBNull.Value;
         }
 
         private static Guid Uid(object value)
