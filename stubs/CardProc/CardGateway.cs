@@ -13,8 +13,9 @@ namespace Stubs.CardProc
 {
     /// <summary>
     /// The gateway's service (contract IService1, BasicHttpBinding) at
-    /// http://127.0.0.1:&lt;free port&gt;/CardProc/Service1.svc. It holds no payment of its own:
-    /// nothing is due until <see cref="SetDuePayment"/> says so. Any sign-in is accepted.
+    /// http://127.0.0.1:&lt;free port&gt;/CardProc/Service1.svc or at a given address. It holds no
+    /// payment of its own: nothing is due until <see cref="SetDuePayment"/> says so. Any sign-in is
+    /// accepted.
     /// Queries are clauses "(X=value)" joined by "&amp;&amp;"; a record matches when every clause
     /// matches one of its fields (a clause on an unknown field matches nothing).
     /// </summary>
@@ -25,9 +26,9 @@ namespace Stubs.CardProc
         private readonly ServiceHost host;
         private readonly Service service = new Service();
 
-        private CardGateway(int port)
+        private CardGateway(string url)
         {
-            Url = "http://127.0.0.1:" + port + "/CardProc/Service1.svc";
+            Url = url;
             host = new ServiceHost(service, new Uri(Url));
             host.AddServiceEndpoint(typeof(IService1), new BasicHttpBinding(), string.Empty);
             host.Open();
@@ -43,7 +44,13 @@ namespace Stubs.CardProc
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            return new CardGateway(port);
+            return new CardGateway("http://127.0.0.1:" + port + "/CardProc/Service1.svc");
+        }
+
+        /// <summary>Starts the gateway at url (an http address on this machine); it holds no due payment either.</summary>
+        public static CardGateway Start(string url)
+        {
+            return new CardGateway(url);
         }
 
         /// <summary>

@@ -97,7 +97,8 @@ namespace Leadtools.Codecs
             using (Image image = Image.FromStream(stream))
             {
                 var bitmap = new Bitmap(image);
-                bitmap.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+                float x = image.HorizontalResolution, y = image.VerticalResolution;
+                bitmap.SetResolution(x > 0 ? x : 96, y > 0 ? y : 96); // a file that names no resolution reads as 96 dpi
                 return new RasterImage(bitmap);
             }
         }

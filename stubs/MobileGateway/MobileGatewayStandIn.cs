@@ -37,6 +37,12 @@ namespace Stubs.MobileGateway
             return new MobileGatewayStandIn("http://127.0.0.1:" + FreePort(), apiKey);
         }
 
+        /// <summary>The process's gateway at baseUrl, accepting apiKey (started on first use).</summary>
+        public static MobileGatewayStandIn At(string baseUrl, string apiKey)
+        {
+            return Shared(baseUrl, url => new MobileGatewayStandIn(url, apiKey));
+        }
+
         /// <summary>Registers a practice client id and the relay address of its app server.</summary>
         public void AddAppServer(string clientId, string relayUrl)
         {

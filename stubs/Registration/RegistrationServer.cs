@@ -9,8 +9,9 @@ using System.Threading;
 namespace Stubs.Registration
 {
     /// <summary>
-    /// Listens on http://127.0.0.1:&lt;free port&gt;/Registration/ and answers every request with
-    /// 403 Forbidden and the reason as text: it registers no database and issues no licence.
+    /// Listens on http://127.0.0.1:&lt;free port&gt;/Registration/ or at a given address and answers
+    /// every request with 403 Forbidden and the reason as text: it registers no database and issues
+    /// no licence.
     /// </summary>
     public sealed class RegistrationServer : IDisposable
     {
@@ -18,9 +19,9 @@ namespace Stubs.Registration
         private readonly Thread thread;
         private int refused;
 
-        private RegistrationServer(int port)
+        private RegistrationServer(string url)
         {
-            Url = "http://127.0.0.1:" + port + "/Registration/";
+            Url = url.EndsWith("/", StringComparison.Ordinal) ? url : url + "/";
             listener.Prefixes.Add(Url);
             listener.Start();
             thread = new Thread(Serve) { IsBackground = true, Name = "RegistrationServer" };
@@ -40,7 +41,13 @@ namespace Stubs.Registration
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            return new RegistrationServer(port);
+            return new RegistrationServer("http://127.0.0.1:" + port + "/Registration/");
+        }
+
+        /// <summary>Starts a server on url (an http address on this machine; a trailing '/' is added when missing).</summary>
+        public static RegistrationServer Start(string url)
+        {
+            return new RegistrationServer(url);
         }
 
         public void Dispose()

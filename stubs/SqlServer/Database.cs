@@ -57,7 +57,10 @@ namespace Stubs.SqlServer
             }
         }
 
-        /// <summary>Returns the table of that name, making it from schema when missing or only read from XML so far.</summary>
+        /// <summary>
+        /// Returns the table of that name, making it from schema when missing or only read from XML so far;
+        /// a view's rows are first computed from the base tables (see <see cref="IView"/>).
+        /// </summary>
         public DataTable EnsureTable(string name, Func<DataTable> schema)
         {
             lock (SyncRoot)
@@ -66,6 +69,7 @@ namespace Stubs.SqlServer
                 if (existing != null && !existing.ExtendedProperties.ContainsKey(InferredKey))
                 {
                     Track(existing);
+                    ViewRegistry.Refresh(this, existing);
                     return existing;
                 }
                 DataTable table = schema();
@@ -84,6 +88,7 @@ namespace Stubs.SqlServer
                 table.AcceptChanges();
                 Data.Tables.Add(table);
                 Track(table);
+                ViewRegistry.Refresh(this, table);
                 return table;
             }
         }

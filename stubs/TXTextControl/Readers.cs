@@ -9,10 +9,8 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.Content;
-using PdfSharp.Pdf.Content.Objects;
-using PdfSharp.Pdf.IO;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
 
 namespace TXTextControl
 {
@@ -57,104 +55,36 @@ namespace TXTextControl
         }
 
         /// <summary>
-        /// The text of a PDF, a line for each run of text drawn on one baseline and a new section (on a
-        /// new page) for each page after the first. Text in fonts with two-byte codes is left out.
+        /// The text of a PDF, read by PdfPig: a line for each run of letters drawn on one baseline (top to bottom,
+        /// left to right) and a new section (on a new page) for each page after the first.
         /// </summary>
         private static ParsedDocument PdfText(byte[] data)
         {
             var document = new ParsedDocument();
             TextPart body = document.Body;
             var format = new CharFormat();
-            using (var stream = new MemoryStream(data))
-            using (PdfDocument pdf = PdfReader.Open(stream, PdfDocumentOpenMode.ReadOnly))
+            using (PdfDocument pdf = PdfDocument.Open(data))
             {
-                for (int p = 0; p < pdf.PageCount; p++)
+                foreach (var page in pdf.GetPages())
                 {
-                    if (p > 0)
+                    if (page.Number > 1)
                     {
                         var section = new ParsedSection();
                         document.Sections.Add(section);
                         body.Spans.Add(new Span(SpanKind.Section, section) { Part = body, Pos = body.Length });
                     }
-                    var lines = new List<string>();
-                    var current = new StringBuilder();
-                    double? lineY = null;
-                    double y = 0;
-                    Collect(ContentReader.ReadContent(pdf.Pages[p]), ref y, ref lineY, current, lines);
-                    if (current.Length > 0)
-                        lines.Add(current.ToString());
-                    foreach (string line in lines)
-                        body.Append(line + "\n", format);
+                    var lines = new List<List<Letter>>();
+                    foreach (Letter letter in page.Letters.OrderByDescending(l => l.StartBaseLine.Y))
+                    {
+                        if (lines.Count == 0 || Math.Abs(lines[lines.Count - 1][0].StartBaseLine.Y - letter.StartBaseLine.Y) > 1)
+                            lines.Add(new List<Letter>());
+                        lines[lines.Count - 1].Add(letter);
+                    }
+                    foreach (List<Letter> line in lines)
+                        body.Append(string.Concat(line.OrderBy(l => l.StartBaseLine.X).Select(l => l.Value)) + "\n", format);
                 }
             }
             return document;
-        }
-
-        private static void Collect(CSequence sequence, ref double y, ref double? lineY, StringBuilder current, List<string> lines)
-        {
-            foreach (CObject item in sequence)
-            {
-                COperator op = item as COperator;
-                if (op == null)
-                {
-                    if (item is CSequence inner)
-                        Collect(inner, ref y, ref lineY, current, lines);
-                    continue;
-                }
-                switch (op.Name)
-                {
-                    case "BT":
-                        y = 0;
-                        break;
-                    case "Tm":
-                        if (op.Operands.Count >= 6)
-                            y = Number(op.Operands[5]);
-                        break;
-                    case "Td":
-                    case "TD":
-                        if (op.Operands.Count >= 2)
-                            y += Number(op.Operands[1]);
-                        break;
-                    case "T*":
-                        y += 1000;
-                        break;
-                    case "Tj":
-                    case "'":
-                    case "\"":
-                        if (op.Name != "Tj")
-                            y += 1000;
-                        if (op.Operands.Count > 0)
-                            Text(op.Operands[op.Operands.Count - 1] as CString, y, ref lineY, current, lines);
-                        break;
-                    case "TJ":
-                        if (op.Operands.Count > 0 && op.Operands[0] is CArray array)
-                            foreach (CObject part in array)
-                                Text(part as CString, y, ref lineY, current, lines);
-                        break;
-                }
-            }
-        }
-
-        private static void Text(CString text, double y, ref double? lineY, StringBuilder current, List<string> lines)
-        {
-            if (text == null || string.IsNullOrEmpty(text.Value) || text.Value.Any(c => c < ' '))
-                return;
-            if (lineY.HasValue && Math.Abs(lineY.Value - y) > 0.5)
-            {
-                lines.Add(current.ToString());
-                current.Clear();
-            }
-            lineY = y;
-            current.Append(text.Value);
-        }
-
-        private static double Number(CObject value)
-        {
-            if (value is CInteger integer)
-                return integer.Value;
-            if (value is CReal real)
-                return real.Value;
-            return 0;
         }
 
         /// <summary>The paragraphs of a .docx file as plain text.</summary>

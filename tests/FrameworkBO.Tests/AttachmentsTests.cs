@@ -806,6 +806,25 @@ namespace FrameworkBO.Tests
         }
 
         [Fact]
+        public void AddsTheDisclosureHeaderAndFooterToAPdfWhoseTextIsInATwoByteFont()
+        {
+            using (ObjectContext oc = root.DBContext.GetObjectContext("output", true))
+            {
+                Patient jane = AttachmentPrintParametersTests.NewPatient(oc, "Jane", "Doe");
+                // Text beyond WinAnsi is drawn by PDFsharp with PdfFontEncoding.Unicode: a Type0 font, Identity-H.
+                byte[] pdf = Pdf("HbA1c \u2264 6.5 %", null);
+                Assert.Contains("/Identity-H", Encoding.ASCII.GetString(pdf));
+
+                byte[] headed = root.GetInstance<IAttachmentOutputHeadersAndFootersService>()
+                    .AddHeadersAndFootersIfMissing(AttachmentPrintParameters.CreateWithoutAttachment(jane, "Dr. Ann Lee", (NeoDate)ServiceDate), pdf, "labs.pdf");
+
+                string text = PdfText(headed);
+                Assert.Contains("Doe, Jane vd 03-07-2024", text);
+                Assert.Contains("HbA1c \u2264 6.5 %", text);
+            }
+        }
+
+        [Fact]
         public void ConvertsAnRtfToPdf()
         {
             IConvertedAttachment converted = root.GetInstance<IAttachmentConverterService>().ConvertRtfToPdf(EncodingUtil.StringToBytes(Note), "note.Rtf");

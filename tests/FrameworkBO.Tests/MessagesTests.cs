@@ -128,8 +128,8 @@ namespace FrameworkBO.Tests
             AaMessage aa = CreateAaMessage(root.DBContext, (oc, m) =>
             {
                 Assign(oc, m.MessageUid, formerUser);
-                UserOrGroup(oc, newUser, "User");
-                UserOrGroup(oc, group, "Group");
+                new UserPRMFactory(oc).CreateObject(newUser);
+                new ListUserGroupFactory(oc).CreateObject(group).Name = "Nurses";
             });
 
             UpdateAAMessageCommandDto command = Command(aa);
@@ -152,7 +152,7 @@ namespace FrameworkBO.Tests
             Guid referralUid = Guid.NewGuid();
             AaMessage aa = CreateAaMessage(root.DBContext, (oc, m) =>
             {
-                new ViewOutstandingOrdersFactory(oc).CreateObject(referralUid).ForeignKeyIndex = 2;
+                new ObservationOrderFactory(oc).CreateObject(referralUid).PatientUid = m.PatientUid;
                 new PatientReferralFactory(oc).CreateObject(referralUid).ReferralTrackingStatusUid = Guid.NewGuid();
             });
 
@@ -229,7 +229,10 @@ namespace FrameworkBO.Tests
             CompositionRoot root = TestRoot.Create();
             Guid portalGroup = Guid.NewGuid();
             AaMessage aa = CreateAaMessage(root.DBContext, (oc, m) =>
-                new ViewFindUserAndUserGroupAndFacilityPortalGroupFactory(oc).CreateObject(portalGroup));
+            {
+                new ListUserGroupFactory(oc).CreateObject(portalGroup).Name = "Facility";
+                new RelServiceSiteUserGroupFactory(oc).CreateObject().UserGroupUid = portalGroup;
+            });
 
             UpdateAAMessageCommandDto portal = Command(aa);
             portal.AssignedUsers.Add(new AssignedUserDto { UserId = portalGroup });
@@ -807,11 +810,6 @@ namespace FrameworkBO.Tests
             MessageUser messageUser = new MessageUserFactory(oc).CreateObject();
             messageUser.MessageUid = messageUid;
             messageUser.UserUid = userUid;
-        }
-
-        private static void UserOrGroup(ObjectContext oc, Guid uid, string userGroupType)
-        {
-            new ViewFindUserAndUserGroupFactory(oc).CreateObject(uid).UserGroupType = userGroupType;
         }
 
         private static UpdateAAMessageCommandDto Command(AaMessage aa)

@@ -340,6 +340,7 @@ namespace FrameworkBO.Tests
             UIConfigurationDto stored = service.GetConfig(root.DBContext.GetObjectContext("check"), copy.Value.Pk).Value;
             Assert.Equal("Front desk (mine)", stored.Name);
             Assert.Equal("Time", (string)stored.Data["columns"][1]);
+            Assert.Contains(copy.Value.Pk, service.GetUIConfigurationList(root.DBContext.GetObjectContext("list"), "PRE").Select(c => c.Pk));
             config.Name = "Charts";
             Assert.Equal("Name already exists.", service.SaveAs(user, root.DBContext.GetObjectContext("again"), config).GetFirstError());
         }
@@ -355,8 +356,10 @@ namespace FrameworkBO.Tests
             service.UpdateUserList(user, root.DBContext.GetObjectContext("add"), new RelPersonUIConfigurationUpdateDto { itemToAdd = charts });
             service.UpdateUserList(user, root.DBContext.GetObjectContext("add"), new RelPersonUIConfigurationUpdateDto { itemToAdd = charts });
             IList<UIConfigurationDto> both = service.GetUserList(user, root.DBContext.GetObjectContext("list")).Value;
-            service.UpdateUserList(user, root.DBContext.GetObjectContext("remove"), new RelPersonUIConfigurationUpdateDto { itemsToRemove = new List<Guid> { charts }, itemToAdd = frontDesk });
+            service.UpdateUserList(user, root.DBContext.GetObjectContext("remove"), new RelPersonUIConfigurationUpdateDto { itemsToRemove = new List<Guid> { charts } });
             IList<UIConfigurationDto> one = service.GetUserList(user, root.DBContext.GetObjectContext("list")).Value;
+
+            Assert.Single(new RelPersonUIConfigurationFactory(root.DBContext.GetObjectContext("rows")).Find("PersonUid = {0}", user.UserUid));
 
             Assert.Equal(new[] { "Charts", "Front desk" }, both.Select(c => c.Name));
             Assert.Equal(new[] { frontDesk }, one.Select(c => c.Pk));
@@ -392,18 +395,23 @@ namespace FrameworkBO.Tests
 
         private static readonly DateTime Queued = new DateTime(2026, 2, 10, 9, 0, 0);
 
-        private static void QueueItem(ObjectContext oc, Person patient, Guid provider, RWQForeignKeyIndexEnum kind, double hours, bool ready = false, int? deaSchedule = null)
+        /// <summary>
+        /// An unsent prescription in a new visit of the patient with the provider, last changed hours
+        /// after Queued; ready is queued for transmission, medid its drug's First Databank MEDID.
+        /// </summary>
+        private static RelVisitMedication Prescription(ObjectContext oc, Person patient, Guid provider, double hours, bool ready = false, int medid = 0)
         {
-            ViewRxWorkflowQueue2 item = new ViewRxWorkflowQueue2Factory(oc).CreateObject();
-            item.PatientUid = patient?.PersonUid ?? Guid.Empty;
-            item.PatientLastName = patient?.LastName;
-            item.PatientFirstName = patient?.FirstName;
-            item.ProviderUid = provider;
-            item.ForeignKeyIndex = (int)kind;
-            item.RxWorkflowQueuedDateTime = Queued.AddHours(hours);
-            item.IsReadyToPrescribe = ready;
-            item.DEAScheduleNull = deaSchedule;
-            item.MedicationSIGUid = Guid.NewGuid();
+            Visit visit = new VisitFactory(oc).CreateObject();
+            visit.PatientUid = patient?.PersonUid ?? Guid.Empty;
+            visit.ProviderUid = provider;
+            MedicationSIG medication = new MedicationSIGFactory(oc).CreateObject();
+            medication.FDB_MEDID = medid;
+            RelVisitMedication prescription = new RelVisitMedicationFactory(oc).CreateObject();
+            prescription.VisitUid = visit.VisitUid;
+            prescription.MedicationSIGUid = medication.MedicationSIGUid;
+            prescription.eRxStatusUid = ready ? SystemGuid.eRxQueueForTransmissionStatusUid : Guid.Empty;
+            prescription.LastModifiedDate = Queued.AddHours(hours);
+            return prescription;
         }
 
         private static CompositionRoot SeedRxQueue(out Guid provider, out Guid smith, out Guid adams)
@@ -422,11 +430,16 @@ namespace FrameworkBO.Tests
                 ann.LastName = "Adams";
                 smith = john.PersonUid;
                 adams = ann.PersonUid;
-                QueueItem(oc, john, provider, RWQForeignKeyIndexEnum.Unsent, 2, ready: true, deaSchedule: 2);
-                QueueItem(oc, john, provider, RWQForeignKeyIndexEnum.Unsent, 1);
-                QueueItem(oc, ann, provider, RWQForeignKeyIndexEnum.Refill, 0);
-                QueueItem(oc, ann, Guid.NewGuid(), RWQForeignKeyIndexEnum.Change, -1);
-                QueueItem(oc, null, provider, RWQForeignKeyIndexEnum.Unsent, -2);
+                ViewFindDispensable controlled = new ViewFindDispensableFactory(oc).CreateObject();
+                controlled.MEDID = 424242;
+                controlled.FederalDEAClassCode = "2";
+                Prescription(oc, john, provider, 2, ready: true, medid: 424242);
+                Prescription(oc, john, provider, 1);
+                Prescription(oc, john, provider, 0).Prescribed = true;
+                Prescription(oc, john, provider, 0).IsDelete = true;
+                Prescription(oc, ann, provider, 0);
+                Prescription(oc, ann, Guid.NewGuid(), -1);
+                Prescription(oc, null, provider, -2);
                 oc.SaveChanges();
             }
             return root;
@@ -461,10 +474,12 @@ namespace FrameworkBO.Tests
             CompositionRoot root = SeedRxQueue(out Guid provider, out Guid smith, out Guid adams);
             IRxWorkflowService service = root.GetInstance<IRxWorkflowService>();
 
-            IList<RxWorkflowQueueDto> changes = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("a"), new Guid[0], new RxWorkflowQueueSearchDto { ByChangeMessages = true, ByRefillMessages = true }).Value;
-            IList<RxWorkflowQueueDto> john = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("b"), new[] { provider }, new RxWorkflowQueueSearchDto { PatientIds = new List<Guid> { smith } }).Value;
+            IList<RxWorkflowQueueDto> messages = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("a"), new Guid[0], new RxWorkflowQueueSearchDto { ByChangeMessages = true, ByRefillMessages = true }).Value;
+            IList<RxWorkflowQueueDto> unsent = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("b"), new Guid[0], new RxWorkflowQueueSearchDto { ByUnsentPrescriptions = true, PatientIds = new List<Guid> { adams } }).Value;
+            IList<RxWorkflowQueueDto> john = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("c"), new[] { provider }, new RxWorkflowQueueSearchDto { PatientIds = new List<Guid> { smith } }).Value;
 
-            RxWorkflowQueueDto ann = Assert.Single(changes);
+            Assert.Empty(messages);
+            RxWorkflowQueueDto ann = Assert.Single(unsent);
             Assert.Equal(2, ann.TotalNumberOfPrescriptions);
             Assert.Equal(Queued.AddHours(-1), ann.OldestRxWorkflowQueuedDateTime);
             Assert.Equal(smith, Assert.Single(john).PatientId);

@@ -363,7 +363,6 @@ namespace FrameworkBO.Tests
                 self.Name = "Self";
                 AccountResponsibleParty party = new AccountResponsiblePartyFactory(oc).CreateObject();
                 party.PersonUid = patient.PersonUid;
-                new ViewResponsiblePartyFactory(oc).CreateObject(party.AccountResponsiblePartyUid);
                 Account account = new AccountFactory(oc).CreateObject();
                 account.AccountResponsiblePartyUid = party.AccountResponsiblePartyUid;
                 account.ResponsiblePartyRelationshipUid = self.RelationshipUid;
@@ -403,15 +402,21 @@ namespace FrameworkBO.Tests
                     diagnosis.DisplayOrder = order;
                     diagnosis.Code10 = code;
                 }
+                ListProcedure officeVisit = new ListProcedureFactory(oc).CreateObject();
+                officeVisit.Code = "99213";
+                ListServiceSite office = new ListServiceSiteFactory(oc).CreateObject();
+                office.Name = "Main Office";
+                ARBatch batch = new ARBatchFactory(oc).CreateObject();
+                batch.GLDate = new DateTime(2026, 2, 1);
                 SuperbillProcedure line = new SuperbillProcedureFactory(oc).CreateObject();
                 line.SuperbillUid = superbill.SuperbillUid;
                 line.DiagnosisPointer1 = 2;
-                ViewSuperbillProcedure procedure = new ViewSuperbillProcedureFactory(oc).CreateObject(line.SuperbillProcedureUid);
-                procedure.SuperbillUid = superbill.SuperbillUid;
-                procedure.Code = "99213";
-                procedure.Units = 1;
-                procedure.TotalAllowed = 85m;
-                procedure.ProcedureServiceDateStart = new DateTime(2026, 1, 20);
+                line.ProcedureUid = officeVisit.ProcedureUid;
+                line.ServiceSiteUid = office.ServiceSiteUid;
+                line.ARBatchUid = batch.ARBatchUid;
+                line.Units = 1;
+                line.TotalAllowed = 85m;
+                line.ServiceDateStart = new DateTime(2026, 1, 20);
                 AR_ViewSuperbillProcedureAggregate lineBalances = new AR_ViewSuperbillProcedureAggregateFactory(oc).CreateObject(line.SuperbillProcedureUid);
                 lineBalances.Liability = 100m;
                 lineBalances.Distribution = 60m;
@@ -443,6 +448,8 @@ namespace FrameworkBO.Tests
                 Assert.Equal("Self", (string)claim["Guarantor"]["Relation"]);
                 JToken line0 = claim["Procedures"].Single();
                 Assert.Equal("99213", (string)line0["CPTCode"]);
+                Assert.Equal("Main Office", (string)line0["PlaceOfService"]);
+                Assert.Equal(new DateTime(2026, 2, 1), (DateTime)line0["DOP"]);
                 Assert.Equal("I10", (string)line0["DX1"]);
                 Assert.True((bool)line0["IsGuarantorSelf"]);
                 Assert.Equal(4, (int)line0["ProcedureStatusID"]);

@@ -220,18 +220,19 @@ namespace FrameworkBO.Tests
                 mine = UtilTestData.Filter(oc, "My messages");
                 assigned = UtilTestData.Filter(oc, "Assigned to me", "radioAssignedMe");
                 createdOpen = UtilTestData.Filter(oc, "Created by me, open", "radioCreatedByMe", "_radioIncomplete");
-                UtilTestData.Message(oc, routine, colleague, false, new[] { me }, new[] { me, colleague });
-                UtilTestData.Message(oc, stat, colleague, true, new[] { me }, new[] { me });
-                openOfMine = UtilTestData.Message(oc, stat, me, false, new[] { colleague }, new[] { colleague });
-                UtilTestData.Message(oc, routine, me, true, new[] { colleague }, new[] { colleague, me });
-                UtilTestData.Message(oc, stat, colleague, false, new[] { colleague }, new[] { colleague });
+                UtilTestData.Message(oc, routine, colleague, false, new[] { me });
+                UtilTestData.Message(oc, stat, colleague, true, new[] { me });
+                openOfMine = UtilTestData.Message(oc, stat, me, false, new[] { colleague });
+                UtilTestData.Message(oc, routine, me, true, new[] { colleague });
+                UtilTestData.Message(oc, stat, colleague, false, new[] { colleague });
+                UtilTestData.AssignToGroupOf(oc, UtilTestData.Message(oc, routine, colleague, false, new Guid[0]), me);
                 oc.SaveChanges();
             }
 
             XElement counts = XElement.Parse(root.GetInstance<MessageFilter>().GetMessageViewCounts(root.DBContext, new[] { mine, assigned, createdOpen }, me, 2));
 
             Assert.Equal(new[] { "Routine", "Stat" }, counts.Element("columns").Elements("column").Select(c => (string)c.Attribute("name")));
-            Assert.Equal(new[] { 2, 1 }, UtilTestData.Counts(counts, mine, "Routine", "Stat"));
+            Assert.Equal(new[] { 3, 2 }, UtilTestData.Counts(counts, mine, "Routine", "Stat"));
             Assert.Equal(new[] { 1, 1 }, UtilTestData.Counts(counts, assigned, "Routine", "Stat"));
             Assert.Equal(new[] { 0, 1 }, UtilTestData.Counts(counts, createdOpen, "Routine", "Stat"));
             using (ObjectContext view = root.GetInstance<MessageFilter>().GetMessageView(root.DBContext, createdOpen, me))
@@ -266,8 +267,8 @@ namespace FrameworkBO.Tests
             {
                 UtilTestData.Permit(oc, me, 1 | 2 | 4);
                 ListMessageUrgency routine = UtilTestData.Urgency(oc, "Routine", -2);
-                UtilTestData.Message(oc, routine, colleague, false, new[] { me }, new[] { me }, SystemGuid.FacilityPortalMessageType);
-                plain = UtilTestData.Message(oc, routine, colleague, false, new[] { me }, new[] { me });
+                UtilTestData.Message(oc, routine, colleague, false, new[] { me }, SystemGuid.FacilityPortalMessageType);
+                plain = UtilTestData.Message(oc, routine, colleague, false, new[] { me });
                 oc.SaveChanges();
             }
 
@@ -780,29 +781,44 @@ namespace FrameworkBO.Tests
                 + "</Filter>";
         }
 
-        /// <summary>A message of the message center: its urgency, creator, completion, assignees and the users who see it.</summary>
-        public static Guid Message(ObjectContext oc, ListMessageUrgency urgency, Guid createdBy, bool completed, Guid[] assignedTo, Guid[] seenBy, Guid? messageType = null)
+        /// <summary>
+        /// A message of the message center: its urgency, creator, completion and assigned users; a
+        /// message type gives it a sub type of that type.
+        /// </summary>
+        public static Guid Message(ObjectContext oc, ListMessageUrgency urgency, Guid createdBy, bool completed, Guid[] assignedTo, Guid? messageType = null)
         {
-            ViewMessageFilter message = new ViewMessageFilterFactory(oc).CreateObject();
+            Message message = new MessageFactory(oc).CreateObject();
             message.MessageUrgencyUid = urgency.MessageUrgencyUid;
-            message.MessageUrgency = urgency.Name;
-            message.MessageTypeUid = messageType ?? SystemGuid.PatientGeneralQuestionSubMessageType;
             message.CreatedByUid = createdBy;
             message.CreatedDate = DateTime.Now;
-            message.DateCompleted = completed ? DateTime.Now : (DateTime?)null;
+            if (completed)
+            {
+                message.Complete(createdBy);
+            }
+            if (messageType != null)
+            {
+                ListMessageSubType subType = new ListMessageSubTypeFactory(oc).CreateObject();
+                subType.MessageTypeUid = messageType.Value;
+                message.MessageSubTypeUid = subType.MessageSubTypeUid;
+            }
             foreach (Guid userUid in assignedTo)
             {
                 MessageUser assignee = new MessageUserFactory(oc).CreateObject();
                 assignee.MessageUid = message.MessageUid;
                 assignee.UserUid = userUid;
             }
-            foreach (Guid userUid in seenBy)
-            {
-                ViewMessageFilterACL reader = new ViewMessageFilterACLFactory(oc).CreateObject();
-                reader.MessageUid = message.MessageUid;
-                reader.UserUid = userUid;
-            }
             return message.MessageUid;
+        }
+
+        /// <summary>Assigns the message to a new user group whose one member is the user.</summary>
+        public static void AssignToGroupOf(ObjectContext oc, Guid messageUid, Guid memberUid)
+        {
+            UserGroupMember member = new UserGroupMemberFactory(oc).CreateObject();
+            member.UserGroupUid = Guid.NewGuid();
+            member.MemberUserUid = memberUid;
+            MessageUser assignee = new MessageUserFactory(oc).CreateObject();
+            assignee.MessageUid = messageUid;
+            assignee.UserGroupUid = member.UserGroupUid;
         }
 
         /// <summary>The counts a filter of GetMessageViewCounts gives for the urgencies.</summary>

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using ApplicationServer;
+using cyviRix.FrameworkBO.Services.NCPDP;
 using cyviRix.FrameworkBO.Util.ChartAccess;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
@@ -227,6 +228,42 @@ namespace FrameworkBO.Tests
             }
         }
 
+        [Fact]
+        public void RxTrackingNamesThePharmacyClearinghouseTransmissionAndResponse()
+        {
+            using (CompositionRoot root = TestRoot.Create())
+            {
+                Guid visitUid;
+                string transmission;
+                using (ObjectContext c = Context(root))
+                {
+                    Visit visit = NewVisit(c, NewPatient(c, "Jane", "Doe").PersonUid, NewProvider(c, "Gregory", "House").PersonUid, VisitDay);
+                    RelVisitMedication ibuprofen = NewVisitMedication(c, visit, NewSig(c, "Ibuprofen", "600", "Ibuprofen 600 mg tablet, 1 three times a day"));
+                    ibuprofen.eRxStatusUid = SystemGuid.eRxQueueForTransmissionStatusUid;
+                    ListPharmacyClearinghouse clearinghouse = new ListPharmacyClearinghouseFactory(c).CreateObject();
+                    clearinghouse.PharmacyClearinghouseUid = Guid.NewGuid();
+                    clearinghouse.Name = "Surescripts";
+                    MasterPharmacy directoryEntry = new MasterPharmacyFactory(c).CreateObject();
+                    directoryEntry.ServiceLevelCode = 1;
+                    directoryEntry.PharmacyClearinghouseUid = clearinghouse.PharmacyClearinghouseUid;
+                    ListPharmacy pharmacy = new ListPharmacyFactory(c).CreateObject();
+                    pharmacy.Name = "Corner Drug";
+                    pharmacy.MasterPharmacyUid = directoryEntry.MasterPharmacyUid;
+                    transmission = root.GetInstance<IPrescribeService>().SubmitERx(visit, Guid.NewGuid(), pharmacy, ibuprofen).Description;
+                    // The pharmacy's answer.
+                    ibuprofen.SetStatus(RelVisitMedication.Statuss.Rejected, "Prescriber not found");
+                    visitUid = visit.VisitUid;
+                    c.SaveChanges();
+                }
+
+                XElement section = Run(root, "Visit", visitUid, Fields("RXWithTracking"));
+
+                Assert.Equal("Ibuprofen 600 mg tablet, 1 three times a day.  <newline/><tab/>Pharmacy: Corner Drug<newline/><tab/>Clearinghouse: Surescripts<newline/>"
+                    + "<tab/>Ready To Prescribe: Yes<newline/><tab/>ePrescribe Information: " + transmission + "<newline/><tab/>Response: Prescriber not found<newline/>",
+                    Value(section.Element("RXWithTracking"), "FormattedList"));
+            }
+        }
+
         #endregion
 
         #region Visit rules
@@ -294,7 +331,7 @@ namespace FrameworkBO.Tests
         }
 
         [Fact]
-        public void NextAppointmentsAreWrittenUnderTheFieldsDynamicId()
+        public void NextAppointmentsAreFilteredByTheFieldsDynamicId()
         {
             using (CompositionRoot root = TestRoot.Create())
             {
@@ -322,8 +359,10 @@ namespace FrameworkBO.Tests
 
                 XElement list = section.Element("NextAppointmentsListAll");
                 Assert.Equal("Days_7", (string)list.Attribute("DynamicId"));
-                Assert.StartsWith(next.ToString("MM/dd/yyyy hh:mm tt") + " At: Clinic With: Gregory House<newline/>", list.Value);
+                Assert.Equal(next.ToString("MM/dd/yyyy hh:mm tt") + " At: Clinic With: Gregory House<newline/>", list.Value);
                 Assert.Equal(next.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), Value(section, "NextAppointmentDate"));
+                XElement firstTwo = Run(root, "Visit", visitUid, "<Field Name=\"NextAppointmentsListAll\" DynamicId=\"Amount_2\" />").Element("NextAppointmentsListAll");
+                Assert.Equal(2, firstTwo.Value.Split(new[] { "<newline/>" }, StringSplitOptions.RemoveEmptyEntries).Length);
                 Assert.Equal("Clinic", Value(section, "NextAppointmentSite"));
             }
         }
@@ -423,6 +462,35 @@ namespace FrameworkBO.Tests
                 table = Run(root, "History", patientUid, Fields("VitalsFlowMetric")).Element("VitalsFlowMetric").Element("Table");
                 Assert.Equal(7, table.Elements("Header").Count());
                 Assert.Equal("Unable to locate Observation Default Settings", table.Elements("Row").Last().Element("Column").Value);
+            }
+        }
+
+        [Fact]
+        public void VitalsFlowShowsThePracticesCustomItemsUnderTheirLabels()
+        {
+            using (CompositionRoot root = TestRoot.Create())
+            {
+                Guid patientUid;
+                using (ObjectContext c = Context(root))
+                {
+                    patientUid = NewPatient(c, "Jane", "Doe").PersonUid;
+                    Guid painScale = Guid.NewGuid();
+                    ObservationCustomSetting custom = new ObservationCustomSettingFactory(c).CreateObject();
+                    custom.ObservationDefaultSettingUid = new ObservationDefaultSettingFactory(c).FindAllObjects().Single().ObservationDefaultSettingUid;
+                    custom.ObservationItemUid = painScale;
+                    custom.LabelText = "Pain Scale";
+                    custom.DisplayOrder = 1;
+                    ObservationOrder vitals = NewOrder(c, patientUid, Guid.Empty, new DateTime(2024, 5, 1, 9, 0, 0));
+                    NewValue(c, vitals, true, SystemGuid.Vital_MetricWeight, "Weight", "70", "kg", null);
+                    NewValue(c, vitals, true, painScale, "Pain", "4", null, null);
+                    c.SaveChanges();
+                }
+
+                XElement table = Run(root, "History", patientUid, Fields("VitalsFlow")).Element("VitalsFlow").Element("Table");
+
+                // With custom items the default rows stop at blood pressure (seven rows); the custom item follows them.
+                Assert.Equal(8, table.Elements("Row").Count());
+                Assert.Equal(new[] { "Pain Scale", "4" }, table.Elements("Row").Last().Elements("Column").Select(e => e.Value).ToArray());
             }
         }
 

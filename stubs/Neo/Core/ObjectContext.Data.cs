@@ -178,7 +178,7 @@ namespace Neo.Core
                 long version = db.GetVersion(stored);
                 if (!synced.TryGetValue(map.TableName, out long seen) || seen != version)
                 {
-                    if (table.PrimaryKey.Length == 0)
+                    if (table.PrimaryKey.Length == 0 || map.IsView)
                     {
                         foreach (DataRow row in table.Rows.Cast<DataRow>().Where(r => r.RowState == DataRowState.Unchanged).ToList())
                         {

@@ -220,7 +220,7 @@ namespace Neo.Framework
             var table = new DataTable(TableName);
             foreach (KeyValuePair<string, Type> column in Columns)
             {
-                table.Columns.Add(column.Key, column.Value);
+                table.Columns.Add(column.Key, column.Value).DefaultValue = NotNullDefault(column.Key, column.Value);
             }
             DataColumn key = table.Columns[PrimaryKeyColumn];
             if (key != null)
@@ -228,6 +228,21 @@ namespace Neo.Framework
                 table.PrimaryKey = new[] { key };
             }
             return table;
+        }
+
+        /// <summary>
+        /// A new row's value of a bool or number column that no entity of the table declares nullable (as
+        /// SQL Server's NOT NULL defaults give it); DBNull for other columns.
+        /// </summary>
+        private object NotNullDefault(string column, Type columnType)
+        {
+            List<Type> declared = TypesOfTable()
+                .SelectMany(t => new[] { Values.FindProperty(t, column), Values.FindProperty(t, column + "Null") })
+                .Where(p => p != null).Select(p => p.PropertyType).ToList();
+            bool number = columnType == typeof(bool) || columnType == typeof(decimal) || (columnType.IsPrimitive && columnType != typeof(char));
+            return number && declared.Count > 0 && declared.All(t => Nullable.GetUnderlyingType(t) == null)
+                ? Activator.CreateInstance(columnType)
+                : DBNull.Value;
         }
 
         internal EntityObject Create(DataRow row, ObjectContext context)

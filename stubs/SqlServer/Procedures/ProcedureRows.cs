@@ -4,15 +4,20 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using Neo.Framework;
 
 namespace Stubs.SqlServer.Procedures
 {
     /// <summary>Reads the database's tables and builds result sets whose tables carry the entity schemas.</summary>
     internal static class ProcedureRows
     {
-        /// <summary>The live rows of a table; none when the table was never made.</summary>
+        /// <summary>The live rows of a table (a view's computed first); none when the table was never made.</summary>
         public static List<DataRow> Rows(Database db, string table)
         {
+            if (ViewRegistry.Find(table) != null)
+            {
+                db.EnsureTable(table, () => EntityMap.SchemaFor(table));
+            }
             return db.Data.Tables.Contains(table)
                 ? db.Data.Tables[table].Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).ToList()
                 : new List<DataRow>();

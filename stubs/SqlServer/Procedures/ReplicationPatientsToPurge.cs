@@ -34,8 +34,8 @@ namespace Stubs.SqlServer.Procedures
             Guid cacheMachineUid = ProcedureRows.UidParameter(parameters, "CacheMachineUid");
             var ret = new List<Guid>();
 
-            // IF EXISTS (... [ViewListCacheMachine] (the view over [ListCacheMachine]) ...) AND [dbo].[IsCacheClient]() <> 0
-            bool selective = ProcedureRows.Rows(db, "ListCacheMachine").Any(r => ProcedureRows.Uid(r, "CacheMachineUid") == cacheMachineUid
+            // IF EXISTS (SELECT TOP 1 * FROM [ViewListCacheMachine] WHERE ...) AND [dbo].[IsCacheClient]() <> 0
+            bool selective = ProcedureRows.Rows(db, "ViewListCacheMachine").Any(r => ProcedureRows.Uid(r, "CacheMachineUid") == cacheMachineUid
                 && Equals(ProcedureRows.Cell(r, "ReplicateEverything"), false) && Equals(ProcedureRows.Cell(r, "Inactive"), false));
             bool isGlobalReplicationDone = selective && IsCacheClient(db) && SettingIsOn(db, GlobalReplicationComplete);
 

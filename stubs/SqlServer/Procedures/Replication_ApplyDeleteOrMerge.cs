@@ -28,7 +28,7 @@ namespace Stubs.SqlServer.Procedures
             {
                 if (masterUid != Guid.Empty && keyColumn != null)
                 {
-                    foreach (DataTable other in db.Data.Tables.Cast<DataTable>().Where(t => t != table && t.Columns.Contains(keyColumn) && t.Columns[keyColumn].DataType == typeof(Guid)).ToList())
+                    foreach (DataTable other in db.Data.Tables.Cast<DataTable>().Where(t => t != table && ViewRegistry.Find(t.TableName) == null && t.Columns.Contains(keyColumn) && t.Columns[keyColumn].DataType == typeof(Guid)).ToList())
                     {
                         foreach (DataRow row in ProcedureRows.Rows(db, other.TableName).Where(r => ProcedureRows.Uid(r, keyColumn) == objectUid))
                         {

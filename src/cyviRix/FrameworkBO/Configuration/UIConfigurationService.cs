@@ -95,7 +95,7 @@ namespace cyviRix.FrameworkBO.Configuration
             }
 
             // add a new record from the dto
-            if (dto.itemToAdd != null)
+            if (dto.itemToAdd != Guid.Empty)
             {
                 RelPersonUIConfiguration row = new RelPersonUIConfigurationFactory(objectContext).FindFirst("PersonUid = {0} AND UIConfigurationUid = {1}", user.UserUid, dto.itemToAdd);
                 if (row == null)

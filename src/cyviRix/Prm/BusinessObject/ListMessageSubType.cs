@@ -10,6 +10,8 @@ namespace cyviRix.Prm.BusinessObject
     {
         public ListMessageSubType(DataRow row, ObjectContext context) : base(row, context) { }
         public Guid MessageSubTypeUid { get => Get<Guid>(); set => Set(value); }
+        /// <summary>The message type the sub type belongs to.</summary>
+        public Guid MessageTypeUid { get => Get<Guid>(); set => Set(value); }
     }
 
     public class ListMessageSubTypeFactory : ObjectFactory<ListMessageSubType>

@@ -13,6 +13,8 @@ namespace cyviRix.Prm.BusinessObject
         public Guid ParentMessageUid { get => Get<Guid>(); set => Set(value); }
         public Guid PersonUid { get => Get<Guid>(); set => Set(value); }
         public Guid CreatedByUid { get => Get<Guid>(); set => Set(value); }
+        /// <summary>When the message was sent (the message center's "sent on").</summary>
+        public DateTime CreatedDate { get => Get<DateTime>(); set => Set(value); }
         public Guid MessageSubTypeUid { get => Get<Guid>(); set => Set(value); }
         public Guid MessageUrgencyUid { get => Get<Guid>(); set => Set(value); }
         public string Header { get => Get<string>(); set => Set(value); }
@@ -22,6 +24,8 @@ namespace cyviRix.Prm.BusinessObject
         public bool StrikeOut { get => Get<bool>(); set => Set(value); }
         public DateTime DateCompleted { get => Get<DateTime>(); set => Set(value); }
         public Guid CompletedByUid { get => Get<Guid>(); set => Set(value); }
+        /// <summary>The user who read the message last; empty while it is unread.</summary>
+        public Guid LastReadByUid { get => Get<Guid>(); set => Set(value); }
 
         public IEntityObjectList<MessageUser> MessageUserMessage => GetRelatedList<MessageUser>("MessageUid");
 

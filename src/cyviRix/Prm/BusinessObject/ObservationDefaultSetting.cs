@@ -7,7 +7,8 @@ namespace cyviRix.Prm.BusinessObject
 {
     /// <summary>
     /// The practice's default settings of the vitals flow sheet: MaxRows is how many of the latest
-    /// vitals a patient's flow sheet shows (0: all). Its custom items are ViewObservationCustomSetting.
+    /// vitals a patient's flow sheet shows (0: all). Its custom items are ObservationCustomSetting rows,
+    /// read through ViewObservationCustomSetting.
     /// </summary>
     public partial class ObservationDefaultSetting : EntityObject
     {

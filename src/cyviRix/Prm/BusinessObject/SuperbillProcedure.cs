@@ -15,6 +15,17 @@ namespace cyviRix.Prm.BusinessObject
         public Guid SuperbillProcedureUid { get => Get<Guid>(); set => Set(value); }
         public Guid SuperbillUid { get => Get<Guid>(); set => Set(value); }
         public string Notes { get => Get<string>(); set => Set(value); }
+        /// <summary>The AR batch the line was posted in.</summary>
+        public Guid ARBatchUid { get => Get<Guid>(); set => Set(value); }
+        public Guid ProcedureUid { get => Get<Guid>(); set => Set(value); }
+        public int DisplayOrder { get => Get<int>(); set => Set(value); }
+        public string Modifiers { get => Get<string>(); set => Set(value); }
+        public int Units { get => Get<int>(); set => Set(value); }
+        public decimal TotalAllowed { get => Get<decimal>(); set => Set(value); }
+        public Guid ServiceSiteUid { get => Get<Guid>(); set => Set(value); }
+        public DateTime ServiceDateStart { get => Get<DateTime>(); set => Set(value); }
+        public DateTime LastModifiedDate { get => Get<DateTime>(); set => Set(value); }
+        public Guid LastModifiedByUid { get => Get<Guid>(); set => Set(value); }
         public short DiagnosisPointer1 { get => Get<short>(); set => Set(value); }
         public short DiagnosisPointer2 { get => Get<short>(); set => Set(value); }
         public short DiagnosisPointer3 { get => Get<short>(); set => Set(value); }

@@ -8,7 +8,7 @@ namespace cyviRix.Prm.BusinessObject
     /// <summary>
     /// A cache server machine with its replication settings (the view over ListCacheMachine).
     /// </summary>
-    [Entity(TableName = "ListCacheMachine", PrimaryKey = "CacheMachineUid")]
+    [Entity(PrimaryKey = "CacheMachineUid")]
     public partial class ViewListCacheMachine : EntityObject
     {
         public ViewListCacheMachine(DataRow row, ObjectContext context) : base(row, context) { }

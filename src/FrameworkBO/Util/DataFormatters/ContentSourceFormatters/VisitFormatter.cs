@@ -58,9 +58,10 @@ namespace FrameworkBO.Util.DataFormatters.ContentSourceFormatters
                 new KeyValuePair<String, String>(ContentSourceFormatterBase.DynamicId, CreateNextAppointmentDynamicId(type, amount)),
             };
 
-            // The amount and type are written only into the DynamicId attribute. The list itself
-            // is not trimmed by them.
-            var fieldValue = FormatAppointmentList(appointmentList);
+            // The list keeps the upcoming appointments within amount days (Days) or the first amount of them (Amount).
+            var upcoming = appointmentList.Where(a => a.StartDateTime > DateTime.Now).OrderBy(a => a.StartDateTime);
+            var fieldValue = FormatAppointmentList((type == NextAppointmentSelectionType.Days
+                ? upcoming.Where(a => a.StartDateTime <= DateTime.Now.AddDays(amount)) : upcoming.Take(amount)).ToList());
             // The DynamicId attribute is present, so the element is written even when there are no
             // upcoming appointments.
             FormatElementWithAttributes(fieldName, fieldValue, attributes, true); 
