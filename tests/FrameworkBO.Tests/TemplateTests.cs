@@ -379,6 +379,40 @@ namespace FrameworkBO.Tests
             }
         }
 
+        [Fact]
+        public void PutsATiffAttachmentThatNamesNoResolutionIntoTheDocument()
+        {
+            using (CompositionRoot root = TestRoot.Create())
+            {
+                Guid groupUid;
+                Guid templateUid;
+                using (ObjectContext c = Context(root))
+                using (var bitmap = new System.Drawing.Bitmap(40, 20))
+                using (var tiff = new MemoryStream())
+                {
+                    // libgdiplus writes a TIFF without resolution tags.
+                    bitmap.Save(tiff, System.Drawing.Imaging.ImageFormat.Tiff);
+                    RawAttachment raw = new RawAttachmentFactory(c).CreateObject();
+                    raw.AttachmentContent = tiff.ToArray();
+                    AttachmentGroup group = new AttachmentGroupFactory(c).CreateObject();
+                    new RelAttachmentGroupFactory(c).CreateObject().AttachmentGroupUid = group.AttachmentGroupUid;
+                    Attachment attachment = new AttachmentFactory(c).CreateObject();
+                    attachment.AttachmentGroupUid = group.AttachmentGroupUid;
+                    attachment.RawAttachmentUid = raw.RawAttachmentUid;
+                    attachment.Name = "Scan";
+                    attachment.AttachmentContentType = "tif";
+                    groupUid = group.AttachmentGroupUid;
+                    templateUid = NewTemplate(c, "Scan sheet", "Attachment", Rtf("Scan: " + Field("Attachment.AttachmentContent"))).FormattingTemplateUid;
+                    c.SaveChanges();
+                }
+
+                string rtf = new TemplateInterpreter().InterpretToRtfThrows<PrmServerTextControl>(root.GetInstance<IDBContext>(), groupUid, templateUid);
+
+                Assert.Contains("\\pict", rtf);
+                Assert.DoesNotContain("Unable to include image", rtf);
+            }
+        }
+
         #endregion
 
         #region Templates and records made through the code
