@@ -235,31 +235,44 @@ namespace FrameworkBO.Tests
     {
         private readonly CompositionRoot root = TestRoot.Create();
         private readonly Guid template = Guid.NewGuid();
-        private readonly Guid parentSystem = Guid.NewGuid();
-        private readonly Guid system = Guid.NewGuid();
+        private readonly Guid parentSystem;
+        private readonly Guid system;
         private readonly Guid clinic = Guid.NewGuid();
         private readonly Guid provider = Guid.NewGuid();
+
+        public PhysicalExamDefaultsTests()
+        {
+            parentSystem = System(template, Guid.Empty);
+            system = System(template, parentSystem);
+        }
 
         private static string Overrides(Guid uid, string attributes)
         {
             return "<Overrides><Override Uid=\"" + uid + "\" " + attributes + "/></Overrides>";
         }
 
-        /// <summary>A default finding of the template's system, shown everywhere, changed by <paramref name="set"/>.</summary>
-        private Guid Finding(Action<ViewFindPEDescription> set = null)
+        private Guid System(Guid templateUid, Guid parentSystemUid)
         {
             using (ObjectContext oc = root.DBContext.GetObjectContext("pe", true))
             {
-                ViewFindPEDescription finding = new ViewFindPEDescriptionFactory(oc).CreateObject();
-                finding.PETemplateUid = template;
-                finding.PEParentSystemUid = parentSystem;
-                finding.PESystemUid = system;
-                finding.GenderUid = Guid.Empty;
-                finding.AgeGroupUid = Guid.Empty;
-                finding.AnyInactive = false;
-                finding.Hide = false;
+                PESystem peSystem = new PESystemFactory(oc).CreateObject();
+                peSystem.PETemplateUid = templateUid;
+                peSystem.ParentSystemUid = parentSystemUid;
+                oc.SaveChanges();
+                return peSystem.PESystemUid;
+            }
+        }
+
+        /// <summary>A default finding of a symptom of the system (the template's, unless given), shown everywhere, changed by <paramref name="set"/>.</summary>
+        private Guid Finding(Action<PEDescription> set = null, Guid? systemUid = null)
+        {
+            using (ObjectContext oc = root.DBContext.GetObjectContext("pe", true))
+            {
+                PESymptom symptom = new PESymptomFactory(oc).CreateObject();
+                symptom.PESystemUid = systemUid ?? system;
+                PEDescription finding = new PEDescriptionFactory(oc).CreateObject();
+                finding.PESymptomUid = symptom.PESymptomUid;
                 finding.DefaultFlag = true;
-                finding.EffectiveDefaultFlag = true;
                 set?.Invoke(finding);
                 oc.SaveChanges();
                 return finding.PEDescriptionUid;
@@ -280,9 +293,10 @@ namespace FrameworkBO.Tests
         {
             Guid shown = Finding();
             Finding(f => f.DefaultFlag = false);
-            Guid clinicDefault = Finding(f => { f.DefaultFlag = false; f.DescriptionClinicCenterOverride = Overrides(clinic, "DefaultFlag=\"1\""); });
-            Finding(f => f.DescriptionProviderOverride = Overrides(provider, "Hide=\"true\""));
-            Finding(f => f.PETemplateUid = Guid.NewGuid());
+            Guid clinicDefault = Finding(f => { f.DefaultFlag = false; f.ClinicCenterOverride = Overrides(clinic, "DefaultFlag=\"1\""); });
+            Finding(f => f.ProviderOverride = Overrides(provider, "Hide=\"true\""));
+            Finding(f => f.Inactive = true);
+            Finding(systemUid: System(Guid.NewGuid(), Guid.Empty));
 
             List<Guid> defaults = Defaults(Guid.Empty, Guid.Empty, parentSystem, system);
 
@@ -299,7 +313,7 @@ namespace FrameworkBO.Tests
             Guid adults = Finding(f => f.AgeGroupUid = adult);
             Guid men = Finding(f => f.GenderUid = Guid.NewGuid());
             Guid children = Finding(f => f.AgeGroupUid = Guid.NewGuid());
-            Guid otherSystem = Finding(f => f.PESystemUid = Guid.NewGuid());
+            Guid otherSystem = Finding(systemUid: System(template, parentSystem));
 
             Assert.Equal(new[] { anyone, women, adults }.OrderBy(u => u), Defaults(female, adult, parentSystem, system).OrderBy(u => u));
             Assert.Equal(new[] { anyone, women, adults, men, children, otherSystem }.OrderBy(u => u), Defaults(Guid.Empty, Guid.Empty, Guid.Empty, Guid.Empty).OrderBy(u => u));
