@@ -5,6 +5,7 @@ using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
+    [Entity(PrimaryKey = "PharmacyClearinghouseUid")]
     public partial class ListPharmacyClearinghouse : EntityObject
     {
         public ListPharmacyClearinghouse(DataRow row, ObjectContext context) : base(row, context) { }
