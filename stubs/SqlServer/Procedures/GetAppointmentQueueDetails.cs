@@ -164,21 +164,6 @@ namespace Stubs.SqlServer.Procedures
             return result;
         }
 
-        private static Dictionary<Guid, DataRow> Index(Database db, string table, string key)
-        {
-            var index = new Dictionary<Guid, DataRow>();
-            foreach (DataRow row in Rows(db, table))
-            {
-                index[Uid(row, key)] = row;
-            }
-            return index;
-        }
-
-        private static DataRow Find(Dictionary<Guid, DataRow> index, Guid key)
-        {
-            return key != Guid.Empty && index.TryGetValue(key, out DataRow row) ? row : null;
-        }
-
         /// <summary>"Last, First" of the person.</summary>
         private static string PatientName(Dictionary<Guid, DataRow> persons, Guid personUid)
         {

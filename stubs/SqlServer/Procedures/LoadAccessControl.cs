@@ -81,10 +81,5 @@ namespace Stubs.SqlServer.Procedures
         {
             return parameters.TryGetValue(name, out object value) && SqlValue.ChangeType(value, typeof(bool)) is bool flag && flag;
         }
-
-        private static bool IsSet(DataRow row, string column)
-        {
-            return SqlValue.ChangeType(Cell(row, column), typeof(bool)) is bool flag && flag;
-        }
     }
 }

@@ -35,6 +35,29 @@ namespace Stubs.SqlServer.Procedures
             return row != null && row.Table.Columns.Contains(column) ? row[column] : DBNull.Value;
         }
 
+        /// <summary>Whether the row's bool column is true (false when null or missing).</summary>
+        public static bool IsSet(DataRow row, string column)
+        {
+            return SqlValue.ChangeType(Cell(row, column), typeof(bool)) is bool flag && flag;
+        }
+
+        /// <summary>The live rows of a table by their key column.</summary>
+        public static Dictionary<Guid, DataRow> Index(Database db, string table, string key)
+        {
+            var index = new Dictionary<Guid, DataRow>();
+            foreach (DataRow row in Rows(db, table))
+            {
+                index[Uid(row, key)] = row;
+            }
+            return index;
+        }
+
+        /// <summary>The row of that key in an index; null for Guid.Empty (a null key joins nothing) or an unknown key.</summary>
+        public static DataRow Find(Dictionary<Guid, DataRow> index, Guid key)
+        {
+            return key != Guid.Empty && index.TryGetValue(key, out DataRow row) ? row : null;
+        }
+
         public static Guid Uid(DataRow row, string column)
         {
             object value = SqlValue.ChangeType(Cell(row, column), typeof(Guid));

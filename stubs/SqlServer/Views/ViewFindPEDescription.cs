@@ -37,11 +37,11 @@ namespace Stubs.SqlServer.Views
                 row["PESystemUid"] = Uid(system, "PESystemUid");
                 row["AgeGroupUid"] = Uid(description, "AgeGroupUid");
                 row["GenderUid"] = Uid(description, "GenderUid");
-                row["AnyInactive"] = new[] { description, symptom, system, parent }.Any(r => Flag(r, "Inactive"));
-                row["DefaultFlag"] = Flag(description, "DefaultFlag");
-                row["EffectiveDefaultFlag"] = Flag(description, "DefaultFlag")
+                row["AnyInactive"] = new[] { description, symptom, system, parent }.Any(r => IsSet(r, "Inactive"));
+                row["DefaultFlag"] = IsSet(description, "DefaultFlag");
+                row["EffectiveDefaultFlag"] = IsSet(description, "DefaultFlag")
                     || MakesDefault(description, "ClinicCenterOverride") || MakesDefault(description, "ProviderOverride");
-                row["Hide"] = Flag(description, "Hide");
+                row["Hide"] = IsSet(description, "Hide");
                 Overrides(row, "ParentSystem", parent);
                 Overrides(row, "System", system);
                 Overrides(row, "Symptom", symptom);
@@ -61,11 +61,6 @@ namespace Stubs.SqlServer.Views
         {
             return Cell(row, column) is string xml && xml.Trim().Length > 0
                 && XElement.Parse(xml).Elements("Override").Any(e => SqlValue.Parse((string)e.Attribute("DefaultFlag") ?? string.Empty, typeof(bool)) is bool set && set);
-        }
-
-        private static bool Flag(DataRow row, string column)
-        {
-            return SqlValue.ChangeType(Cell(row, column), typeof(bool)) is bool flag && flag;
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Stubs.SqlServer.Views
                 row["MessageSubTypeUid"] = Uid(message, "MessageSubTypeUid");
                 row["MessageUrgencyUid"] = Uid(message, "MessageUrgencyUid");
                 row["MessageUrgency"] = SqlValue.ChangeType(Cell(urgency, "Name"), typeof(string));
-                row["StrikeOut"] = SqlValue.ChangeType(Cell(message, "StrikeOut"), typeof(bool)) is bool strikeOut && strikeOut;
+                row["StrikeOut"] = IsSet(message, "StrikeOut");
                 row["DateToBeCompleted"] = DateOrNull(message, "DateToBeCompleted");
                 row["DateCompleted"] = DateOrNull(message, "DateCompleted");
                 row["LastReadByUid"] = Uid(message, "LastReadByUid");

@@ -23,7 +23,7 @@ namespace Stubs.SqlServer.Views
             var added = new HashSet<Guid>();
             foreach (DataRow order in Rows(db, "ObservationOrder"))
             {
-                if (!(SqlValue.ChangeType(Cell(order, "IsDelete"), typeof(bool)) is bool deleted && deleted))
+                if (!IsSet(order, "IsDelete"))
                 {
                     Add(view, added, Uid(order, "ObservationOrderUid"), LabOrder);
                 }

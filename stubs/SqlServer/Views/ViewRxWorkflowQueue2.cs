@@ -20,7 +20,7 @@ namespace Stubs.SqlServer.Views
     internal sealed class ViewRxWorkflowQueue2 : IView
     {
         /// <summary>SystemGuid.eRxQueueForTransmissionStatusUid.</summary>
-        private static readonly Guid QueuedForTransmission = new Guid("D5CFFB92-2740-4995-9069-A79AE0307407");
+        internal static readonly Guid QueuedForTransmission = new Guid("D5CFFB92-2740-4995-9069-A79AE0307407");
 
         public void Fill(Database db, DataTable view)
         {
@@ -28,7 +28,7 @@ namespace Stubs.SqlServer.Views
             ILookup<Guid, DataRow> persons = Rows(db, "Person").ToLookup(r => Uid(r, "PersonUid"));
             ILookup<Guid, DataRow> medications = Rows(db, "MedicationSIG").ToLookup(r => Uid(r, "MedicationSIGUid"));
             ILookup<int, DataRow> dispensables = Rows(db, "ViewFindDispensable").ToLookup(r => Number(r, "MEDID"));
-            foreach (DataRow prescription in Rows(db, "RelVisitMedication").Where(r => !Flag(r, "Prescribed") && !Flag(r, "IsDelete")))
+            foreach (DataRow prescription in Rows(db, "RelVisitMedication").Where(r => !IsSet(r, "Prescribed") && !IsSet(r, "IsDelete")))
             {
                 DataRow visit = visits[Uid(prescription, "VisitUid")].FirstOrDefault();
                 if (visit == null)
@@ -63,11 +63,6 @@ namespace Stubs.SqlServer.Views
         {
             string code = Convert.ToString(Cell(dispensable, "FederalDEAClassCode"), CultureInfo.InvariantCulture).Trim();
             return int.TryParse(code, NumberStyles.Integer, CultureInfo.InvariantCulture, out int schedule) ? schedule : (int?)null;
-        }
-
-        private static bool Flag(DataRow row, string column)
-        {
-            return SqlValue.ChangeType(Cell(row, column), typeof(bool)) is bool flag && flag;
         }
 
         private static int Number(DataRow row, string column)

@@ -22,8 +22,8 @@ namespace Stubs.SqlServer.Views
             Dictionary<Guid, DataRow> sites = Index(db, "ListServiceSite", "ServiceSiteUid");
             foreach (DataRow line in Rows(db, "SuperbillProcedure"))
             {
-                procedures.TryGetValue(Uid(line, "ProcedureUid"), out DataRow procedure);
-                sites.TryGetValue(Uid(line, "ServiceSiteUid"), out DataRow site);
+                DataRow procedure = Find(procedures, Uid(line, "ProcedureUid"));
+                DataRow site = Find(sites, Uid(line, "ServiceSiteUid"));
                 DataRow row = view.NewRow();
                 SetColumn(row, "SuperbillProcedureUid", line, "SuperbillProcedureUid");
                 SetColumn(row, "SuperbillUid", line, "SuperbillUid");
@@ -39,11 +39,6 @@ namespace Stubs.SqlServer.Views
                 SetColumn(row, "LastModifiedByUid", line, "LastModifiedByUid");
                 view.Rows.Add(row);
             }
-        }
-
-        private static Dictionary<Guid, DataRow> Index(Database db, string table, string key)
-        {
-            return Rows(db, table).Where(r => Uid(r, key) != Guid.Empty).GroupBy(r => Uid(r, key)).ToDictionary(g => g.Key, g => g.First());
         }
 
         /// <summary>Sets the view column to the source row's column, in the view column's type (null when there is no source row).</summary>

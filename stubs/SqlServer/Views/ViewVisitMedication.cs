@@ -17,9 +17,6 @@ namespace Stubs.SqlServer.Views
     [View("ViewVisitMedication")]
     internal sealed class ViewVisitMedication : IView
     {
-        /// <summary>SystemGuid.eRxQueueForTransmissionStatusUid.</summary>
-        private static readonly Guid QueuedForTransmission = new Guid("D5CFFB92-2740-4995-9069-A79AE0307407");
-
         /// <summary>RelVisitMedication.Statuss.Rejected.</summary>
         private const int Rejected = 3;
 
@@ -44,7 +41,7 @@ namespace Stubs.SqlServer.Views
                 row["PharmacyUid"] = SqlValue.ChangeType(Cell(medication, "PharmacyUid"), typeof(Guid));
                 row["Pharmacy"] = SqlValue.ChangeType(Cell(pharmacy, "Name"), typeof(string));
                 row["ClearingHouse"] = SqlValue.ChangeType(Cell(clearinghouse, "Name"), typeof(string));
-                row["ReadyToPrescribe"] = Uid(medication, "eRxStatusUid") == QueuedForTransmission ? "Yes" : (object)DBNull.Value;
+                row["ReadyToPrescribe"] = Uid(medication, "eRxStatusUid") == ViewRxWorkflowQueue2.QueuedForTransmission ? "Yes" : (object)DBNull.Value;
                 row["Successful"] = transmission == null
                     ? DBNull.Value
                     : (object)!Equals(SqlValue.ChangeType(Cell(medication, "Status"), typeof(int)), Rejected);
