@@ -78,6 +78,7 @@ namespace Neo.Framework
 
         private readonly ConstructorInfo constructor;
         private Dictionary<string, Type> columns;
+        private Dictionary<string, object> notNullDefaults;
 
         private EntityMap(Type type)
         {
@@ -220,7 +221,7 @@ namespace Neo.Framework
             var table = new DataTable(TableName);
             foreach (KeyValuePair<string, Type> column in Columns)
             {
-                table.Columns.Add(column.Key, column.Value).DefaultValue = NotNullDefault(column.Key, column.Value);
+                table.Columns.Add(column.Key, column.Value).DefaultValue = NotNullDefaults.TryGetValue(column.Key, out object value) ? value : DBNull.Value;
             }
             DataColumn key = table.Columns[PrimaryKeyColumn];
             if (key != null)
@@ -231,18 +232,32 @@ namespace Neo.Framework
         }
 
         /// <summary>
-        /// A new row's value of a bool or number column that no entity of the table declares nullable (as
-        /// SQL Server's NOT NULL defaults give it); DBNull for other columns.
+        /// The new-row values of the bool and number columns that no entity of the table declares
+        /// nullable (as SQL Server's NOT NULL defaults give them); other columns start as DBNull.
         /// </summary>
-        private object NotNullDefault(string column, Type columnType)
+        private Dictionary<string, object> NotNullDefaults
         {
-            List<Type> declared = TypesOfTable()
+            get
+            {
+                if (notNullDefaults == null)
+                {
+                    List<Type> types = TypesOfTable();
+                    notNullDefaults = Columns
+                        .Where(c => (c.Value == typeof(bool) || c.Value == typeof(decimal) || (c.Value.IsPrimitive && c.Value != typeof(char)))
+                            && DeclaredNotNull(types, c.Key))
+                        .ToDictionary(c => c.Key, c => Activator.CreateInstance(c.Value), StringComparer.OrdinalIgnoreCase);
+                }
+                return notNullDefaults;
+            }
+        }
+
+        /// <summary>Whether the types declare the column, and none as nullable (or with a nullable "…Null" twin).</summary>
+        private static bool DeclaredNotNull(List<Type> types, string column)
+        {
+            List<Type> declared = types
                 .SelectMany(t => new[] { Values.FindProperty(t, column), Values.FindProperty(t, column + "Null") })
                 .Where(p => p != null).Select(p => p.PropertyType).ToList();
-            bool number = columnType == typeof(bool) || columnType == typeof(decimal) || (columnType.IsPrimitive && columnType != typeof(char));
-            return number && declared.Count > 0 && declared.All(t => Nullable.GetUnderlyingType(t) == null)
-                ? Activator.CreateInstance(columnType)
-                : DBNull.Value;
+            return declared.Count > 0 && declared.All(t => Nullable.GetUnderlyingType(t) == null);
         }
 
         internal EntityObject Create(DataRow row, ObjectContext context)
