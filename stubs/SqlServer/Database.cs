@@ -18,6 +18,13 @@ namespace Stubs.SqlServer
     {
         private const string InferredKey = "Stubs.SqlServer.Inferred";
         private static readonly Dictionary<string, Database> Instances = new Dictionary<string, Database>();
+
+        /// <summary>The columns the real schema fills with the time of the insert (DEFAULT getdate()) when the insert leaves them NULL.</summary>
+        private static readonly Dictionary<string, string> InsertTimeDefaults = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Message"] = "CreatedDate"
+        };
+
         private readonly Dictionary<DataTable, long> versions = new Dictionary<DataTable, long>();
         private long clock;
 
@@ -238,6 +245,16 @@ namespace Stubs.SqlServer
             table.RowChanged += (sender, e) => versions[table] = ++clock;
             table.RowDeleted += (sender, e) => versions[table] = ++clock;
             table.TableCleared += (sender, e) => versions[table] = ++clock;
+            if (InsertTimeDefaults.TryGetValue(table.TableName, out string insertTime) && table.Columns[insertTime]?.DataType == typeof(DateTime))
+            {
+                table.RowChanged += (sender, e) =>
+                {
+                    if (e.Action == DataRowAction.Add && e.Row[insertTime] is DBNull)
+                    {
+                        e.Row[insertTime] = DateTime.Now;
+                    }
+                };
+            }
             ChangeTracking.Attach(table);
         }
     }

@@ -328,20 +328,20 @@ namespace FrameworkBO.Tests
         [Fact]
         public void SavesAUiConfigurationUnderANewNameOnly()
         {
-            CompositionRoot root = SeedUiConfigs(out Guid frontDesk, out _);
+            CompositionRoot root = SeedUiConfigs(out _, out Guid charts);
             IUIConfigurationService service = root.GetInstance<IUIConfigurationService>();
             var user = new CurrentUserDto { UserUid = Guid.NewGuid() };
-            UIConfigurationDto config = service.GetConfig(root.DBContext.GetObjectContext("read"), frontDesk).Value;
-            config.Name = "Front desk (mine)";
+            UIConfigurationDto config = service.GetConfig(root.DBContext.GetObjectContext("read"), charts).Value;
+            config.Name = "Charts (mine)";
 
             CommandResult<UIConfigurationDto> copy = service.SaveAs(user, root.DBContext.GetObjectContext("save"), config);
 
-            Assert.NotEqual(frontDesk, copy.Value.Pk);
+            Assert.NotEqual(charts, copy.Value.Pk);
             UIConfigurationDto stored = service.GetConfig(root.DBContext.GetObjectContext("check"), copy.Value.Pk).Value;
-            Assert.Equal("Front desk (mine)", stored.Name);
-            Assert.Equal("Time", (string)stored.Data["columns"][1]);
-            Assert.Contains(copy.Value.Pk, service.GetUIConfigurationList(root.DBContext.GetObjectContext("list"), "PRE").Select(c => c.Pk));
-            config.Name = "Charts";
+            Assert.Equal("Charts (mine)", stored.Name);
+            Assert.Empty(stored.Data["columns"]);
+            Assert.Contains(copy.Value.Pk, service.GetUIConfigurationList(root.DBContext.GetObjectContext("list"), "FND").Select(c => c.Pk));
+            config.Name = "Front desk";
             Assert.Equal("Name already exists.", service.SaveAs(user, root.DBContext.GetObjectContext("again"), config).GetFirstError());
         }
 

@@ -46,6 +46,34 @@ namespace FrameworkBO.Tests
         }
 
         [Fact]
+        public void SchedulerEndsWhenTheMasterMakesItsMachineInactive()
+        {
+            using (var pair = new Pair())
+            {
+                Guid machine = pair.AddMachine(replicateEverything: true, triggerSeconds: 1, enableDownload: false);
+                Guid first = AddPerson(pair.Master, "First", false);
+                var scheduler = pair.CacheRoot.GetInstance<ReplicationScheduler>();
+                Thread thread = pair.Start(scheduler);
+                try
+                {
+                    Assert.True(WaitFor(() => HasPerson(pair.Cache, first)), "first pass: " + pair.Error);
+                    using (ObjectContext context = pair.Master.GetObjectContext("test", true))
+                    {
+                        new ListCacheMachineFactory(context).FindObject(machine).Inactive = true;
+                        context.SaveChanges();
+                    }
+
+                    Assert.True(thread.Join(60000), "the scheduler went on after the master refused its machine");
+                    Assert.True(PRMReplicationUtil.IsExceptionOfType(pair.Error, typeof(NotAuthenticatedException)), "ended with: " + pair.Error);
+                }
+                finally
+                {
+                    scheduler.Cancel = true;
+                }
+            }
+        }
+
+        [Fact]
         public void ForceReplicationNowRunsThePassAtOnce()
         {
             using (var pair = new Pair())

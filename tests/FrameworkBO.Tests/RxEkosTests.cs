@@ -119,7 +119,7 @@ namespace FrameworkBO.Tests
                 VisitEduForm form = new VisitEduFormFactory(oc).FindObject(result.VisitEduFormUid);
                 Assert.Equal("Atorvastatin 20 mg- OptimizeRX Coupon " + transaction, form.Name);
                 Assert.Equal(Pdf, form.Data);
-                Assert.Equal("http://127.0.0.1:8741/portal/" + transaction + ".pdf", form.Notes);
+                Assert.Equal(Pdf, new System.Net.WebClient().DownloadData(form.Notes));
                 RelVisitMedication rvm = new RelVisitMedicationFactory(oc).FindObject(rvmUid);
                 Assert.Equal("610020", rvm.FormularyXML.ORxBin);
                 Assert.Equal("ORXPCN", rvm.FormularyXML.ORxPCN);

@@ -239,6 +239,15 @@ namespace FrameworkBO.Tests
             {
                 Assert.Equal(new[] { openOfMine }, view.GetLocalObjects<ViewMessageFilter>(new FetchSpecification(typeof(ViewMessageFilter))).Select(m => m.MessageUid));
             }
+            // The messages leave CreatedDate to the database, which gives it the time of the insert.
+            string sentToday = UtilTestData.Criteria().Replace("</Filter>", "<Control Name=\"_timespanDate\" description=\"&lt;Timespan Unit=&quot;Day&quot; StartOffset=&quot;0&quot; /&gt;\" /></Filter>");
+            using (ObjectContext all = root.GetInstance<MessageFilter>().GetMessageViewWithCriteriaForMessageCenter(root.DBContext, UtilTestData.Criteria(), me))
+            using (ObjectContext today = root.GetInstance<MessageFilter>().GetMessageViewWithCriteriaForMessageCenter(root.DBContext, sentToday, me))
+            {
+                var everything = new FetchSpecification(typeof(ViewMessageFilter));
+                Assert.NotEmpty(today.GetLocalObjects<ViewMessageFilter>(everything));
+                Assert.Equal(all.GetLocalObjects<ViewMessageFilter>(everything).Select(m => m.MessageUid).OrderBy(u => u), today.GetLocalObjects<ViewMessageFilter>(everything).Select(m => m.MessageUid).OrderBy(u => u));
+            }
         }
 
         [Fact]
@@ -790,7 +799,6 @@ namespace FrameworkBO.Tests
             Message message = new MessageFactory(oc).CreateObject();
             message.MessageUrgencyUid = urgency.MessageUrgencyUid;
             message.CreatedByUid = createdBy;
-            message.CreatedDate = DateTime.Now;
             if (completed)
             {
                 message.Complete(createdBy);

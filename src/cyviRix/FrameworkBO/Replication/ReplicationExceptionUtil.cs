@@ -17,12 +17,14 @@ namespace cyviRix.FrameworkBO.Replication
         private const int RetryWaitMilliseconds = 200;
 
         /// <summary>
-        /// True for the failures that end replication: the master cannot be reached, the
-        /// configuration does not allow it, the thread or AppDomain is going away, memory is out.
+        /// True for the failures that end replication: the master cannot be reached, refuses this
+        /// machine, the configuration does not allow it, the thread or AppDomain is going away,
+        /// memory is out.
         /// </summary>
         public static bool IsFatalException(Exception exception)
         {
             return PRMReplicationUtil.IsExceptionOfType(exception, typeof(EndpointNotFoundException))
+                || PRMReplicationUtil.IsExceptionOfType(exception, typeof(NotAuthenticatedException))
                 || PRMReplicationUtil.IsExceptionOfType(exception, typeof(ReplicationConfigurationException))
                 || PRMReplicationUtil.IsExceptionOfType(exception, typeof(ThreadAbortException))
                 || PRMReplicationUtil.IsExceptionOfType(exception, typeof(AppDomainUnloadedException))

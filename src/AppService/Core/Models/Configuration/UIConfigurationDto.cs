@@ -7,6 +7,7 @@ namespace AppService.Core.Models.Configuration
     {
         public Guid Pk { get; set; }
         public string Name { get; set; }
+        public int DataTypeId { get; set; }
         public JObject Data { get; set; }
         public DateTime LastModifiedDate { get; set; }
     }
