@@ -3,6 +3,10 @@ using System.IO;
 using ApplicationServer;
 using cyviRix.Framework.Interfaces;
 
+// Test classes run one after another: Mono 6.8 was seen to crash (SIGSEGV in its reflection invoke of a test
+// method) about once in forty runs when the test collections all started at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FrameworkBO.Tests
 {
     /// <summary>
