@@ -176,7 +176,7 @@ namespace FrameworkBO.Tests
                     control.Create();
                     var interpreter = new TemplateInterpreter();
                     interpreter.Interpret(new ListFormattingTemplateFactory(c).FindObject(bodyUid), providerUid, control, Guid.Empty);
-                    interpreter.InterpretHeader(new ListFormattingTemplateFactory(c).FindObject(headerUid), providerUid, control, null, null, true);
+                    interpreter.InterpretHeader(new ListFormattingTemplateFactory(c).FindObject(headerUid), providerUid, control, "BottomRight", null, true);
 
                     string body;
                     control.Save(out body, StringStreamType.PlainText);

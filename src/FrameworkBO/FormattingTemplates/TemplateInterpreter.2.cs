@@ -132,7 +132,7 @@ namespace FrameworkBO.FormattingTemplates
             BlankOutEmptyFields(textControl, currentHeaderFooterCollection);
             RemoveWhitespace(textControl);
 
-            if (processingHeader && pageNumberLocation != null)
+            if (processingHeader && pageNumberLocation != null && headerOrFooterToSetPageNumbers != null)
             {
                 ResetPageNumbers(textControl, headerOrFooterToSetPageNumbers);
             }
