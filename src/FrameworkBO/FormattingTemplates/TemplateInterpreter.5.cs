@@ -415,6 +415,8 @@ namespace FrameworkBO.FormattingTemplates
 					// Wrapping the value in a p element lets markup inside it, such as Bold or
 					// Italic elements, be parsed and styled by InsertXmlString.
 					XElement xml = XUtil.TryParse(pstring, true);
+					if (xml == null)
+						xml = new XElement("p", " - " + (elem.Descendants().Count() == 0 ? elem.Value : elem.Descendants().First().Value));
 					Selection sel = new Selection(pos, 0);
 					sel.ForeColor = defaultColor;
 					InsertXmlString(xml, ref pos, textControl, sel);
@@ -466,7 +468,7 @@ namespace FrameworkBO.FormattingTemplates
 					else if (string.Compare(e.Name.LocalName, "Strikeout", true) == 0)
 						selection.Strikeout = false;
 					else if (string.Compare(e.Name.LocalName, "Underline", true) == 0)
-						selection.Underline = FontUnderlineStyle.Single;
+						selection.Underline = FontUnderlineStyle.None;
 				}
 			}
 		}
