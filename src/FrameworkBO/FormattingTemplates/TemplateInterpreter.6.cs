@@ -297,7 +297,7 @@ namespace FrameworkBO.FormattingTemplates
 			if (intFontSize > 0)
 			{
 				fontSize = selection.FontSize;
-				selection.FontSize = intFontSize;
+				selection.FontSize = intFontSize * 20;
 			}
 
 			field.Text = XmlLib.Unescape(defaultText);
