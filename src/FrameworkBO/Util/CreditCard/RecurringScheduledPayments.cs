@@ -71,8 +71,8 @@ namespace FrameworkBO.Util.CreditCard
                                 // already applied keep the default ActualPaymentAmount, which is
                                 // safe because they are counted and skipped below. If the lookup
                                 // fails or does not return exactly one record, ActualPaymentAmount
-                                // stays zero and IsPartialPayment stays false, and that zero
-                                // amount is what gets applied later.
+                                // stays zero and IsPartialPayment stays false, and the payment
+                                // is not applied later.
                                 GetPaymentAmountFromTransaction(scheduledPayment, wfLog);
                             }
                         }
@@ -111,6 +111,11 @@ namespace FrameworkBO.Util.CreditCard
                                     {
                                         wfLogForPayment.Add("Invalid account responsible party id.  Id was not found in the AccountResponsibleParty or Corporation db tables.");
                                         numPaymentsWithoutAccountResponsibleParty++;
+                                    }
+                                    else if (scheduledPayment.ActualPaymentAmount == decimal.Zero)
+                                    {
+                                        wfLogForPayment.Add("Payment amount could not be determined from the transaction.  Payment was not applied.");
+                                        hasErrors = true;
                                     }
                                     else
                                     {
@@ -361,7 +366,7 @@ namespace FrameworkBO.Util.CreditCard
                         MerchId = schedule.MerchID,
                         ConsentId = schedule.ConsentID,
                         ScheduleId = schedule.ID,
-                        AccountResponsiblePartyUid = (schedule.RPGUID != string.Empty) ? new Guid(schedule.RPGUID) : Guid.Empty,
+                        AccountResponsiblePartyUid = !string.IsNullOrEmpty(schedule.RPGUID) ? new Guid(schedule.RPGUID) : Guid.Empty,
                         CreditCardTransactionId = schedule.TxID,
                         CreditCardTransactionDateTime = dueDate,
                         ScheduledPaymentAmount = schedule.PaymentAmt,
