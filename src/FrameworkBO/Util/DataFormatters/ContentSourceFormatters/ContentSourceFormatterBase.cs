@@ -381,12 +381,12 @@ namespace FrameworkBO.Util.DataFormatters.ContentSourceFormatters
         /// <param name="attributes"></param>
         /// <param name="nameValue"></param>
         /// <param name="widthValue">uses constant string if no value is given, could make this a value in the future somehow</param>
-        protected void AddNameWidthTableHeaders(List<KeyValuePair<String, String>> attributes, string nameValue, string widthValue = ContentSourceFormatterBase.tableWidth)
+        protected void AddNameWidthTableHeaders(List<KeyValuePair<String, String>> attributes, string nameValue, string widthValue = ContentSourceFormatterBase.tableWidthValue)
         {
             attributes.AddRange(CreateNameWidthTableHeaders(nameValue, widthValue));
         }
 
-        protected List<KeyValuePair<string, string>> CreateNameWidthTableHeaders(string nameValue, string widthValue = ContentSourceFormatterBase.tableWidth)
+        protected List<KeyValuePair<string, string>> CreateNameWidthTableHeaders(string nameValue, string widthValue = ContentSourceFormatterBase.tableWidthValue)
         {
             List<KeyValuePair<string, string>> nameWidthHeaders = new List<KeyValuePair<string, string>>
             {
