@@ -191,16 +191,16 @@ namespace FrameworkBO.Tests
         }
 
         [Fact]
-        public void TakesTheFirstCoinsuranceOfEachNetworkEvenWhenItIsNotANumber()
+        public void TakesTheFirstCoinsuranceOfEachNetworkThatIsANumber()
         {
             using (ObjectContext oc = root.DBContext.GetObjectContext("eligibility", true))
             {
                 EligibilityRequest request = new EligibilityRequestFactory(oc).CreateObject();
 
                 Fill(request, Loop2110(Benefit("A", percent: "abc") + Benefit("A", percent: "0.1", inPlan: "Y")
-                    + Benefit("A", percent: "30", inPlan: "N") + Benefit("A", percent: "0.5", inPlan: "N")), new Dictionary<string, ListEligibilityServiceType>());
+                    + Benefit("A", percent: "n/a", inPlan: "N") + Benefit("A", percent: "30", inPlan: "N") + Benefit("A", percent: "0.5", inPlan: "N")), new Dictionary<string, ListEligibilityServiceType>());
 
-                Assert.Null(request.InNetworkCoinsuranceNull);
+                Assert.Equal(10m, request.InNetworkCoinsuranceNull);
                 Assert.Equal(30m, request.OutNetworkCoinsuranceNull);
             }
         }

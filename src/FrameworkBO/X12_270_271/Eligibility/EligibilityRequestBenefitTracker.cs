@@ -147,8 +147,8 @@ namespace FrameworkBO.X12_270_271.Eligibility
         {
             var log = WorkflowLog.Create("EligibilityRequestBenefitTracker.InNetworkCoinsurance", workflowLog);
             log.Add($"itemUpdated: {itemUpdated} - If contains InNetworkCoinsurance Return");
-            // Marked as set even when the percent fails to parse, so a later valid percent is then
-            // ignored.
+            // Marked as set only when the percent parses, so a later valid percent can still
+            // fill it.
             if (itemUpdated.Contains("InNetworkCoinsurance")) { return; }
 
             this.eligibilityRequest.InNetworkCoinsuranceNull = SafeConvertDecimal(percent);
@@ -158,7 +158,7 @@ namespace FrameworkBO.X12_270_271.Eligibility
             if (eligibilityRequest.InNetworkCoinsuranceNull != null && eligibilityRequest.InNetworkCoinsurance < 1)
             { this.eligibilityRequest.InNetworkCoinsurance = this.eligibilityRequest.InNetworkCoinsurance * 100; }
 
-            itemUpdated.Add("InNetworkCoinsurance");
+            if (eligibilityRequest.InNetworkCoinsuranceNull != null) { itemUpdated.Add("InNetworkCoinsurance"); }
             log.Add($"eligibilityRequest.InNetworkCoinsurance  : {eligibilityRequest.InNetworkCoinsurance} ");
         }
 
@@ -199,7 +199,7 @@ namespace FrameworkBO.X12_270_271.Eligibility
             { this.eligibilityRequest.OutNetworkCoinsurance = this.eligibilityRequest.OutNetworkCoinsurance * 100; }
 
             log.Add($"eligibilityRequest.OutNetworkCoinsuranceNull: {eligibilityRequest.OutNetworkCoinsuranceNull}");
-            itemUpdated.Add("OutNetworkCoinsurance");
+            if (eligibilityRequest.OutNetworkCoinsuranceNull != null) { itemUpdated.Add("OutNetworkCoinsurance"); }
         }
 
         public void OutOfNetworkBenefit(string tpq, decimal? amount, WorkflowLog workflowLog)
