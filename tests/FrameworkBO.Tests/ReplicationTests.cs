@@ -107,17 +107,20 @@ namespace FrameworkBO.Tests
                 Guid machine = pair.AddMachine(replicateEverything: false, triggerSeconds: 1, enableDownload: false, purgeHours: 24);
                 Guid gone = AddPerson(pair.Master, "Gone", true);
                 Guid kept = AddPerson(pair.Master, "Kept", true);
+                Guid later = AddPerson(pair.Master, "Later", true);
                 pair.AssignPatient(machine, gone, 2, DateTime.UtcNow.AddDays(-2));
                 pair.AssignPatient(machine, kept, 0, DateTime.UtcNow);
+                pair.AssignPatient(machine, later, 2, DateTime.UtcNow.AddDays(1));
                 var scheduler = pair.CacheRoot.GetInstance<ReplicationScheduler>();
                 Thread thread = pair.Start(scheduler);
                 try
                 {
-                    Assert.True(WaitFor(() => HasPerson(pair.Cache, kept) && !HasPerson(pair.Cache, gone)), "purge: " + pair.Error);
+                    Assert.True(WaitFor(() => HasPerson(pair.Cache, kept) && HasPerson(pair.Cache, later) && !HasPerson(pair.Cache, gone)), "purge: " + pair.Error);
                     using (ObjectContext context = pair.Cache.GetObjectContext("test", true))
                     {
                         Assert.Null(new PatientFactory(context).FindObject(gone));
                         Assert.NotNull(new PatientFactory(context).FindObject(kept));
+                        Assert.NotNull(new PatientFactory(context).FindObject(later));
                     }
                     Assert.True(HasPerson(pair.Master, gone));
                 }

@@ -134,10 +134,21 @@ namespace Stubs.SqlServer.Procedures
             }
 
             // ----- Check filter and queue -----
-            // The first two DELETEs LEFT JOIN [ReplicationQueue] AS t4 and then ask in the WHERE
-            // clause both t.[TableName] = t4.[TableName] and t4.[ReplicationQueueUid] IS NULL. A row
-            // that has no queue row has NULL in every t4 column, so the comparison is unknown and the
-            // row is not selected; a row that has one fails the IS NULL. They delete nothing.
+            // The first DELETE LEFT JOINs [ReplicationQueue] AS t4 and then asks in the WHERE clause
+            // both t.[TableName] = t4.[TableName] and t4.[ReplicationQueueUid] IS NULL. A row that has
+            // no queue row has NULL in every t4 column, so the comparison is unknown and the row is
+            // not selected; a row that has one fails the IS NULL. It deletes nothing.
+
+            // The second DELETE drops a candidate whose purge date is still ahead when a filter row of
+            // its machine for a searched table has no queued row of that table.
+            List<DataRow> queue = ProcedureRows.Rows(db, "ReplicationQueue").ToList();
+            List<DataRow> unqueuedFilters = ProcedureRows.Rows(db, "ReplicationFilter")
+                .Where(f => filterToSearch.Contains(ProcedureRows.Cell(f, "TableName") as string ?? string.Empty)
+                    && !queue.Any(q => ProcedureRows.Uid(q, "CacheMachineUid") == ProcedureRows.Uid(f, "CacheMachineUid")
+                        && string.Equals(ProcedureRows.Cell(q, "TableName") as string, ProcedureRows.Cell(f, "TableName") as string, StringComparison.OrdinalIgnoreCase)))
+                .ToList();
+            patients.RemoveAll(p => unqueuedFilters.Any(f => ProcedureRows.Uid(f, "CacheMachineUid") == p.CacheMachineUid
+                && (p.PurgeDate ?? ProcedureRows.Time(f, "PurgeDate") ?? lastPurgeDate) > processDateTime));
 
             // The third DELETE joins [ReplicationQueue] to the candidates by CacheMachineUid alone: a
             // queued row of a searched table removes every candidate of that cache machine.

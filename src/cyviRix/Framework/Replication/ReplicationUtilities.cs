@@ -311,9 +311,8 @@ BEGIN
 			INNER JOIN #PatientToPurge AS t1 ON t.[CacheMachineUid] = t1.[CacheMachineUid]
 			INNER JOIN @FilterToSearch_TBL AS t2 ON t.[TableName] = t2.[TableName]
 			INNER JOIN #PatientToPurge AS t3 ON t1.[PersonUid] = t3.[PersonUid]
-			LEFT OUTER JOIN [ReplicationQueue] AS t4 WITH (NOLOCK) ON t.[CacheMachineUid] = t4.[CacheMachineUid]
-		WHERE t.[TableName] = t4.[TableName]
-			AND COALESCE (t1.[PurgeDate], t.[PurgeDate], @LastPurgeDate) > @ProcessDateTime
+			LEFT OUTER JOIN [ReplicationQueue] AS t4 WITH (NOLOCK) ON t.[CacheMachineUid] = t4.[CacheMachineUid] AND t.[TableName] = t4.[TableName]
+		WHERE COALESCE (t1.[PurgeDate], t.[PurgeDate], @LastPurgeDate) > @ProcessDateTime
 			AND t4.[ReplicationQueueUid] IS NULL
 
 		DELETE t1
