@@ -306,10 +306,17 @@ namespace FrameworkBO.Tests
         public void ValuesOneCodeByItsHierarchy()
         {
             Hcc h = SeedHcc();
+            using (ObjectContext oc = h.Context())
+            {
+                History(oc, h.Patient, h.Visit, "N18.30", "Chronic kidney disease, stage 3", 138, 0.069m, Today);
+                History(oc, h.Patient, h.Visit, "N18.5", "Chronic kidney disease, stage 5", 136, 0.289m, Today).IsPatientInput = true;
+                oc.SaveChanges();
+            }
 
             double value = h.Service().HCCDiseaseValueForDisease(h.Context(), h.Patient, "E11.9");
 
             Assert.Equal(0.302, value, 3);
+            Assert.Equal(0.069, h.Service().HCCDiseaseValueForDisease(h.Context(), h.Patient, "N18.30"), 3);
         }
 
         #endregion

@@ -267,10 +267,10 @@ namespace cyviRix.FrameworkBO.HCCDisease
 			}
 
 			var ppdhFilteredList = new List<HCC_Dto>();
-			// Rows here are mapped without the filters used for the category lookup above.
+			// Rows here are mapped with the same filters used for the category lookup above.
 			foreach (PatientProblemDiagnosisHistory ppdh in ppdhList)
 			{
-				var hccDto = _ppdhHccMapper.Map(ppdh);
+				var hccDto = GetHCCFromPatientProblemDiagnosisHistory(ppdh);
 				// Only categories the rule's method lists take part in the total.
 				if (hccDto != null && rule.method.Contains(hccDto.Category))
 				{
