@@ -737,6 +737,12 @@ namespace FrameworkBO.Tests
             Assert.Equal(r.Site, item.ServiceSiteId);
             Assert.Equal(r.Pharmacy, item.PharmacyId);
             Assert.Equal("Main St Pharmacy", item.Pharmacy.Name);
+
+            RelPatientMedication noSig = new RelPatientMedicationFactory(oc).CreateObject();
+            noSig.PatientUid = r.Patient;
+            RxHistoryDiscontinueCancelItemDto unknown = r.Service().MapRelPatientMedication(noSig, oc.GetObject<Visit>(r.Visit));
+            Assert.False(unknown.CanDiscontinueMedication);
+            Assert.Contains("status is unknown", Assert.Single(unknown.DiscontinueMedicationErrors));
         }
 
         [Fact]

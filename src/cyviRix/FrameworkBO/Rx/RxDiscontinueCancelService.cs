@@ -185,8 +185,8 @@ namespace cyviRix.FrameworkBO.Rx
 			{
 				standardsDate = visit.VisitDate;
 			}
-			// Reads MedicationSIG without a null check, so a medication with no SIG throws here.
-			MedicationStatus medicationStatus = relPatientMedication.MedicationSIG.GetMedicationStatus((DateTime)standardsDate);
+			// A medication with no SIG is treated as having an unknown status.
+			MedicationStatus medicationStatus = relPatientMedication.MedicationSIG?.GetMedicationStatus((DateTime)standardsDate) ?? MedicationStatus.Unknown;
 			if (medicationStatus == MedicationStatus.Unknown)
 			{
 				errors.Add("Discontinue Rx is not available.  The medication’s status is unknown or cannot be determined.");
