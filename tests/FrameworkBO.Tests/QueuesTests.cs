@@ -469,20 +469,22 @@ namespace FrameworkBO.Tests
         }
 
         [Fact]
-        public void RxWorkflowQueueNarrowsByKindAndPatientAndWidensWithoutProviders()
+        public void RxWorkflowQueueNarrowsByKindAndPatientAndListsNothingWithoutProviders()
         {
             CompositionRoot root = SeedRxQueue(out Guid provider, out Guid smith, out Guid adams);
             IRxWorkflowService service = root.GetInstance<IRxWorkflowService>();
 
-            IList<RxWorkflowQueueDto> messages = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("a"), new Guid[0], new RxWorkflowQueueSearchDto { ByChangeMessages = true, ByRefillMessages = true }).Value;
-            IList<RxWorkflowQueueDto> unsent = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("b"), new Guid[0], new RxWorkflowQueueSearchDto { ByUnsentPrescriptions = true, PatientIds = new List<Guid> { adams } }).Value;
+            IList<RxWorkflowQueueDto> messages = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("a"), new[] { provider }, new RxWorkflowQueueSearchDto { ByChangeMessages = true, ByRefillMessages = true }).Value;
+            IList<RxWorkflowQueueDto> unsent = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("b"), new[] { provider }, new RxWorkflowQueueSearchDto { ByUnsentPrescriptions = true, PatientIds = new List<Guid> { adams } }).Value;
             IList<RxWorkflowQueueDto> john = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("c"), new[] { provider }, new RxWorkflowQueueSearchDto { PatientIds = new List<Guid> { smith } }).Value;
+            IList<RxWorkflowQueueDto> none = service.GetRxWorkflowQueue(root.DBContext.GetObjectContext("d"), new Guid[0], new RxWorkflowQueueSearchDto()).Value;
 
             Assert.Empty(messages);
             RxWorkflowQueueDto ann = Assert.Single(unsent);
-            Assert.Equal(2, ann.TotalNumberOfPrescriptions);
-            Assert.Equal(Queued.AddHours(-1), ann.OldestRxWorkflowQueuedDateTime);
+            Assert.Equal(1, ann.TotalNumberOfPrescriptions);
+            Assert.Equal(Queued, ann.OldestRxWorkflowQueuedDateTime);
             Assert.Equal(smith, Assert.Single(john).PatientId);
+            Assert.Empty(none);
         }
 
         #endregion

@@ -62,14 +62,14 @@ namespace cyviRix.FrameworkBO.RxWorkflow
             // id.
             filterCondition.AppendNotInCondition("PatientUid", Guid.Empty);
 
-            // An empty or null provider list adds no provider filter at all, which returns rows
-            // for every provider rather than none.
-            if (authorizedProviderIds != null && authorizedProviderIds.Any())
+            // An empty or null provider list returns no rows, since no provider is authorized.
+            if (authorizedProviderIds == null || !authorizedProviderIds.Any())
             {
-                filterCondition.AppendInCondition("ProviderUid", authorizedProviderIds);
+                return new List<ViewRxWorkflowQueue2>();
             }
+            filterCondition.AppendInCondition("ProviderUid", authorizedProviderIds);
 
-            // Likewise, no patient ids means all patients are included.
+            // No patient ids means all patients are included.
             if (searchDto.PatientIds != null && searchDto.PatientIds.Any())
             {
                 filterCondition.AppendInCondition("PatientUid", searchDto.PatientIds);
