@@ -283,7 +283,7 @@ namespace cyviRix.FrameworkBO
 			// Gathers each recipient's user uid, or its group uid when it has no user, so access
 			// entries can be matched by ParentObjectUid.
 			foreach (MessageUser messageUser in message.MessageUserMessage) {
-				if (!messageUser.IsDetached || !messageUser.IsDeleted) {
+				if (!messageUser.IsDetached && !messageUser.IsDeleted) {
 					if (messageUser.UserUid != Guid.Empty) {
 						users.Add(messageUser.UserUid);
 					} else if (messageUser.UserGroupUid != Guid.Empty) {
