@@ -44,7 +44,7 @@ namespace cyviRix.FrameworkBO
 				doc = new XmlDocument();
 				XmlElement root = doc.CreateElement("securityaccesscontrol");
 				root.SetAttribute("UserUid", userUid.ToString());
-				root.SetAttribute("UserName", person.Name);
+				root.SetAttribute("UserName", person != null ? person.Name : string.Empty);
 				doc.AppendChild(root);
 
 				XmlElement xmlAccessControl = doc.CreateElement("accesscontrol");
