@@ -12,9 +12,9 @@ namespace cyviRix.FrameworkBO.Services.HtmlTransformation.Models
 		public HtmlEmbeddedImageParts(string htmlContent, List<HtmlImageAttachment> attachments = null)
 		{
 			HtmlContent = htmlContent;
-			// This assignment overrides the initializer, so the list is null when no attachments
+			// This assignment overrides the initializer, so an empty list is used when no attachments
 			// are passed.
-			HtmlAttachments = attachments;
+			HtmlAttachments = attachments ?? new List<HtmlImageAttachment>();
 		}
 
 		public string HtmlContent { get; private set; }
