@@ -718,7 +718,7 @@ namespace cyviRix.FrameworkBO.Util.Email
             }
 
             /* Note - Change Portal Password is a Unique Guid but not a FormattedTemplateUid */
-            if (ProcessedFormattingTemplateUid == SystemGuid.DefaultPortalChangePasswordEmailTemplate)
+            if (ProviderEmails != null && ProcessedFormattingTemplateUid == SystemGuid.DefaultPortalChangePasswordEmailTemplate)
             {
                 /* Convert Default Portal Change Password to 'Portal New Patient Email' */
                 ProcessedFormattingTemplateUid = RetrieveTemplateUidOverrideFromPatientInternetEmails(
