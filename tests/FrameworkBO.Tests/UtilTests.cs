@@ -271,19 +271,26 @@ namespace FrameworkBO.Tests
         [Fact]
         public void KeepsFacilityPortalMessagesFromUsersNotOnItsRoutingList()
         {
-            Guid plain;
+            Guid plain, typed;
+            Guid clinical = Guid.NewGuid();
             using (ObjectContext oc = root.DBContext.GetObjectContext("messages", true))
             {
                 UtilTestData.Permit(oc, me, 1 | 2 | 4);
                 ListMessageUrgency routine = UtilTestData.Urgency(oc, "Routine", -2);
                 UtilTestData.Message(oc, routine, colleague, false, new[] { me }, SystemGuid.FacilityPortalMessageType);
                 plain = UtilTestData.Message(oc, routine, colleague, false, new[] { me });
+                typed = UtilTestData.Message(oc, routine, colleague, false, new[] { me }, clinical);
                 oc.SaveChanges();
             }
 
             using (ObjectContext view = root.GetInstance<MessageFilter>().GetMessageViewWithCriteriaForMessageCenter(root.DBContext, UtilTestData.Criteria(), me))
             {
-                Assert.Equal(new[] { plain }, view.GetLocalObjects<ViewMessageFilter>(new FetchSpecification(typeof(ViewMessageFilter))).Select(m => m.MessageUid));
+                Assert.Equal(new[] { plain, typed }.OrderBy(u => u), view.GetLocalObjects<ViewMessageFilter>(new FetchSpecification(typeof(ViewMessageFilter))).Select(m => m.MessageUid).OrderBy(u => u));
+            }
+            string bothTypes = UtilTestData.Criteria().Replace("</Filter>", "<Control Name=\"_findTextMessageType\" Guid=\"" + SystemGuid.FacilityPortalMessageType.ToString().ToUpper() + ";" + clinical + "\" /></Filter>");
+            using (ObjectContext view = root.GetInstance<MessageFilter>().GetMessageViewWithCriteriaForMessageCenter(root.DBContext, bothTypes, me))
+            {
+                Assert.Equal(new[] { typed }, view.GetLocalObjects<ViewMessageFilter>(new FetchSpecification(typeof(ViewMessageFilter))).Select(m => m.MessageUid));
             }
             string portalOnly = UtilTestData.Criteria().Replace("</Filter>", "<Control Name=\"_findTextMessageType\" Guid=\"" + SystemGuid.FacilityPortalMessageType + "\" /></Filter>");
             FilterSearchException refused = Assert.Throws<FilterSearchException>(

@@ -800,9 +800,8 @@ namespace cyviRix.FrameworkBO.Util
                     if (guidMsgTypeArray?.Length > 0)
                     {
                         var guidMsgTypeList = guidMsgTypeArray.ToList();
-                        // List.Remove drops only the first exact string match, so the stored entry
-                        // must have the same text form as Guid.ToString() to be removed.
-                        guidMsgTypeList.Remove(unwantedGuid.ToString());
+                        // Entries matching the unwanted Guid are removed regardless of letter case.
+                        guidMsgTypeList.RemoveAll(g => string.Equals(g, unwantedGuid.ToString(), StringComparison.OrdinalIgnoreCase));
 
                         // Null means no other type is left. The caller then falls back to
                         // excluding the Facility Portal type.
