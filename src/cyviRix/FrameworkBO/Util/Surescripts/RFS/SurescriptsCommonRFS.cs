@@ -985,7 +985,7 @@ namespace cyviRix.FrameworkBO.Util.Surescripts.RFS
                         !string.IsNullOrEmpty(x.TextMessageShort) ? string.Format(" Short: {0}", x.TextMessageShort) : string.Empty) : string.Empty,
                     (x.CoverageListType == "RD" && !string.IsNullOrEmpty(x.URL)) ?
                         string.Format("Resource Link - Drug Specific{0}",
-                        TextMessageTypeDictionary.ContainsKey(x.ResourceLinkType) ? string.Format(" <a href='{0}' target='Resource'>{1}</a>", x.URL, TextMessageTypeDictionary[x.ResourceLinkType]) : string.Empty) : string.Empty
+                        TextMessageTypeDictionary.ContainsKey(x.ResourceLinkType) ? string.Format(" <a href='{0}' target='Resource'>{1}</a>", System.Net.WebUtility.HtmlEncode(x.URL), TextMessageTypeDictionary[x.ResourceLinkType]) : string.Empty) : string.Empty
                 )
                 ));
             }
@@ -1014,9 +1014,9 @@ namespace cyviRix.FrameworkBO.Util.Surescripts.RFS
                     {
                         if (!string.IsNullOrEmpty(drugCoded.ProductCode.Code))
                         {
-                            if (NDCDictionary.ContainsKey(drugCoded.ProductCode.Code))
+                            if (NDCDictionary.ContainsKey(ConvertNDC2PMID(drugCoded.ProductCode.Code)))
                             {
-                                medId = NDCDictionary[drugCoded.ProductCode.Code];
+                                medId = NDCDictionary[ConvertNDC2PMID(drugCoded.ProductCode.Code)];
                             }
                         }
                     }
