@@ -297,6 +297,7 @@ namespace FrameworkBO.Tests
             using (ObjectContext oc = root.DBContext.GetObjectContext("test"))
             {
                 Provider provider = NewProvider(oc, "Pat", "Prescriber");
+                new UserPRMFactory(oc).FindUnique("PersonUid", provider.PersonUid).Delete();
                 ListSpecialty specialty = new ListSpecialtyFactory(oc).CreateObject();
                 specialty.Name = "Family Medicine";
                 provider.SpecialtyUid = specialty.SpecialtyUid;
@@ -411,6 +412,7 @@ namespace FrameworkBO.Tests
                 SuperbillProcedure line = new SuperbillProcedureFactory(oc).CreateObject();
                 line.SuperbillUid = superbill.SuperbillUid;
                 line.DiagnosisPointer1 = 2;
+                line.DiagnosisPointer2 = 3;
                 line.ProcedureUid = officeVisit.ProcedureUid;
                 line.ServiceSiteUid = office.ServiceSiteUid;
                 line.ARBatchUid = batch.ARBatchUid;
@@ -451,6 +453,7 @@ namespace FrameworkBO.Tests
                 Assert.Equal("Main Office", (string)line0["PlaceOfService"]);
                 Assert.Equal(new DateTime(2026, 2, 1), (DateTime)line0["DOP"]);
                 Assert.Equal("I10", (string)line0["DX1"]);
+                Assert.Null((string)line0["DX2"]);
                 Assert.True((bool)line0["IsGuarantorSelf"]);
                 Assert.Equal(4, (int)line0["ProcedureStatusID"]);
                 Assert.Equal(2, (int)line0["Status"]);

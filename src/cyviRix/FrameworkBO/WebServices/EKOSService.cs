@@ -446,7 +446,7 @@ namespace cyviRix.FrameworkBO.WebServices
 			ekosProvider.MessageID = transmissionoutbound.TransmissionOutboundUid.ToString();
 			ekosProvider.RemoteProviderID = provider.PersonUid.ToString();
 			// Inactive on the provider, the person or the linked user marks the provider inactive.
-			ekosProvider.Active = !(provider.Inactive || person.Inactive || user.Inactive);
+			ekosProvider.Active = !(provider.Inactive || person.Inactive || (user != null && user.Inactive));
 			ekosProvider.LastName = person.LastName;
 			ekosProvider.FirstName = person.FirstName;
 			ekosProvider.MiddleName = person.MiddleName;
@@ -969,7 +969,7 @@ namespace cyviRix.FrameworkBO.WebServices
 			{
 				SuperbillDiagnosisFactory fac = new SuperbillDiagnosisFactory(objectContext);
 				var sbdiagnosis = fac.FindFirst("SuperbillUid = {0} AND DisplayOrder = {1}", superbillUid, DiagnosisPointer);
-				return sbdiagnosis.Code10 != null ? sbdiagnosis.Code10 : null;
+				return sbdiagnosis?.Code10;
 			}
 			else
 			{
