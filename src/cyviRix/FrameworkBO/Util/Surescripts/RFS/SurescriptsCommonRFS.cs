@@ -1000,7 +1000,7 @@ namespace cyviRix.FrameworkBO.Util.Surescripts.RFS
                 return (pdd != null && !string.IsNullOrEmpty(pdd.descdisplay)) ? pdd.descdisplay : string.Empty;
             }
         }
-        #region New code for 3446
+        #region Parsing shortcuts
         // shortcuts for parsing
         protected int GetMedId(DrugCoded1 drugCoded)
         {
