@@ -73,26 +73,11 @@ namespace TXTextControl
             return GetEnumerator();
         }
 
-        public sealed class LineEnumerator : IEnumerator
+        public sealed class LineEnumerator : ItemEnumerator<Line>
         {
-            private readonly List<Line> items;
-            private int index = -1;
-
             internal LineEnumerator(List<Line> items)
+                : base(items)
             {
-                this.items = items;
-            }
-
-            public object Current => index >= 0 && index < items.Count ? items[index] : null;
-
-            public bool MoveNext()
-            {
-                return ++index < items.Count;
-            }
-
-            public void Reset()
-            {
-                index = -1;
             }
         }
     }
@@ -133,39 +118,14 @@ namespace TXTextControl
 
         public int Count => items.Count;
 
-        public PageEnumerator GetEnumerator()
+        public ItemEnumerator<Page> GetEnumerator()
         {
-            return new PageEnumerator(items);
+            return new ItemEnumerator<Page>(items);
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
-        }
-
-        public sealed class PageEnumerator : IEnumerator
-        {
-            private readonly List<Page> items;
-            private int index = -1;
-
-            internal PageEnumerator(List<Page> items)
-            {
-                this.items = items;
-            }
-
-            public Page Current => index >= 0 && index < items.Count ? items[index] : null;
-
-            object IEnumerator.Current => Current;
-
-            public bool MoveNext()
-            {
-                return ++index < items.Count;
-            }
-
-            public void Reset()
-            {
-                index = -1;
-            }
         }
     }
 }

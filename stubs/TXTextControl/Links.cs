@@ -1,6 +1,5 @@
 // Stand-in for TX Text Control (a commercial document engine that cannot be had): links and targets, single characters, and the page and save settings.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -79,36 +78,9 @@ namespace TXTextControl
             return true;
         }
 
-        public DocumentLinkEnumerator GetEnumerator()
+        public ItemEnumerator<DocumentLink> GetEnumerator()
         {
-            return new DocumentLinkEnumerator(control.Body.Owners<DocumentLink>(SpanKind.Link));
-        }
-
-        public sealed class DocumentLinkEnumerator : IEnumerator, IDisposable
-        {
-            private readonly List<DocumentLink> items;
-            private int index = -1;
-
-            internal DocumentLinkEnumerator(List<DocumentLink> items)
-            {
-                this.items = items;
-            }
-
-            public object Current => index >= 0 && index < items.Count ? items[index] : null;
-
-            public bool MoveNext()
-            {
-                return ++index < items.Count;
-            }
-
-            public void Reset()
-            {
-                index = -1;
-            }
-
-            public void Dispose()
-            {
-            }
+            return new ItemEnumerator<DocumentLink>(control.Body.Owners<DocumentLink>(SpanKind.Link));
         }
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for TX Text Control (a commercial document engine that cannot be had): the plain document model behind the control — text with a character format per character, and the spans (text fields, sections, objects, links) anchored in it.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -404,6 +405,39 @@ namespace TXTextControl
     }
 
     /// <summary>A document as read from RTF, HTML, text or PDF, before it goes into a control.</summary>
+    /// <summary>
+    /// Walks a snapshot of a collection's items, as the collections hand them out; Current is null
+    /// before the first item and after the last.
+    /// </summary>
+    public class ItemEnumerator<T> : IEnumerator, IDisposable where T : class
+    {
+        private readonly List<T> items;
+        private int index = -1;
+
+        internal ItemEnumerator(List<T> items)
+        {
+            this.items = items;
+        }
+
+        public T Current => index >= 0 && index < items.Count ? items[index] : null;
+
+        object IEnumerator.Current => Current;
+
+        public bool MoveNext()
+        {
+            return ++index < items.Count;
+        }
+
+        public void Reset()
+        {
+            index = -1;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
     internal sealed class ParsedDocument
     {
         internal readonly TextPart Body = new TextPart(null);

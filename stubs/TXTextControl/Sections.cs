@@ -99,26 +99,11 @@ namespace TXTextControl
             return section;
         }
 
-        public sealed class SectionEnumerator : IEnumerator
+        public sealed class SectionEnumerator : ItemEnumerator<Section>
         {
-            private readonly List<Section> items;
-            private int index = -1;
-
             internal SectionEnumerator(List<Section> items)
+                : base(items)
             {
-                this.items = items;
-            }
-
-            public object Current => index >= 0 && index < items.Count ? items[index] : null;
-
-            public bool MoveNext()
-            {
-                return ++index < items.Count;
-            }
-
-            public void Reset()
-            {
-                index = -1;
             }
         }
     }

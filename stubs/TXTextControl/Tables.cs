@@ -33,26 +33,11 @@ namespace TXTextControl
             return GetEnumerator();
         }
 
-        public sealed class TableEnumerator : IEnumerator
+        public sealed class TableEnumerator : ItemEnumerator<Table>
         {
-            private readonly List<Table> items;
-            private int index = -1;
-
             internal TableEnumerator(List<Table> items)
+                : base(items)
             {
-                this.items = items;
-            }
-
-            public object Current => index >= 0 && index < items.Count ? items[index] : null;
-
-            public bool MoveNext()
-            {
-                return ++index < items.Count;
-            }
-
-            public void Reset()
-            {
-                index = -1;
             }
         }
     }

@@ -69,9 +69,9 @@ namespace TXTextControl
         }
 
         /// <summary>Enumerates the fields present when it was made, so fields may change meanwhile.</summary>
-        public TextFieldEnumerator GetEnumerator()
+        public ItemEnumerator<TextField> GetEnumerator()
         {
-            return new TextFieldEnumerator(Items());
+            return new ItemEnumerator<TextField>(Items());
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -91,33 +91,6 @@ namespace TXTextControl
                 return;
             part.Delete(textField.Span.Pos, textField.Span.Len);
             part.RemoveSpan(textField.Span);
-        }
-
-        public sealed class TextFieldEnumerator : IEnumerator, IDisposable
-        {
-            private readonly List<TextField> items;
-            private int index = -1;
-
-            internal TextFieldEnumerator(List<TextField> items)
-            {
-                this.items = items;
-            }
-
-            public object Current => index >= 0 && index < items.Count ? items[index] : null;
-
-            public bool MoveNext()
-            {
-                return ++index < items.Count;
-            }
-
-            public void Reset()
-            {
-                index = -1;
-            }
-
-            public void Dispose()
-            {
-            }
         }
     }
 }
