@@ -152,7 +152,7 @@ namespace Stubs.SqlServer.Procedures
 
             // The third DELETE joins [ReplicationQueue] to the candidates by CacheMachineUid alone: a
             // queued row of a searched table removes every candidate of that cache machine.
-            HashSet<Guid> queued = new HashSet<Guid>(ProcedureRows.Rows(db, "ReplicationQueue")
+            HashSet<Guid> queued = new HashSet<Guid>(queue
                 .Where(r => filterToSearch.Contains(ProcedureRows.Cell(r, "TableName") as string ?? string.Empty))
                 .Select(r => ProcedureRows.Uid(r, "CacheMachineUid")));
             patients.RemoveAll(p => queued.Contains(p.CacheMachineUid));
