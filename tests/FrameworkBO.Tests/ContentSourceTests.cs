@@ -304,6 +304,7 @@ namespace FrameworkBO.Tests
             {
                 Guid visitUid;
                 Guid formUid;
+                Guid filledUid;
                 using (ObjectContext c = Context(root))
                 {
                     Visit visit = NewVisit(c, NewPatient(c, "Jane", "Doe").PersonUid, NewProvider(c, "Gregory", "House").PersonUid, new DateTime(2024, 5, 20));
@@ -318,7 +319,20 @@ namespace FrameworkBO.Tests
                     filled.Data = "<data><current><Pain Value=\"7\"/></current></data>";
                     visitUid = visit.VisitUid;
                     formUid = form.AssessmentFormUid;
+                    filledUid = filled.VisitAssessmentFormUid;
                     c.SaveChanges();
+                }
+
+                using (ObjectContext c = Context(root))
+                {
+                    // A template without parameters navigates to every form of the visit.
+                    IContentSource source = Lookup(c, "Assessment Form", out ListDataFormatter row);
+                    Assert.Equal(new[] { filledUid }, source.Navigate(c, "Visit", visitUid, null, null).ToArray());
+                    // With context objects, as without, a visit uid and no form uid load nothing.
+                    new VisitFactory(c).FindObject(visitUid);
+                    source.UseContextObjects = true;
+                    source.Load(c, "<Fields/>", visitUid, null, "", null);
+                    Assert.Equal("", source.Save());
                 }
 
                 XElement section = Run(root, "Assessment Form", visitUid, "<Field Name=\"Pain\"/>",
@@ -561,7 +575,9 @@ namespace FrameworkBO.Tests
                         source.Navigate(c, "Patient", patientUid, "Results MaxAllowed=2 ", null).ToArray());
                     Assert.Equal(new[] { february.ObservationOrderUid, january.ObservationOrderUid },
                         source.Navigate(c, "Patient", patientUid, "Results OrderingProviders=" + house + " ", null).ToArray());
-                    Assert.Equal(3, source.Navigate(c, "Patient", patientUid, "Results CurrentOrderingProviderOnly OrderingProviders=" + house + " ", null).Count);
+                    // The list after the "current only" marker is the selection, and the last term needs no space after it.
+                    Assert.Equal(new[] { february.ObservationOrderUid, january.ObservationOrderUid },
+                        source.Navigate(c, "Patient", patientUid, "Results CurrentOrderingProviderOnly OrderingProviders=" + house, null).ToArray());
                 }
             }
         }
@@ -582,6 +598,8 @@ namespace FrameworkBO.Tests
                         + "<Row VisitDate=\"01/12/2024\"/><Row VisitDate=\"01/19/2024\"><note/></Row></CaseData>");
                     caseUid = patientCase.PatientCaseUid;
                     layoutUid = layout.FormLayoutUid;
+                    // The form's layout was deleted since: its data is still written.
+                    layout.Delete();
                     c.SaveChanges();
                 }
 

@@ -294,7 +294,7 @@ namespace FrameworkBO.Util.DataFormatters
         private void IsolateParameters(string input)
         {
             // Parameters
-            if (input.Contains(assessmentFormUidStart))
+            if (input != null && input.Contains(assessmentFormUidStart))
             {
                 // The value sits between the first opening tag and the first closing tag. For
                 // "<AssessmentFormUid>X</AssessmentFormUid>" iStart points at X and iEnd at the
@@ -358,9 +358,11 @@ namespace FrameworkBO.Util.DataFormatters
                         assessmentFormUid);
 
                     // The form list is fetched only when a form uid was parsed from the
-                    // parameters.
+                    // parameters; without one, as outside context mode, nothing is loaded.
                     if (!assessmentFormUid.Equals(Guid.Empty))
                         assessmentForms = context.GetLocalObjects<VisitAssessmentForm>(inFetch);
+                    else
+                        return false;
                 }
             }
             else

@@ -164,8 +164,8 @@ namespace FrameworkBO.Util.DataFormatters
                 if (patientCaseModuleDataList == null || patientCaseModuleDataList.Count < 1)
                     return false;
                 
-                // The layout comes from the local context in both branches. FormatCustomFields
-                // reads formLayout.Name, so a layout missing from the context throws there.
+                // The layout comes from the local context in both branches, and may be missing
+                // there.
                 formLayout = context.GetLocalObject<ListFormLayout>(caseFormUid);
             }
             else
@@ -376,7 +376,7 @@ namespace FrameworkBO.Util.DataFormatters
             listForLooping = rowNode.SelectNodes("//data");
 
             XmlNode caseDataNode = listForLooping.Item(0);
-            String mappedFormat = MakeValidXMLName(formLayout.Name) + ".";
+            String mappedFormat = MakeValidXMLName(formLayout?.Name) + ".";
 
             if (caseDataNode != null && caseDataNode.Name == "data")
             {

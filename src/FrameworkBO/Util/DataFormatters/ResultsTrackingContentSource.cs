@@ -179,8 +179,8 @@ namespace FrameworkBO.Util.DataFormatters
                 // then the wrong list (the master list of providers)
                 // will be used.
                 string orderingUids = PrepareUidList(querySpecification, currentOrderingProviderOnly, orderingProviderList);
-                // A null list is passed when the "current only" marker is present or the list is
-                // absent, so the stored query gets null for that filter.
+                // A null list is passed when the list is absent, so the stored query gets null
+                // for that filter.
                 string approvingUids = PrepareUidList(querySpecification, currentApprovingProviderOnly, approvingProviderList);
                 string attachmentUids = PrepareUidList(querySpecification, null, attachmentTypesList);
                 string laboratoryUids = PrepareUidList(querySpecification, null, laboratoryList);
@@ -578,16 +578,16 @@ namespace FrameworkBO.Util.DataFormatters
         private string PrepareUidList(string querySpecification, string currentOnly, string useList)
         {
             string uids = null;
-            // If a "current only" marker is present, the list is skipped (null), and the caller
-            // treats the filter as not given. The caller's comment explains why the marker is
-            // checked first.
-            if ((currentOnly == null || !querySpecification.Contains(currentOnly)) && querySpecification.Contains(useList))
+            // If a "current only" marker is present, the list is the one that follows it (the
+            // marker's last space starts the list). The caller's comment explains why the marker
+            // is checked first.
+            int searchFrom = currentOnly != null && querySpecification.Contains(currentOnly) ? querySpecification.IndexOf(currentOnly) + currentOnly.Length - 1 : 0;
+            if (querySpecification.IndexOf(useList, searchFrom) >= 0)
             {
-                int startIndex = querySpecification.IndexOf(useList) + useList.Length;
-                // The list must end with a space. Without one, IndexOf returns -1 and Substring
-                // throws.
+                int startIndex = querySpecification.IndexOf(useList, searchFrom) + useList.Length;
+                // The list ends at the next space, or at the end of the query.
                 int endIndex = querySpecification.IndexOf(" ", startIndex);
-                uids = querySpecification.Substring(startIndex, endIndex - startIndex);
+                uids = querySpecification.Substring(startIndex, (endIndex < 0 ? querySpecification.Length : endIndex) - startIndex);
             }
             return uids;
         }
