@@ -138,6 +138,8 @@ namespace FrameworkBO.Tests
                     // The same immunization recorded twice is listed once.
                     NewImmunization(c, patientUid, "Influenza", new DateTime(2023, 10, 1));
                     NewImmunization(c, patientUid, "Influenza", new DateTime(2023, 10, 1));
+                    // A deleted immunization stays in the table, struck through.
+                    NewImmunization(c, patientUid, "Measles", new DateTime(2022, 4, 1)).IsDelete = true;
                     c.SaveChanges();
                 }
 
@@ -157,9 +159,11 @@ namespace FrameworkBO.Tests
                 Assert.Equal(new[] { "Weight", "70 kg" }, metric.Elements("Row").First().Elements("Column").Select(e => e.Value).ToArray());
                 Assert.Equal(new[] { "Weight", "154.3 lb" }, section.Element("VitalsFlow").Element("Table").Elements("Row").First().Elements("Column").Select(e => e.Value).ToArray());
                 XElement immunizations = section.Element("ImmunizationHistory");
-                Assert.Single(immunizations.Element("Table").Elements("Row"));
+                Assert.Equal(2, immunizations.Element("Table").Elements("Row").Count());
                 Assert.Equal(new[] { "Influenza", "Inactivated", new DateTime(2023, 10, 1).ToString("MM/dd/yyyy"), " " },
                     immunizations.Element("Table").Element("Row").Elements("Column").Select(e => e.Value).ToArray());
+                Assert.Equal(new[] { "<strikethru>Measles</strikethru>", "<strikethru>Inactivated</strikethru>" },
+                    immunizations.Element("Table").Elements("Row").Last().Elements("Column").Take(2).Select(e => e.Value).ToArray());
             }
         }
 
@@ -621,13 +625,14 @@ namespace FrameworkBO.Tests
             observationValue.AbnormalFlagCode = flag;
         }
 
-        private static void NewImmunization(ObjectContext c, Guid patientUid, string vaccine, DateTime administered)
+        private static ImmunizationHistory NewImmunization(ObjectContext c, Guid patientUid, string vaccine, DateTime administered)
         {
             ImmunizationHistory immunization = new ImmunizationHistoryFactory(c).CreateObject();
             immunization.PatientUid = patientUid;
             immunization.VaccineName = vaccine;
             immunization.TypeofVaccineName = "Inactivated";
             immunization.AdministeredDateTime = (NeoDate)administered;
+            return immunization;
         }
 
         #endregion

@@ -190,10 +190,8 @@ namespace FrameworkBO.Util.DataFormatters
 					else
 						cols.Add(" ");
 
-					// Deleted rows never reach the table. They appear only in the details list,
-					// struck through.
-					if (!row.IsDelete)
-						rows.Add(cols);
+					// Deleted rows reach the table and the details list, struck through.
+					rows.Add(cols);
 					// Details rows are sortable, so modify text if this has been deleted
 					if (row.IsDelete)
 						details.Add(FormatWithStrikethru(sb.ToString()));
