@@ -122,6 +122,9 @@ namespace FrameworkBO.Tests
                 string text = new TemplateInterpreter().InterpretToText<PrmServerTextControl>(root.GetInstance<IDBContext>(), providerUid, templateUid);
 
                 Assert.Equal("Provider: Dr. Gregory House\r\nLast name: House\r\n", text);
+                // A value whose formatting tags do not pair up keeps its text.
+                Guid wilson = NewProviders(root, "James", "Wilson", "Call <bold>before noon")[0];
+                Assert.Contains("Call <bold>before noon\r\n", new TemplateInterpreter().InterpretToText<PrmServerTextControl>(root.GetInstance<IDBContext>(), wilson, templateUid));
             }
         }
 
@@ -274,6 +277,29 @@ namespace FrameworkBO.Tests
         #endregion
 
         #region Rules and slips
+
+        [Fact]
+        public void EmbedsTheVisitTemplateOfThePatientsVisitEvenWhenTheDocumentEndsOnABlankLine()
+        {
+            using (CompositionRoot root = TestRoot.Create())
+            {
+                Guid patientUid;
+                Guid templateUid;
+                using (ObjectContext c = Context(root))
+                {
+                    patientUid = NewPatient(c, "Jane", "Doe").PersonUid;
+                    NewVisit(c, patientUid, NewProvider(c, "Lisa", "Cuddy").PersonUid, new DateTime(2024, 6, 3));
+                    Guid visitLine = NewTemplate(c, "Visit line", "Visit", Rtf("Visit on " + Field("Visit.VisitDate <Format FormatString=\"M/d/yyyy\" />"))).FormattingTemplateUid;
+                    templateUid = NewTemplate(c, "Visits", "Patient", Rtf("Visits of " + Field("Patient.PatientLastName"),
+                        "{\\field{\\*\\fldinst MERGEFIELD Template Guid=\"" + visitLine + "\"}{\\fldrslt [|[Visit line]|]}}", "")).FormattingTemplateUid;
+                    c.SaveChanges();
+                }
+
+                string text = new TemplateInterpreter().InterpretToText<PrmServerTextControl>(root.GetInstance<IDBContext>(), patientUid, templateUid);
+
+                Assert.Equal("Visits of Doe\r\n\r\nVisit on 6/3/2024\r\n\r\n", text);
+            }
+        }
 
         [Theory]
         [InlineData("BottomCenter")]

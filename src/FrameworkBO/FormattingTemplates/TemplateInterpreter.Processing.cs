@@ -666,8 +666,10 @@ namespace FrameworkBO.FormattingTemplates
             if (markupDoc == null)
             {
                 // Text that does not parse throws only when the Debug-FormattingModels parameter
-                // is on. Otherwise markupDoc stays null and the field is set to empty text.
+                // is on. Otherwise the field shows the text without its formatting.
                 DebugSetFieldText(field, value);
+                field.Text = XmlConvert.DecodeName(value);
+                return;
             }
 
             List<MarkUp> markups = new List<MarkUp>();

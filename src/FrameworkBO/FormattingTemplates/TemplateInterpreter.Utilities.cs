@@ -396,9 +396,8 @@ namespace FrameworkBO.FormattingTemplates
                     {
                         // When two blank lines follow each other, the position before them is
                         // recorded and the second line is skipped, so a run of blanks is removed
-                        // in pairs. This looks at the line numbered l.Number + 1 and does not
-                        // check that such a line exists.
-                        if (textControl.Lines[l.Number + 1].TextBounds.X == minX && textControl.Lines[l.Number + 1].Length == 1)
+                        // in pairs. The last line has no line after it to pair with.
+                        if (l.Number < textControl.Lines.Count && textControl.Lines[l.Number + 1].TextBounds.X == minX && textControl.Lines[l.Number + 1].Length == 1)
                         {
                             // Positions are put at the front of the list so deletions go from the
                             // end of the document to the start, and each deletion leaves the
