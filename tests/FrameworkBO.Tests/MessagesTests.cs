@@ -288,14 +288,19 @@ namespace FrameworkBO.Tests
         }
 
         [Fact]
-        public void WithoutAnAssigneeListTheAssigneesStayAndTheUpdateIsSaved()
+        public void WithoutAnAssigneeListOrNotesTheAssigneesAndNotesStayAndTheUpdateIsSaved()
         {
             CompositionRoot root = TestRoot.Create();
             Guid assignedUser = Guid.NewGuid();
-            AaMessage aa = CreateAaMessage(root.DBContext, (oc, m) => Assign(oc, m.MessageUid, assignedUser));
+            AaMessage aa = CreateAaMessage(root.DBContext, (oc, m) =>
+            {
+                Assign(oc, m.MessageUid, assignedUser);
+                new AttachmentGroupFactory(oc).FindObject(m.AttachmentGroupUid).Notes = "fasting";
+            });
 
             UpdateAAMessageCommandDto command = Command(aa);
             command.AssignedUsers = null;
+            command.Notes = null;
             command.Approved = true;
             CommandResult<AttachmentApprovalMessageDto> result = Update(root, command);
 
@@ -303,6 +308,7 @@ namespace FrameworkBO.Tests
             using (ObjectContext oc = root.DBContext.GetObjectContext("check", true))
             {
                 Assert.Equal(assignedUser, Assert.Single(new MessageUserFactory(oc).Find("MessageUid = {0}", aa.MessageUid)).UserUid);
+                Assert.Equal("fasting", new AttachmentGroupFactory(oc).FindObject(aa.AttachmentGroupUid).Notes);
                 Assert.True(new MessageAAFactory(oc).FindObject(aa.MessageUid).Approved);
             }
         }
@@ -601,6 +607,32 @@ namespace FrameworkBO.Tests
             Assert.Contains(hobbiesUid, all);
             Assert.Contains(patientsUid, all);
             Assert.DoesNotContain(petsUid, all);
+        }
+
+        [Fact]
+        public void AnExcludeListLeavesOutTheParentsItNames()
+        {
+            CompositionRoot root = TestRoot.Create();
+            Guid groupUid, typeUid, excludesTypes, excludesPersons;
+            using (ObjectContext oc = root.DBContext.GetObjectContext("setup", true))
+            {
+                ListAttachmentType type = new ListAttachmentTypeFactory(oc).CreateObject();
+                typeUid = type.AttachmentTypeUid;
+                AttachmentGroup group = new AttachmentGroupFactory(oc).CreateObject();
+                group.AttachmentTypeUid = typeUid;
+                groupUid = group.AttachmentGroupUid;
+                ListFindTable types = FindTable(oc, "Groups", "Group", 1, "AttachmentGroup");
+                types.ExportBusinessObjectList = "~;ListAttachmentType";
+                excludesTypes = types.FindTableUid;
+                ListFindTable persons = FindTable(oc, "Groups2", "Group", 1, "AttachmentGroup");
+                persons.ExportBusinessObjectList = "~;Person";
+                excludesPersons = persons.FindTableUid;
+                oc.SaveChanges();
+            }
+            ImportExport importExport = root.GetInstance<ImportExport>();
+
+            Assert.Empty(Elements(importExport.Export((DBContext)root.DBContext, "AttachmentGroup", groupUid, "Groups", excludesTypes, true), "ListAttachmentType"));
+            Assert.Equal(new[] { typeUid }, Elements(importExport.Export((DBContext)root.DBContext, "AttachmentGroup", groupUid, "Groups", excludesPersons, true), "ListAttachmentType"));
         }
 
         [Fact]

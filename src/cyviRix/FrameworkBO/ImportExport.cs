@@ -106,7 +106,7 @@ namespace cyviRix.FrameworkBO
                 {
 
                     RelationInfo thisRelation = em.GetRelationInfo(relation);
-                    if (parent && _exportBusinessObjectList != null && (exportListExclude ? _exportBusinessObjectList.Contains(thisRelation.ParentEntity) : !_exportBusinessObjectList.Contains(relation) && !_exportBusinessObjectList.Contains("List" + relation) && (relation.Length <= tableName.Length || (!_exportBusinessObjectList.Contains(relation.Substring(0, relation.Length - tableName.Length)) && !_exportBusinessObjectList.Contains("List" + relation.Substring(0, relation.Length - tableName.Length))))))
+                    if (parent && _exportBusinessObjectList != null && (exportListExclude ? _exportBusinessObjectList.Contains(thisRelation.ParentEntity.TableName) : !_exportBusinessObjectList.Contains(relation) && !_exportBusinessObjectList.Contains("List" + relation) && (relation.Length <= tableName.Length || (!_exportBusinessObjectList.Contains(relation.Substring(0, relation.Length - tableName.Length)) && !_exportBusinessObjectList.Contains("List" + relation.Substring(0, relation.Length - tableName.Length))))))
                     {
                         //don't print this relation
                     }

@@ -99,7 +99,10 @@ namespace cyviRix.FrameworkBO.Messages
                 {
                     var atGroup = new AttachmentGroupFactory(objectContext).FindUnique("AttachmentGroupUid={0}",
                         relAttachmentGroup.AttachmentGroupUid);
-                    atGroup.Notes = commandDto.Notes.Replace("\n", "\r\n");
+                    if (commandDto.Notes != null)
+                    {
+                        atGroup.Notes = commandDto.Notes.Replace("\n", "\r\n");
+                    }
                     if (commandDto.DocumentName != null)
                     {
                         atGroup.Name = commandDto.DocumentName;
