@@ -581,10 +581,11 @@ namespace FrameworkBO.Util.DataFormatters
             // If a "current only" marker is present, the list is the one that follows it (the
             // marker's last space starts the list). The caller's comment explains why the marker
             // is checked first.
-            int searchFrom = currentOnly != null && querySpecification.Contains(currentOnly) ? querySpecification.IndexOf(currentOnly) + currentOnly.Length - 1 : 0;
-            if (querySpecification.IndexOf(useList, searchFrom) >= 0)
+            int marker = currentOnly == null ? -1 : querySpecification.IndexOf(currentOnly);
+            int listIndex = querySpecification.IndexOf(useList, marker < 0 ? 0 : marker + currentOnly.Length - 1);
+            if (listIndex >= 0)
             {
-                int startIndex = querySpecification.IndexOf(useList, searchFrom) + useList.Length;
+                int startIndex = listIndex + useList.Length;
                 // The list ends at the next space, or at the end of the query.
                 int endIndex = querySpecification.IndexOf(" ", startIndex);
                 uids = querySpecification.Substring(startIndex, (endIndex < 0 ? querySpecification.Length : endIndex) - startIndex);
